@@ -1,0 +1,146 @@
+using Grpc.Core;
+using Google.Protobuf.WellKnownTypes;
+using RMS.GrpcService.Context;
+using RMS.Utility.Models;
+using RMS.Utility.Constants;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.AspNetCore.Authorization;
+using RMS.Utility.Helpers;
+using RMS.Utility.CustomExceptions;
+
+
+namespace RMS.GrpcService.Services;
+
+public class UserService : RpcUser.RpcUserBase
+{
+    private AppDbContext Db { get; }
+    private AuthConfig Auth { get; }
+    public UserService(AppDbContext db, AuthConfig authConfig)
+    {
+        Auth = authConfig;
+        Db = db;
+    }
+
+    [Authorize(Roles = $"{UserRolesEnum.SuperAdministrator},{UserRolesEnum.Administrator},{UserRolesEnum.ManagementAdmin},{UserRolesEnum.User}")]
+    public override async Task<UserResponse> UpdateUser(UserRequest request, ServerCallContext context)
+    {
+        User? ifExists = await Db.Users.FirstOrDefaultAsync(x => x.UserId == request.UserId);
+        if (ifExists == null) throw new NotFoundException($"User with id {request.UserId} is not found");
+        User toInsert = request.Adapt<User>();
+        Db.Entry(ifExists).CurrentValues.SetValues(toInsert);
+        Residence residenceIfExists = await Db.Residences.FindAsync(request.UserResidence.Adapt<Residence>());
+        if (residenceIfExists != null) Db.Entry(residenceIfExists).CurrentValues.SetValues(request.UserResidence.Adapt<Residence>());
+        int affectedRows = await Db.SaveChangesAsync();
+        Response response = new()
+        {
+            Status = affectedRows > 0 ? RpcStatusEnum.Ok : RpcStatusEnum.Fail,
+            Message = affectedRows > 0 ? $"User with ID {ifExists.Id} is successfully updated" : $"User with ID {ifExists.Id} is not successfully updated"
+        };
+        return new() { Response = response, User = affectedRows > 0 ? toInsert.Adapt<UserRequest>() : new UserRequest() };
+    }
+
+    [Authorize(AuthenticationSchemes = "Bearer")]
+    [AllowAnonymous]
+    public override async Task<UserResponse> InsertUser(UserRequest request, ServerCallContext context)
+    {
+        User? ifExists = await Db.Users.FirstOrDefaultAsync(x => x.Email == request.Email);
+        if (ifExists != null)
+        {
+            OtpTracker toInsert = new()
+            {
+                UserId = ifExists.UserId,
+                OtpId = ifExists.Id,
+                ExpiresAt = DateTime.UtcNow.AddMinutes(5),
+                OtpCode = HelperMethods.GenerateOtpCode(),
+                SecurityToken = HelperMethods.GenerateSecurityToken()
+            };
+            OtpTracker? getRecord = await Db.OtpTrackers.FirstOrDefaultAsync(x => x.UserId == ifExists.UserId);
+            if (getRecord != null)
+            {
+                _ = Db.OtpTrackers.Remove(getRecord);
+            }
+            _ = Db.OtpTrackers.Add(toInsert);
+            int saveResult = await Db.SaveChangesAsync();
+            return new()
+            {
+                Response = new()
+                {
+                    Status = saveResult > 0 ? RpcStatusEnum.Warning : RpcStatusEnum.Fail,
+                    Message = saveResult > 0 ? $"User with email {request.Email} already exists, please confirm OTP code that is send through mail" : $"User with email {request.Email} already exists, and tried to sent otp code but something happend and we can not send otp code for now, please try again later"
+                },
+                OtpCode = saveResult > 0 ? toInsert.OtpCode : string.Empty,
+                SecurityToken = saveResult > 0 ? toInsert.SecurityToken : string.Empty
+            };
+        }
+        User user = request.Adapt<User>();
+        Residence residenceIfExists = await Db.Residences.FindAsync(request.UserResidence.Adapt<Residence>());
+        user.Residence = residenceIfExists;
+        user.UserId = Auth.GeneratedStringWithFixedLength(8);
+        user.Password = HelperMethods.HashPasswordWithArgon2id(user.Password);
+        user.LockOutEnabled = false;
+        user.Organization = Auth.OrganizationOptions.OrganizationName;
+        _ = Db.Users.Add(user);
+        int affectedRows = await Db.SaveChangesAsync();
+        return new()
+        {
+            Response = new()
+            {
+                Message = affectedRows > 0 ? $"New user with {request.FirstName} is created" : $"User with {request.Email} already exists, your saving to database has failed, please try again"
+            }
+        };
+    }
+
+    [Authorize(Roles = $"{UserRolesEnum.SuperAdministrator},{UserRolesEnum.Administrator},{UserRolesEnum.ManagementAdmin}")]
+    public override async Task<UserRequest> GetUserById(UserLookupModel request, ServerCallContext context)
+    {
+        User? ifExists = await Db.Users.FirstOrDefaultAsync(x => x.UserId == request.UserId)
+        ?? throw new NotFoundException($"User with ID {request.UserId} is not found");
+        return ifExists.Adapt<UserRequest>();
+    }
+
+    [Authorize(Roles = $"{UserRolesEnum.SuperAdministrator},{UserRolesEnum.Administrator},{UserRolesEnum.ManagementAdmin}")]
+    public override async Task<UsersList> GetAllUsers(Empty request, ServerCallContext context)
+    {
+        List<User> getUsers = await Db.Users.ToListAsync();
+        List<UserRequest> mappedUsers = [.. getUsers.Select(x => x.Adapt<UserRequest>())];
+        return new()
+        {
+            Users = { mappedUsers }
+        };
+    }
+
+    [Authorize(Roles = $"{UserRolesEnum.SuperAdministrator},{UserRolesEnum.Administrator},{UserRolesEnum.ManagementAdmin}")]
+    public override async Task<UsersList> GetAllResidentUsers(ResidenceUserLookupModel request, ServerCallContext context)
+    {
+        Residence? residence = await Db.Residences.FindAsync(request.ResidenceId);
+        if (residence == null) return new();
+        List<User> getUsers = await Db.Users.Where(x => x.Residence == residence).ToListAsync();
+        List<UserRequest> mappedUsers = [.. getUsers.Select(x => x.Adapt<UserRequest>())];
+        return new()
+        {
+            Users = { mappedUsers }
+        };
+    }
+
+    [Authorize(Roles = $"{UserRolesEnum.SuperAdministrator},{UserRolesEnum.Administrator},{UserRolesEnum.ManagementAdmin}")]
+    public override async Task<UserResponse> DeleteUser(UserLookupModel request, ServerCallContext context)
+    {
+        User ifExists = await Db.Users.FirstOrDefaultAsync(x => x.UserId == request.UserId) ?? throw new NotFoundException($"User with ID {request.UserId} is not found");
+        List<OtpTracker> getRecords = await Db.OtpTrackers.Where(x => x.UserId == ifExists.UserId).ToListAsync();
+        if (getRecords.Count > 0)
+        {
+            Db.OtpTrackers.RemoveRange(getRecords);
+        }
+        _ = Db.Users.Remove(ifExists);
+        int affectedRows = await Db.SaveChangesAsync();
+        return new()
+        {
+            Response = new()
+            {
+                Status = affectedRows > 0 ? RpcStatusEnum.Ok : RpcStatusEnum.Fail,
+                Message = affectedRows > 0 ? $"User with ID {ifExists.UserId} is removed from database" : $"User with ID {ifExists.UserId} is not clean from database, please try again"
+            },
+            User = ifExists.Adapt<UserRequest>()
+        };
+    }
+}
