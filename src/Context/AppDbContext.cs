@@ -1,0 +1,51 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using RMS.Utility.Models.Entities;
+
+namespace RMS.GrpcService.Context;
+
+public class AppDbContext : DbContext {
+
+    // Procedures that the services call with the SQL Server form "EXEC name args" (see ExecToCallInterceptor).
+    private const string Procedures = """
+        CREATE OR REPLACE PROCEDURE UpdateUserActiveStatus(user_id integer, active_status boolean)
+        LANGUAGE sql AS $$ UPDATE "Users" SET "ActiveStatus" = active_status WHERE "Id" = user_id $$;
+        """;
+
+    public AppDbContext(DbContextOptions<AppDbContext> options) : base(options) { }
+
+    public DbSet<User> Users { get; set; }
+    public DbSet<Resident> Residents { get; set; }
+    public DbSet<Role> Roles { get; set; }
+    public DbSet<Datarepository> Datarepositories { get; set; }
+    public DbSet<DataProtection> DataProtections { get; set; }
+    public DbSet<OtpTracker> OtpTrackers { get; set; }
+
+    protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
+        optionsBuilder.AddInterceptors(new ExecToCallInterceptor());
+    }
+
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder) {
+        // The services write DateTime.Now as well as DateTime.UtcNow; timestamptz columns take UTC only.
+        configurationBuilder.Properties<DateTime>().HaveConversion<UtcDateTimeConverter>();
+    }
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder) {
+        modelBuilder.Entity<Role>().HasData(
+            new Role { RoleId = 1, RoleName = "SuperAdministrator", RoleType = "Admin" },
+            new Role { RoleId = 2, RoleName = "Administrator", RoleType = "Admin" },
+            new Role { RoleId = 3, RoleName = "ManagementAdmin", RoleType = "Management" },
+            new Role { RoleId = 4, RoleName = "SecurityGuard", RoleType = "Guard" },
+            new Role { RoleId = 5, RoleName = "User", RoleType = "Resident" },
+            new Role { RoleId = 6, RoleName = "Technician", RoleType = "Technician" });
+    }
+
+    public async Task CreateSchemaAsync() {
+        await Database.EnsureCreatedAsync();
+        await Database.ExecuteSqlRawAsync(Procedures);
+    }
+
+    private class UtcDateTimeConverter() : ValueConverter<DateTime, DateTime>(
+        v => v.Kind == DateTimeKind.Local ? v.ToUniversalTime() : DateTime.SpecifyKind(v, DateTimeKind.Utc),
+        v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
+}

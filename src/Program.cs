@@ -1,0 +1,45 @@
+using System.Text;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.IdentityModel.Tokens;
+using RMS.GrpcService.Context;
+using RMS.GrpcService.HelperSettings;
+using RMS.GrpcService.Services;
+using RMS.GrpcService.Services.AuthHelper;
+using RMS.GrpcService.Services.AuthUtility;
+
+var builder = WebApplication.CreateBuilder(args);
+
+Config.Settings = builder.Configuration;
+
+builder.Services.AddGrpc();
+builder.Services.AddDbContext<AppDbContext>(options => options.UseNpgsql(builder.Configuration.GetConnectionString("DefaultConnection")));
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddScoped(sp => AuthConfigFactory.FromPrincipal(sp.GetRequiredService<IHttpContextAccessor>().HttpContext?.User));
+
+var jwt = builder.Configuration.GetSection("Jwt");
+builder.Services.Configure<JwtOptions>(jwt);
+builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
+    .AddJwtBearer(options => options.TokenValidationParameters = new TokenValidationParameters {
+        ValidIssuer = jwt["Issuer"],
+        ValidAudience = jwt["Audience"],
+        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwt["Key"]!)),
+    })
+    .AddCookie(CookieAuthenticationDefaults.AuthenticationScheme);
+builder.Services.AddAuthorization();
+
+var app = builder.Build();
+
+using (var scope = app.Services.CreateScope()) {
+    await scope.ServiceProvider.GetRequiredService<AppDbContext>().CreateSchemaAsync();
+}
+
+app.UseAuthentication();
+app.UseAuthorization();
+
+app.MapGrpcService<AuthenticationService>();
+
+app.Run();
+
+public partial class Program { }

@@ -1,0 +1,5 @@
+namespace RMS.Utility.Forms;
+
+public class OrganizationOptions {
+    public string OrganizationName { get; set; } = string.Empty;
+}

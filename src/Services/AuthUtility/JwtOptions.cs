@@ -1,0 +1,9 @@
+namespace RMS.GrpcService.Services.AuthUtility;
+
+public class JwtOptions {
+    public string Key { get; set; } = string.Empty;
+    public string Issuer { get; set; } = string.Empty;
+    public string Audience { get; set; } = string.Empty;
+    public int AppLifetimeMinutes { get; set; }
+    public int WebLifetimeMinutes { get; set; }
+}

@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using RMS.GrpcService.Context;
+using RMS.Utility.Models;
+using RMS.Utility.Models.Entities;
+
+namespace RMS.GrpcService.Services;
+
+public partial class AuthenticationService {
+    private readonly AppDbContext _db;
+    private readonly AuthConfig _authConfig;
+
+    private Task<User?> GetUserEmail(string email) {
+        return _db.Users.FirstOrDefaultAsync(x => x.Email == email);
+    }
+}

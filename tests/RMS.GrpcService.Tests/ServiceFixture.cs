@@ -1,0 +1,59 @@
+using Grpc.Core;
+using Grpc.Net.Client;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using RMS.GrpcService.Context;
+using RMS.Utility.Models.Entities;
+
+namespace RMS.GrpcService.Tests;
+
+// Starts the real program on a fresh PostgreSQL database (rms_test), with local mail and push receivers.
+public sealed class ServiceFixture : IDisposable {
+    private const string ConnectionString = "Host=localhost;Port=5432;Database=rms_test;Username=rms;Password=rms";
+    private readonly WebApplicationFactory<Program> _factory;
+
+    public SmtpSink Smtp { get; } = new();
+    public PushReceiver Push { get; } = new();
+    public GrpcChannel Channel { get; }
+
+    public ServiceFixture() {
+        Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", ConnectionString);
+        Environment.SetEnvironmentVariable("Smtp__Port", Smtp.Port.ToString());
+        Environment.SetEnvironmentVariable("Push__Url", Push.Url);
+
+        using (var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseNpgsql(ConnectionString).Options)) {
+            db.Database.EnsureDeleted();
+        }
+
+        _factory = new WebApplicationFactory<Program>();
+        Channel = GrpcChannel.ForAddress(_factory.Server.BaseAddress, new GrpcChannelOptions { HttpHandler = _factory.Server.CreateHandler() });
+    }
+
+    public async Task<T> Db<T>(Func<AppDbContext, Task<T>> work) {
+        using var scope = _factory.Services.CreateScope();
+        return await work(scope.ServiceProvider.GetRequiredService<AppDbContext>());
+    }
+
+    public Task<User> AddUser(string email, int roleId = 5, string password = "secret", Action<User>? setup = null) {
+        return Db(async db => {
+            var user = new User { Email = email, Password = password, UserName = email.Split('@')[0], ContactNo = "0100", RoleId = roleId };
+            setup?.Invoke(user);
+            db.Users.Add(user);
+            await db.SaveChangesAsync();
+            return user;
+        });
+    }
+
+    public static Metadata Bearer(string token) => new() { { "Authorization", $"Bearer {token}" } };
+
+    public void Dispose() {
+        Channel.Dispose();
+        _factory.Dispose();
+        Smtp.Dispose();
+        Push.Dispose();
+    }
+}
+
+[CollectionDefinition(nameof(ServiceCollection))]
+public class ServiceCollection : ICollectionFixture<ServiceFixture> { }
