@@ -1,4 +1,3 @@
-using System.Text;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
@@ -19,12 +18,13 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped(sp => AuthConfigFactory.FromPrincipal(sp.GetRequiredService<IHttpContextAccessor>().HttpContext?.User));
 
 var jwt = builder.Configuration.GetSection("Jwt");
+var jwtOptions = jwt.Get<JwtOptions>()!;
 builder.Services.Configure<JwtOptions>(jwt);
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddJwtBearer(options => options.TokenValidationParameters = new TokenValidationParameters {
-        ValidIssuer = jwt["Issuer"],
-        ValidAudience = jwt["Audience"],
-        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwt["Key"]!)),
+        ValidIssuer = jwtOptions.Issuer,
+        ValidAudience = jwtOptions.Audience,
+        IssuerSigningKey = jwtOptions.SigningKey,
     })
     .AddCookie(CookieAuthenticationDefaults.AuthenticationScheme);
 builder.Services.AddAuthorization();

@@ -1,7 +1,6 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Security.Cryptography;
-using System.Text;
 using Grpc.Core;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
@@ -32,7 +31,7 @@ public static class Utility {
             options.Audience,
             claims,
             expires: DateTime.UtcNow.AddMinutes(isApp ? options.AppLifetimeMinutes : options.WebLifetimeMinutes),
-            signingCredentials: new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(options.Key)), SecurityAlgorithms.HmacSha256));
+            signingCredentials: new SigningCredentials(options.SigningKey, SecurityAlgorithms.HmacSha256));
 
         return (roleName, new JwtSecurityTokenHandler().WriteToken(token));
     }

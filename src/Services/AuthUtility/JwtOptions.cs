@@ -1,3 +1,6 @@
+using System.Text;
+using Microsoft.IdentityModel.Tokens;
+
 namespace RMS.GrpcService.Services.AuthUtility;
 
 public class JwtOptions {
@@ -6,4 +9,7 @@ public class JwtOptions {
     public string Audience { get; set; } = string.Empty;
     public int AppLifetimeMinutes { get; set; }
     public int WebLifetimeMinutes { get; set; }
+
+    // The key that signs the tokens and checks them.
+    public SymmetricSecurityKey SigningKey => new(Encoding.UTF8.GetBytes(Key));
 }
