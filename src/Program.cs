@@ -39,6 +39,7 @@ app.UseAuthentication();
 app.UseAuthorization();
 
 app.MapGrpcService<AuthenticationService>();
+app.MapGrpcService<AnnouncementService>();
 
 app.Run();
 

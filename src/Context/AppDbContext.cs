@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using RMS.Utility.Models;
 using RMS.Utility.Models.Entities;
 
 namespace RMS.GrpcService.Context;
@@ -10,6 +11,8 @@ public class AppDbContext : DbContext {
     private const string Procedures = """
         CREATE OR REPLACE PROCEDURE UpdateUserActiveStatus(user_id integer, active_status boolean)
         LANGUAGE sql AS $$ UPDATE "Users" SET "ActiveStatus" = active_status WHERE "Id" = user_id $$;
+        CREATE OR REPLACE PROCEDURE UpdateAnnouncementDetails(announcement_id integer, active_status boolean, updated_by text)
+        LANGUAGE sql AS $$ UPDATE "Announcements" SET "ActiveStatus" = active_status, "UpdatedBy" = updated_by WHERE "AnnouncementId" = announcement_id $$;
         """;
 
     public AppDbContext(DbContextOptions<AppDbContext> options) : base(options) { }
@@ -20,6 +23,11 @@ public class AppDbContext : DbContext {
     public DbSet<Datarepository> Datarepositories { get; set; }
     public DbSet<DataProtection> DataProtections { get; set; }
     public DbSet<OtpTracker> OtpTrackers { get; set; }
+    public DbSet<Residence> Residences { get; set; }
+    public DbSet<Unit> Units { get; set; }
+    public DbSet<Announcement> Announcements { get; set; }
+    public DbSet<AnnouncementDocs> AnnouncementDocs { get; set; }
+    public DbSet<Noticeboard> Noticeboards { get; set; }
 
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
         optionsBuilder.AddInterceptors(new ExecToCallInterceptor());

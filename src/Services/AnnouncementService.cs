@@ -125,10 +125,10 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                 await sendNotification.App();
             }
             
-            var unitData = await _db.Units.Where(x => x.ActiveStatus && x.ResId == announcement.ResId && x.ResidingUnit == true && x.OwnerEmail == userEmail).ToListAsync();
+            var unitData = await _db.Units.Where(x => x.ActiveStatus && x.ResId == announcement.ResId && x.ResidingUnit == true && request.Users.Select(u => u.UserEmail).ToList().Contains(x.OwnerEmail)).ToListAsync();
 
             foreach (var item in unitData) {
-                foreach (var residents in request.Users) {
+                foreach (var residents in request.Users.Where(u => u.UserEmail == item.OwnerEmail)) {
 
 
                     Noticeboard noticeboard = new() {

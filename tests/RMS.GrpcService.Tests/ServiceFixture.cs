@@ -47,6 +47,14 @@ public sealed class ServiceFixture : IDisposable {
 
     public static Metadata Bearer(string token) => new() { { "Authorization", $"Bearer {token}" } };
 
+    // A new user of the role, signed in through AppUserAuthenticate; the headers carry its token.
+    public async Task<Metadata> SignIn(string email, int roleId) {
+        await AddUser(email, roleId);
+        var response = await new RpcAuthentication.RpcAuthenticationClient(Channel).AppUserAuthenticateAsync(
+            new AuthenticationRequest { Email = email, Password = "secret", CurrentDate = "2026-12-24T10:00:00" });
+        return Bearer(response.AccessJwt);
+    }
+
     public void Dispose() {
         Channel.Dispose();
         _factory.Dispose();

@@ -1,0 +1,18 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace RMS.Utility.Models;
+
+public class Residence {
+    [Key]
+    public Guid ResidenceId { get; set; }
+    [DatabaseGenerated(DatabaseGeneratedOption.Identity)]
+    public int Id { get; set; }
+    // Announcements and units name the residence's number ResId.
+    [NotMapped]
+    public int ResId => Id;
+    public string Name { get; set; } = string.Empty;
+    public string ResDomain { get; set; } = string.Empty;
+    public string AppUrl { get; set; } = string.Empty;
+    public bool ActiveStatus { get; set; } = true;
+}

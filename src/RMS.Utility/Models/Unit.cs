@@ -1,0 +1,11 @@
+namespace RMS.Utility.Models;
+
+public class Unit {
+    public int Id { get; set; }
+    // Announcements name the unit's number UnitId.
+    public int UnitId => Id;
+    public int ResId { get; set; }
+    public string OwnerEmail { get; set; } = string.Empty;
+    public bool? ResidingUnit { get; set; }
+    public bool ActiveStatus { get; set; } = true;
+}
