@@ -40,6 +40,8 @@ app.UseAuthorization();
 
 app.MapGrpcService<AuthenticationService>();
 app.MapGrpcService<AnnouncementService>();
+app.MapGrpcService<CommiteeService>();
+app.MapGrpcService<InquiryService>();
 
 app.Run();
 

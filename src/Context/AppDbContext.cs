@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using RMS.Utility.Models;
+using RMS.Utility.Models.Commitee;
+using RMS.Utility.Models.Inquiry;
 using RMS.Utility.Models.Entities;
 
 namespace RMS.GrpcService.Context;
@@ -28,6 +30,9 @@ public class AppDbContext : DbContext {
     public DbSet<Announcement> Announcements { get; set; }
     public DbSet<AnnouncementDocs> AnnouncementDocs { get; set; }
     public DbSet<Noticeboard> Noticeboards { get; set; }
+    public DbSet<Residence> residences => Set<Residence>();
+    public DbSet<CommiteeMember> commitees { get; set; }
+    public DbSet<Inquiry> Inquirys { get; set; }
 
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
         optionsBuilder.AddInterceptors(new ExecToCallInterceptor());

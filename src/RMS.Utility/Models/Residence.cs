@@ -15,4 +15,6 @@ public class Residence {
     public string ResDomain { get; set; } = string.Empty;
     public string AppUrl { get; set; } = string.Empty;
     public bool ActiveStatus { get; set; } = true;
+    public string UnitNumber { get; set; } = string.Empty;
+    public string DBIdentifier { get; set; } = string.Empty;
 }
