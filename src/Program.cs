@@ -42,6 +42,7 @@ app.MapGrpcService<AuthenticationService>();
 app.MapGrpcService<AnnouncementService>();
 app.MapGrpcService<CommiteeService>();
 app.MapGrpcService<InquiryService>();
+app.MapGrpcService<PanicService>();
 
 app.Run();
 

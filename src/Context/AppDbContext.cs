@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using RMS.Utility.Models;
 using RMS.Utility.Models.Commitee;
 using RMS.Utility.Models.Inquiry;
+using RMS.Utility.Models.Panics;
 using RMS.Utility.Models.Entities;
 
 namespace RMS.GrpcService.Context;
@@ -33,6 +34,9 @@ public class AppDbContext : DbContext {
     public DbSet<Residence> residences => Set<Residence>();
     public DbSet<CommiteeMember> commitees { get; set; }
     public DbSet<Inquiry> Inquirys { get; set; }
+    public DbSet<Panic> Panics { get; set; }
+    public DbSet<Install> Installs { get; set; }
+    public DbSet<ResidenceUser> UserResidences { get; set; }
 
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
         optionsBuilder.AddInterceptors(new ExecToCallInterceptor());

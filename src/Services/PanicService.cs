@@ -14,6 +14,7 @@ public partial class PanicService : RpcPanic.RpcPanicBase
     public PanicService(AppDbContext db, AuthConfig authConfig)
     {
         Db = db;
+        AuthConfig = authConfig;
     }
 
     [Authorize(Roles = nameof(RoleTypes.SuperAdministrator) + "," + nameof(RoleTypes.Administrator) + "," + nameof(RoleTypes.ManagementAdmin) + "," + nameof(RoleTypes.User))]
@@ -24,6 +25,7 @@ public partial class PanicService : RpcPanic.RpcPanicBase
             PanicType = (PanicTypes)request.PanicType,
             CreationDate = request.CreationDate.ToDateTime(),
             ResId = request.ResId,
+            UserId = AuthConfig.UserId,
         };
 
         var residence = (await Residence.GetById(request.ResId, Db)) ?? throw new RpcException(new Status(StatusCode.NotFound, GlobalStaticConstants.RESIDENCE_NOT_FOUND));

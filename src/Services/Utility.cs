@@ -7,6 +7,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
 using RMS.GrpcService.Context;
 using RMS.GrpcService.Services.AuthUtility;
+using RMS.Utility.Models;
 using RMS.Utility.Models.Entities;
 
 namespace RMS.GrpcService.Services;

@@ -4,7 +4,7 @@ using RMS.GrpcService.HelperSettings;
 namespace RMS.GrpcService.Utility;
 
 // Sends push messages as JSON to the push endpoint in the settings (Push:Url).
-public class SendNotification {
+public class SendNotification : IDisposable {
     private static readonly HttpClient Client = new();
 
     public string DeviceToken { get; set; } = string.Empty;
@@ -24,6 +24,13 @@ public class SendNotification {
             appUrl = AppUrl,
         });
     }
+
+    // Sends the alarm to every device in the background; the caller does not wait for it.
+    public void SendBackgroundNotification(List<string> deviceIds, string title, string body) {
+        _ = Push(new { deviceTokens = deviceIds.Where(x => !string.IsNullOrEmpty(x)), title, body });
+    }
+
+    public void Dispose() { }
 
     private static async Task<bool> Push(object message) {
         try {

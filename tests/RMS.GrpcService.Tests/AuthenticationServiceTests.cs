@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.HelperSettings;
+using RMS.Utility.Models;
 using RMS.Utility.Models.Entities;
 
 namespace RMS.GrpcService.Tests;

@@ -73,6 +73,16 @@ public sealed class PushReceiver : IDisposable {
         });
     }
 
+    // The first message that matches, once it has come (pushes may be sent in the background).
+    public async Task<string> WaitFor(Func<string, bool> match) {
+        for (var i = 0; i < 50; i++) {
+            var message = Messages.FirstOrDefault(match);
+            if (message != null) return message;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException("No push message came.");
+    }
+
     private static int FreePort() {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

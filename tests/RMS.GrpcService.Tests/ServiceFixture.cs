@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RMS.GrpcService.Context;
-using RMS.Utility.Models.Entities;
+using RMS.Utility.Models;
 
 namespace RMS.GrpcService.Tests;
 

@@ -1,5 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
+using RMS.GrpcService.Context;
 
 namespace RMS.Utility.Models;
 
@@ -17,4 +19,6 @@ public class Residence {
     public bool ActiveStatus { get; set; } = true;
     public string UnitNumber { get; set; } = string.Empty;
     public string DBIdentifier { get; set; } = string.Empty;
+
+    public static Task<Residence?> GetById(int id, AppDbContext db) => db.Residences.FirstOrDefaultAsync(x => x.Id == id);
 }

@@ -1,4 +1,7 @@
-namespace RMS.Utility.Models.Entities;
+using Microsoft.EntityFrameworkCore;
+using RMS.GrpcService.Context;
+
+namespace RMS.Utility.Models;
 
 public class User {
     public int Id { get; set; }
@@ -16,4 +19,14 @@ public class User {
     public int? ResidenceId { get; set; }
     public string? AppUrl { get; set; }
     public string? CompanyName { get; set; }
+    public string UnitCode { get; set; } = string.Empty;
+    public string FirstName { get; set; } = string.Empty;
+    public string MiddleName { get; set; } = string.Empty;
+    public string LastName { get; set; } = string.Empty;
+
+    // The alarm and the other services name the device token DeviceId and the contact number Mobile.
+    public string DeviceId => DeviceToken;
+    public string Mobile => ContactNo;
+
+    public static Task<User?> GetById(int id, AppDbContext db) => db.Users.FirstOrDefaultAsync(x => x.Id == id);
 }
