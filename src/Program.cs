@@ -43,6 +43,9 @@ app.MapGrpcService<AnnouncementService>();
 app.MapGrpcService<CommiteeService>();
 app.MapGrpcService<InquiryService>();
 app.MapGrpcService<PanicService>();
+app.MapGrpcService<DashboardService>();
+app.MapGrpcService<ManagementService>();
+app.MapGrpcService<ProviderService>();
 
 app.Run();
 

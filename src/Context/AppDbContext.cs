@@ -37,6 +37,10 @@ public class AppDbContext : DbContext {
     public DbSet<Panic> Panics { get; set; }
     public DbSet<Install> Installs { get; set; }
     public DbSet<ResidenceUser> UserResidences { get; set; }
+    public DbSet<Management> Managements { get; set; }
+    public DbSet<ManagementDoc> ManagementDocs { get; set; }
+    public DbSet<Complaint> Complaints { get; set; }
+    public DbSet<SerProvider> SerProviders { get; set; }
 
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
         optionsBuilder.AddInterceptors(new ExecToCallInterceptor());

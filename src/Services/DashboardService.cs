@@ -35,9 +35,9 @@ namespace RMS.GrpcService.Services
                 var j = 0;
                 var k = 0;
                 var l = 0;
-                var currentDate = DateTime.Now;
-                ///get current date
-                var threeMonthsFromNow = currentDate;
+                var currentDate = DateTime.Now.AddMonths(-3);
+                ///the window: the three months up to now
+                var threeMonthsFromNow = DateTime.Now;
                 var UserCount = await DB.Users.CountAsync();
                 ///Get the total Users 
                 if (UserCount > 0)

@@ -5,4 +5,10 @@ public static class GlobalStaticConstants {
     public const string PANIC_INSERT_SUCCESS = "Panic added successfully";
     public const string PANIC_NOT_FOUND = "Panic not found";
     public const string PANIC_DELETE_SUCCESS = "Panic deleted successfully";
+    public const string ADMIN_OUT_OF_MONEY = "The operator's plan is not paid";
+    public const string PROVIDER_IS_FOUND = "A service provider with this name exists";
+    public const string SER_PROVIDER_INSERT_SUCCESS = "Service provider added successfully";
+    public const string SER_PROVIDER_UPDATE_SUCCESS = "Service provider updated successfully";
+    public const string SER_PROVIDER_NOT_FOUND = "Service provider not found";
+    public const string SER_PROVIDER_DELETE_SUCCESS = "Service provider deleted successfully";
 }

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using Grpc.Core;
 using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Context;
 
@@ -19,6 +20,13 @@ public class Residence {
     public bool ActiveStatus { get; set; } = true;
     public string UnitNumber { get; set; } = string.Empty;
     public string DBIdentifier { get; set; } = string.Empty;
+    public DateTime CreatedDate { get; set; } = DateTime.UtcNow;
 
     public static Task<Residence?> GetById(int id, AppDbContext db) => db.Residences.FirstOrDefaultAsync(x => x.Id == id);
+
+    // Refuses the write while the operator has not paid (billing stand-in: stubs/ADSetting.cs).
+    public void ThrowIfOutOfMoney(string message) {
+        if (ADSetting.ROStatus)
+            throw new RpcException(new Status(StatusCode.PermissionDenied, message));
+    }
 }

@@ -23,6 +23,7 @@ public class User {
     public string FirstName { get; set; } = string.Empty;
     public string MiddleName { get; set; } = string.Empty;
     public string LastName { get; set; } = string.Empty;
+    public DateTime CreatedDate { get; set; } = DateTime.UtcNow;
 
     // The alarm and the other services name the device token DeviceId and the contact number Mobile.
     public string DeviceId => DeviceToken;
