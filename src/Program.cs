@@ -46,6 +46,8 @@ app.MapGrpcService<PanicService>();
 app.MapGrpcService<DashboardService>();
 app.MapGrpcService<ManagementService>();
 app.MapGrpcService<ProviderService>();
+app.MapGrpcService<FacilityService>();
+app.MapGrpcService<FacilityBookingService>();
 
 app.Run();
 

@@ -41,6 +41,18 @@ public class AppDbContext : DbContext {
     public DbSet<ManagementDoc> ManagementDocs { get; set; }
     public DbSet<Complaint> Complaints { get; set; }
     public DbSet<SerProvider> SerProviders { get; set; }
+    public DbSet<Facility> Facilities { get; set; }
+    public DbSet<ResidenceFacility> ResidenceFacilities { get; set; }
+    public DbSet<ResidenceFacilityLink> ResidenceFacilityLinks { get; set; }
+    public DbSet<UserRecord> TbUser { get; set; }
+    public DbSet<ResidenceRecord> TbResidence { get; set; }
+    public DbSet<BookingFacility> TbFacility { get; set; }
+    public DbSet<EquipmentFacility> TbEquipmentFacility { get; set; }
+    public DbSet<Slot> TbSlot { get; set; }
+    public DbSet<FacilityBooking> TbFacilityBooking { get; set; }
+    public DbSet<FacilitySchedule> TbFacilitySchedule { get; set; }
+    public DbSet<AccidentLocalPath> TbAccidentLocalPath { get; set; }
+    public DbSet<Notification> Notifications { get; set; }
 
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
         optionsBuilder.AddInterceptors(new ExecToCallInterceptor());
@@ -59,6 +71,16 @@ public class AppDbContext : DbContext {
             new Role { RoleId = 4, RoleName = "SecurityGuard", RoleType = "Guard" },
             new Role { RoleId = 5, RoleName = "User", RoleType = "Resident" },
             new Role { RoleId = 6, RoleName = "Technician", RoleType = "Technician" });
+        modelBuilder.Entity<ResidenceFacility>().ToView(null);
+        modelBuilder.Entity<Residence>().ToTable("Residences");
+        modelBuilder.Entity<UserRecord>(e => {
+            e.HasBaseType((string?)null).ToView("Users").HasKey(x => x.ID);
+            e.Ignore(x => x.Id).Property(x => x.ID).HasColumnName("Id");
+        });
+        modelBuilder.Entity<ResidenceRecord>(e => {
+            e.HasBaseType((string?)null).ToView("Residences").HasKey(x => x.ID);
+            e.Ignore(x => x.Id).Property(x => x.ID).HasColumnName("Id");
+        });
     }
 
     public async Task CreateSchemaAsync() {

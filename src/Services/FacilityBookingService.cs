@@ -602,7 +602,6 @@ namespace RMS.GrpcService.Services
             if (ifAccidentDelete != null)
             {
                 _db.TbAccidentLocalPath.Remove(ifAccidentDelete);
-                await _db.SaveChangesAsync();
             }
             var saved = await _db.SaveChangesAsync();
 

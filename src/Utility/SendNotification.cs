@@ -1,11 +1,21 @@
 using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
+using RMS.GrpcService.Context;
 using RMS.GrpcService.HelperSettings;
+using RMS.Utility.Models;
 
 namespace RMS.GrpcService.Utility;
 
 // Sends push messages as JSON to the push endpoint in the settings (Push:Url).
 public class SendNotification : IDisposable {
     private static readonly HttpClient Client = new();
+    private readonly AppDbContext? _db;
+
+    public SendNotification() { }
+
+    public SendNotification(AppDbContext db) {
+        _db = db;
+    }
 
     public string DeviceToken { get; set; } = string.Empty;
     public int UserId { get; set; }
@@ -28,6 +38,14 @@ public class SendNotification : IDisposable {
     // Sends the alarm to every device in the background; the caller does not wait for it.
     public void SendBackgroundNotification(List<string> deviceIds, string title, string body) {
         _ = Push(new { deviceTokens = deviceIds.Where(x => !string.IsNullOrEmpty(x)), title, body });
+    }
+
+    // Stores the notification and sends it to the devices of the residence's users.
+    public async Task SendNotificationToAll(Notification notification) {
+        _db!.Notifications.Add(notification);
+        await _db.SaveChangesAsync();
+        var deviceIds = await _db.UserResidences.Where(x => x.ResId == notification.ResidenceID).Select(x => x.User!.DeviceToken).ToListAsync();
+        await Push(new { deviceTokens = deviceIds.Where(x => !string.IsNullOrEmpty(x)), title = notification.Title, body = notification.Content });
     }
 
     public void Dispose() { }

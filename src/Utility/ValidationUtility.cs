@@ -1,0 +1,5 @@
+namespace RMS.GrpcService.Utility;
+
+public static class ValidationUtility {
+    public static bool IsObjectExists(object? value) => value != null;
+}
