@@ -48,6 +48,8 @@ app.MapGrpcService<ManagementService>();
 app.MapGrpcService<ProviderService>();
 app.MapGrpcService<FacilityService>();
 app.MapGrpcService<FacilityBookingService>();
+app.MapGrpcService<ComplaintService>();
+app.MapGrpcService<DocBannerService>();
 
 app.Run();
 

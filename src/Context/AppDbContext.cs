@@ -53,6 +53,9 @@ public class AppDbContext : DbContext {
     public DbSet<FacilitySchedule> TbFacilitySchedule { get; set; }
     public DbSet<AccidentLocalPath> TbAccidentLocalPath { get; set; }
     public DbSet<Notification> Notifications { get; set; }
+    public DbSet<ComplaintDocs> ComplaintDocs { get; set; }
+    public DbSet<DocBanner> TbDocBanner { get; set; }
+    public DbSet<DocBannerDocs> TbDocBannerDocs { get; set; }
 
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
         optionsBuilder.AddInterceptors(new ExecToCallInterceptor());
@@ -73,6 +76,11 @@ public class AppDbContext : DbContext {
             new Role { RoleId = 6, RoleName = "Technician", RoleType = "Technician" });
         modelBuilder.Entity<ResidenceFacility>().ToView(null);
         modelBuilder.Entity<Residence>().ToTable("Residences");
+        modelBuilder.Entity<Complaint>(e => {
+            e.Navigation(x => x.User).AutoInclude();
+            e.Navigation(x => x.Residence).AutoInclude();
+            e.Navigation(x => x.ComplaintDocs).AutoInclude();
+        });
         modelBuilder.Entity<UserRecord>(e => {
             e.HasBaseType((string?)null).ToView("Users").HasKey(x => x.ID);
             e.Ignore(x => x.Id).Property(x => x.ID).HasColumnName("Id");

@@ -4,6 +4,7 @@ public static class AppConstant {
     public static class UserRoleConstant {
         public const string Multiple_superAdmin_Admin_ManagementAdmin = "SuperAdministrator,Administrator,ManagementAdmin";
         public const string Multiple_superAdmin_Admin_ManagementAdmin_User = "SuperAdministrator,Administrator,ManagementAdmin,User";
+        public const string Multiple_superAdmin_Admin_ManagementAdmin_User_Technician_SecurityGuard = "SuperAdministrator,Administrator,ManagementAdmin,User,Technician,SecurityGuard";
     }
 
     public static class ResultConstant {
@@ -25,6 +26,8 @@ public static class AppConstant {
         public const string MESSAGE_PERSONEMAIL = "The booking person's email is required";
         public const string RECORD_SUCCESS = "Record saved successfully";
         public const string RECORD_NOT_SAVED = "Record not saved";
+        public const string RECORD_FAILED = "Record not saved";
+        public const string RECORD_UPDATE_FAILED = "Record not updated";
         public const string RECORD_UPDATED = "Record updated successfully";
         public const string RECORD_DELETED = "Record deleted successfully";
         public const string RECORD_NOT_DELETED = "Record not deleted";

@@ -34,7 +34,7 @@ namespace RMS.GrpcService.Services
                        if (countRowState>0)
                     {
 
-                        var complaint = await DB.Set<Complaint>().Where(x => x.UnitNumber == request.UnitNumber).FirstOrDefaultAsync();
+                        var complaint = await DB.Set<Complaint>().Where(x => x.UnitNumber == request.UnitNumber).OrderByDescending(x => x.Id).FirstOrDefaultAsync();
                         if (request.ComplaintDocs.Count > 0)
                         {
                             foreach (ComplaintDocsModel item in request.ComplaintDocs)
@@ -103,7 +103,7 @@ namespace RMS.GrpcService.Services
                     var countState = await request.ComplaintUpdateOperation();
                     if (countState > 0)
                     {
-                        var complaint = await DB.Set<Complaint>().Where(x => x.UnitNumber == request.UnitNumber).FirstOrDefaultAsync();
+                        var complaint = await DB.Set<Complaint>().Where(x => x.Id == ifExists.Id).FirstOrDefaultAsync();
                         if (request.ComplaintDocs.Count > 0)
                         {
                             foreach(var item in ifExists.ComplaintDocs)
@@ -139,7 +139,7 @@ namespace RMS.GrpcService.Services
                             IfSeen = "0"
                         };
                         await DB.Set<Notification>().AddAsync(sendToResAdmin);
-                        var selectedUser = await DB.Set<User>().FirstOrDefaultAsync(x => x.UnitNumber == request.UnitNumber);
+                        var selectedUser = await DB.Set<User>().FirstOrDefaultAsync(x => x.UnitCode == request.UnitNumber);
 
                         var emailModel = new SendNotification(DB)
                         {

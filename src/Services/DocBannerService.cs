@@ -291,7 +291,6 @@ namespace RMS.GrpcService.Services
             if (ifAccidentDelete != null)
             {
                 _db.TbAccidentLocalPath.Remove(ifAccidentDelete);
-                await _db.SaveChangesAsync();
             }
             var saved = await _db.SaveChangesAsync();
             if (saved > 0)

@@ -23,6 +23,13 @@ public class SendNotification : IDisposable {
     public string? AnnouncementTitle { get; set; }
     public string? AnnouncementCategory { get; set; }
     public string? AppUrl { get; set; }
+    public string? EmailToId { get; set; }
+    public string? EmailBody { get; set; }
+    public string? EmailSubject { get; set; }
+    public string? DBIdentifier { get; set; }
+    public int ResidenceId { get; set; }
+    public string? RoleToken { get; set; }
+    public string? IfSeen { get; set; }
 
     public Task<bool> App() {
         return Push(new {

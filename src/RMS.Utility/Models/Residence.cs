@@ -20,6 +20,8 @@ public class Residence {
     public bool ActiveStatus { get; set; } = true;
     public string UnitNumber { get; set; } = string.Empty;
     public string DBIdentifier { get; set; } = string.Empty;
+    // The residence's account, under which its users and complaints are filed.
+    public string UserName { get; set; } = string.Empty;
     public DateTime CreatedDate { get; set; } = DateTime.UtcNow;
 
     public static Task<Residence?> GetById(int id, AppDbContext db) => db.Residences.FirstOrDefaultAsync(x => x.Id == id);

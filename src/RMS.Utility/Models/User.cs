@@ -20,6 +20,8 @@ public class User {
     public string? AppUrl { get; set; }
     public string? CompanyName { get; set; }
     public string UnitCode { get; set; } = string.Empty;
+    // The user name of the residence account (Residence.UserName) that the user belongs to.
+    public string AccountUserName { get; set; } = string.Empty;
     public string FirstName { get; set; } = string.Empty;
     public string MiddleName { get; set; } = string.Empty;
     public string LastName { get; set; } = string.Empty;
@@ -28,6 +30,7 @@ public class User {
     // The alarm and the other services name the device token DeviceId and the contact number Mobile.
     public string DeviceId => DeviceToken;
     public string Mobile => ContactNo;
+    public string Name => $"{FirstName} {LastName}".Trim();
 
     public static Task<User?> GetById(int id, AppDbContext db) => db.Users.FirstOrDefaultAsync(x => x.Id == id);
 }

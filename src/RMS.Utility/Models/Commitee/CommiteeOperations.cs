@@ -49,8 +49,4 @@ public static class CommiteeOperations {
         member.ImageName = request.ImageName;
         return true;
     }
-
-    // The file's content as base64; empty when there is no such file.
-    public static async Task<string> ConvertBase64(this string filePath) =>
-        File.Exists(filePath) ? Convert.ToBase64String(await File.ReadAllBytesAsync(filePath)) : string.Empty;
 }
