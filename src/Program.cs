@@ -50,6 +50,7 @@ app.MapGrpcService<FacilityService>();
 app.MapGrpcService<FacilityBookingService>();
 app.MapGrpcService<ComplaintService>();
 app.MapGrpcService<DocBannerService>();
+app.MapGrpcService<VisitorService>();
 
 app.Run();
 

@@ -56,6 +56,9 @@ public class AppDbContext : DbContext {
     public DbSet<ComplaintDocs> ComplaintDocs { get; set; }
     public DbSet<DocBanner> TbDocBanner { get; set; }
     public DbSet<DocBannerDocs> TbDocBannerDocs { get; set; }
+    public DbSet<Visitor> Visitors { get; set; }
+    public DbSet<Parking> Parkings { get; set; }
+    public DbSet<Building> Buildings { get; set; }
 
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
         optionsBuilder.AddInterceptors(new ExecToCallInterceptor());

@@ -78,6 +78,8 @@ namespace RMS.GrpcService.Services
 
                                 _db.Attach(chkBuilding).State = EntityState.Modified;
                                 await _db.SaveChangesAsync();
+
+                                parking.BuildingNo = chkBuilding.Id;
                             }
                             else
                             {
@@ -110,7 +112,7 @@ namespace RMS.GrpcService.Services
 
                             if (request.ParkingNo <= 0)
                             {
-                                parkingNo = unit.Parkings[new Random().Next(0, unit.Parkings.Where(a => a != request.ParkingNo).Count())];
+                                parkingNo = unit.Parkings.Where(a => a != request.ParkingNo).ToList()[new Random().Next(0, unit.Parkings.Where(a => a != request.ParkingNo).Count())];
 
                                 unit.Parkings.Remove(parkingNo);
                                 unit.InsertedDate = DateTime.Now.ToUniversalTime();
@@ -247,7 +249,7 @@ namespace RMS.GrpcService.Services
 
                             if (request.ParkingNo <= 0)
                             {
-                                parkingNo = unit.Parkings[new Random().Next(0, unit.Parkings.Where(a=> a != request.ParkingNo).Count())];
+                                parkingNo = unit.Parkings.Where(a=> a != request.ParkingNo).ToList()[new Random().Next(0, unit.Parkings.Where(a=> a != request.ParkingNo).Count())];
 
                                 unit.Parkings.Remove(parkingNo);
                                 unit.InsertedDate = DateTime.Now.ToUniversalTime();

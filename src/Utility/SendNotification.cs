@@ -17,6 +17,8 @@ public class SendNotification : IDisposable {
         _db = db;
     }
 
+    public SendNotification(AppDbContext db, AuthConfig authConfig) : this(db) { }
+
     public string DeviceToken { get; set; } = string.Empty;
     public int UserId { get; set; }
     public string UserEmail { get; set; } = string.Empty;
@@ -53,6 +55,11 @@ public class SendNotification : IDisposable {
         await _db.SaveChangesAsync();
         var deviceIds = await _db.UserResidences.Where(x => x.ResId == notification.ResidenceID).Select(x => x.User!.DeviceToken).ToListAsync();
         await Push(new { deviceTokens = deviceIds.Where(x => !string.IsNullOrEmpty(x)), title = notification.Title, body = notification.Content });
+    }
+
+    // Tells the user of the visited unit, on his device, that a visitor was registered.
+    public Task<bool> VisitorNotification(User user, Residence residence, Visitor visitor) {
+        return Push(new { deviceTokens = new[] { user.DeviceToken }, title = "New visitor", body = $"{visitor.Name} is registered to visit you at {residence.Name}.", userId = user.Id });
     }
 
     public void Dispose() { }

@@ -5,7 +5,11 @@ public class Unit {
     // Announcements name the unit's number UnitId.
     public int UnitId => Id;
     public int ResId { get; set; }
+    public int BuildingId { get; set; }
     public string OwnerEmail { get; set; } = string.Empty;
     public bool? ResidingUnit { get; set; }
     public bool ActiveStatus { get; set; } = true;
+    // The unit's pool of free parking numbers.
+    public List<int> Parkings { get; set; } = [];
+    public DateTime? InsertedDate { get; set; }
 }

@@ -22,6 +22,8 @@ public class User {
     public string UnitCode { get; set; } = string.Empty;
     // The user name of the residence account (Residence.UserName) that the user belongs to.
     public string AccountUserName { get; set; } = string.Empty;
+    public int BuildingId { get; set; }
+    public int Type { get; set; }
     public string FirstName { get; set; } = string.Empty;
     public string MiddleName { get; set; } = string.Empty;
     public string LastName { get; set; } = string.Empty;
