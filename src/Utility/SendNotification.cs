@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Context;
+using RMS.GrpcService.Helper;
 using RMS.GrpcService.HelperSettings;
 using RMS.Utility.Models;
 
@@ -25,6 +26,9 @@ public class SendNotification : IDisposable {
     public string? AnnouncementTitle { get; set; }
     public string? AnnouncementCategory { get; set; }
     public string? AppUrl { get; set; }
+    public string Email { get; set; } = string.Empty;
+    public string Message { get; set; } = string.Empty;
+    public string Subject { get; set; } = string.Empty;
     public string? EmailToId { get; set; }
     public string? EmailBody { get; set; }
     public string? EmailSubject { get; set; }
@@ -42,6 +46,11 @@ public class SendNotification : IDisposable {
             userEmail = UserEmail,
             appUrl = AppUrl,
         });
+    }
+
+    // Mails Message to Email; false when the mail server did not take it.
+    public Task<bool> MailNotification() {
+        return new SendEmail { userMail = Email }.Execute(Subject, Message);
     }
 
     // Sends the alarm to every device in the background; the caller does not wait for it.
