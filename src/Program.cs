@@ -7,6 +7,7 @@ using RMS.GrpcService.HelperSettings;
 using RMS.GrpcService.Services;
 using RMS.GrpcService.Services.AuthHelper;
 using RMS.GrpcService.Services.AuthUtility;
+using RMS.Utility.Forms;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -15,7 +16,8 @@ Config.Settings = builder.Configuration;
 builder.Services.AddGrpc();
 builder.Services.AddDbContext<AppDbContext>(options => options.UseNpgsql(builder.Configuration.GetConnectionString("DefaultConnection")));
 builder.Services.AddHttpContextAccessor();
-builder.Services.AddScoped(sp => AuthConfigFactory.FromPrincipal(sp.GetRequiredService<IHttpContextAccessor>().HttpContext?.User));
+var organization = builder.Configuration.GetSection("Organization").Get<OrganizationOptions>()!;
+builder.Services.AddScoped(sp => AuthConfigFactory.FromPrincipal(sp.GetRequiredService<IHttpContextAccessor>().HttpContext?.User, organization));
 
 var jwt = builder.Configuration.GetSection("Jwt");
 var jwtOptions = jwt.Get<JwtOptions>()!;
@@ -26,7 +28,8 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
         ValidAudience = jwtOptions.Audience,
         IssuerSigningKey = jwtOptions.SigningKey,
     })
-    .AddCookie(CookieAuthenticationDefaults.AuthenticationScheme);
+    // The cookie scheme that the technician jobs read the caller from takes the caller of the bearer token.
+    .AddCookie(CookieAuthenticationDefaults.AuthenticationScheme, options => options.ForwardAuthenticate = JwtBearerDefaults.AuthenticationScheme);
 builder.Services.AddAuthorization();
 
 var app = builder.Build();
@@ -51,6 +54,8 @@ app.MapGrpcService<FacilityBookingService>();
 app.MapGrpcService<ComplaintService>();
 app.MapGrpcService<DocBannerService>();
 app.MapGrpcService<VisitorService>();
+app.MapGrpcService<TechnicianService>();
+app.MapGrpcService<UserService>();
 
 app.Run();
 

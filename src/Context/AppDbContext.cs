@@ -59,6 +59,8 @@ public class AppDbContext : DbContext {
     public DbSet<Visitor> Visitors { get; set; }
     public DbSet<Parking> Parkings { get; set; }
     public DbSet<Building> Buildings { get; set; }
+    public DbSet<Technician> Technicians { get; set; }
+    public DbSet<TechnicianDocs> TechnicianDocs { get; set; }
 
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
         optionsBuilder.AddInterceptors(new ExecToCallInterceptor());
@@ -79,6 +81,7 @@ public class AppDbContext : DbContext {
             new Role { RoleId = 6, RoleName = "Technician", RoleType = "Technician" });
         modelBuilder.Entity<ResidenceFacility>().ToView(null);
         modelBuilder.Entity<Residence>().ToTable("Residences");
+        modelBuilder.Entity<User>().HasOne(x => x.Residence).WithMany().HasForeignKey(x => x.ResidenceId).HasPrincipalKey(x => x.Id);
         modelBuilder.Entity<Complaint>(e => {
             e.Navigation(x => x.User).AutoInclude();
             e.Navigation(x => x.Residence).AutoInclude();
@@ -87,6 +90,7 @@ public class AppDbContext : DbContext {
         modelBuilder.Entity<UserRecord>(e => {
             e.HasBaseType((string?)null).ToView("Users").HasKey(x => x.ID);
             e.Ignore(x => x.Id).Property(x => x.ID).HasColumnName("Id");
+            e.Ignore(x => x.Residence);
         });
         modelBuilder.Entity<ResidenceRecord>(e => {
             e.HasBaseType((string?)null).ToView("Residences").HasKey(x => x.ID);

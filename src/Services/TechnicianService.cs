@@ -287,18 +287,19 @@ namespace RMS.GrpcService.Services
             var authenticate = await serverCallContext.AuthenticateAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             List<Claim> claims = authenticate.Principal.Claims.ToList();
 
-            var user = await _db.Users.Where(x => x.Id == claims[0].Value).FirstOrDefaultAsync();
+            var user = await _db.Users.Where(x => x.Id.ToString() == claims[0].Value).FirstOrDefaultAsync();
             var management = await _db.Managements.Where(x => x.AccountId == user.Id).FirstOrDefaultAsync();
             var saveResult = await _db.Technicians.Where(x => x.Email == request.Email).FirstOrDefaultAsync();
             int foreignKey;
             if (user.Role == "Management")
             {
-                foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: management, executionType: ExecutionType.Insert, returnUserId: saveResult.AccountId);
+                foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: management, executionType: ExecutionType.Insert, returnUserId: saveResult?.AccountId ?? 0);
             }
             else
             {
-                foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: user, executionType: ExecutionType.Insert, returnUserId: saveResult.AccountId);
+                foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: user, executionType: ExecutionType.Insert, returnUserId: saveResult?.AccountId ?? 0);
             }
+            saveResult = await _db.Technicians.FindAsync(foreignKey);
 
 
             using var dbCtx = _db;
@@ -332,7 +333,7 @@ namespace RMS.GrpcService.Services
             var authenticate = await serverCallContext.AuthenticateAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             List<Claim> claims = authenticate.Principal.Claims.ToList();
 
-            var user = await _db.Users.Where(x => x.Id == claims[0].Value).FirstOrDefaultAsync();
+            var user = await _db.Users.Where(x => x.Id.ToString() == claims[0].Value).FirstOrDefaultAsync();
             var management = await _db.Managements.Where(x => x.AccountId == user.Id).FirstOrDefaultAsync();
             var saveResult = await _db.Technicians.Where(x => x.AccountId == request.AccountId).FirstOrDefaultAsync();
 

@@ -28,7 +28,7 @@ public class UserService : RpcUser.RpcUserBase
         if (ifExists == null) throw new NotFoundException($"User with id {request.UserId} is not found");
         User toInsert = request.Adapt<User>();
         Db.Entry(ifExists).CurrentValues.SetValues(toInsert);
-        Residence residenceIfExists = await Db.Residences.FindAsync(request.UserResidence.Adapt<Residence>());
+        Residence residenceIfExists = await Db.Residences.FindAsync(request.UserResidence?.Adapt<Residence>().ResidenceId);
         if (residenceIfExists != null) Db.Entry(residenceIfExists).CurrentValues.SetValues(request.UserResidence.Adapt<Residence>());
         int affectedRows = await Db.SaveChangesAsync();
         Response response = new()
@@ -73,7 +73,7 @@ public class UserService : RpcUser.RpcUserBase
             };
         }
         User user = request.Adapt<User>();
-        Residence residenceIfExists = await Db.Residences.FindAsync(request.UserResidence.Adapt<Residence>());
+        Residence residenceIfExists = await Db.Residences.FindAsync(request.UserResidence?.Adapt<Residence>().ResidenceId);
         user.Residence = residenceIfExists;
         user.UserId = Auth.GeneratedStringWithFixedLength(8);
         user.Password = HelperMethods.HashPasswordWithArgon2id(user.Password);
@@ -112,7 +112,7 @@ public class UserService : RpcUser.RpcUserBase
     [Authorize(Roles = $"{UserRolesEnum.SuperAdministrator},{UserRolesEnum.Administrator},{UserRolesEnum.ManagementAdmin}")]
     public override async Task<UsersList> GetAllResidentUsers(ResidenceUserLookupModel request, ServerCallContext context)
     {
-        Residence? residence = await Db.Residences.FindAsync(request.ResidenceId);
+        Residence? residence = await Db.Residences.FindAsync(Guid.Parse(request.ResidenceId));
         if (residence == null) return new();
         List<User> getUsers = await Db.Users.Where(x => x.Residence == residence).ToListAsync();
         List<UserRequest> mappedUsers = [.. getUsers.Select(x => x.Adapt<UserRequest>())];

@@ -46,6 +46,18 @@ public sealed class SmtpSink : IDisposable {
         }
     }
 
+    public Task<string> WaitFor(Func<string, bool> match) => WaitFor(Mails, match);
+
+    // The first message that matches, once it has come (mails and pushes may be sent in the background).
+    public static async Task<string> WaitFor(ConcurrentQueue<string> messages, Func<string, bool> match) {
+        for (var i = 0; i < 50; i++) {
+            var message = messages.FirstOrDefault(match);
+            if (message != null) return message;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException("No message came.");
+    }
+
     public void Dispose() => _listener.Stop();
 }
 
@@ -73,15 +85,7 @@ public sealed class PushReceiver : IDisposable {
         });
     }
 
-    // The first message that matches, once it has come (pushes may be sent in the background).
-    public async Task<string> WaitFor(Func<string, bool> match) {
-        for (var i = 0; i < 50; i++) {
-            var message = Messages.FirstOrDefault(match);
-            if (message != null) return message;
-            await Task.Delay(100);
-        }
-        throw new TimeoutException("No push message came.");
-    }
+    public Task<string> WaitFor(Func<string, bool> match) => SmtpSink.WaitFor(Messages, match);
 
     private static int FreePort() {
         var probe = new TcpListener(IPAddress.Loopback, 0);

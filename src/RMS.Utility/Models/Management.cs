@@ -11,4 +11,6 @@ public class Management {
     public string MobileNumber { get; set; } = string.Empty;
     public DateTime DateCreated { get; set; }
     public Guid CreatedBy { get; set; }
+    // The management's user account (User.Id).
+    public int AccountId { get; set; }
 }

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Context;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.Utility.Models;
 
@@ -28,11 +29,17 @@ public class User {
     public string MiddleName { get; set; } = string.Empty;
     public string LastName { get; set; } = string.Empty;
     public DateTime CreatedDate { get; set; } = DateTime.UtcNow;
+    // The user's public code, and the residence that ResidenceId names.
+    public string UserId { get; set; } = string.Empty;
+    public bool LockOutEnabled { get; set; }
+    public string Organization { get; set; } = string.Empty;
+    public Residence? Residence { get; set; }
 
     // The alarm and the other services name the device token DeviceId and the contact number Mobile.
     public string DeviceId => DeviceToken;
     public string Mobile => ContactNo;
     public string Name => $"{FirstName} {LastName}".Trim();
+    public string Role => ((RoleTypes)RoleId).ToString();
 
     public static Task<User?> GetById(int id, AppDbContext db) => db.Users.FirstOrDefaultAsync(x => x.Id == id);
 }

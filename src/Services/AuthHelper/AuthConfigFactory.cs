@@ -1,11 +1,12 @@
 using System.Security.Claims;
+using RMS.Utility.Forms;
 using RMS.Utility.Models;
 
 namespace RMS.GrpcService.Services.AuthHelper;
 
 public static class AuthConfigFactory {
 
-    public static AuthConfig FromPrincipal(ClaimsPrincipal? principal) {
+    public static AuthConfig FromPrincipal(ClaimsPrincipal? principal, OrganizationOptions organizationOptions) {
         _ = int.TryParse(principal?.FindFirstValue(ClaimTypes.NameIdentifier), out var userId);
 
         return new AuthConfig {
@@ -13,6 +14,7 @@ public static class AuthConfigFactory {
             UserName = principal?.FindFirstValue(ClaimTypes.Name) ?? string.Empty,
             Email = principal?.FindFirstValue(ClaimTypes.Email) ?? string.Empty,
             UserRole = principal?.FindFirstValue(ClaimTypes.Role) ?? string.Empty,
+            OrganizationOptions = organizationOptions,
         };
     }
 }

@@ -1,0 +1,6 @@
+namespace RMS.Utility.Utility;
+
+public enum ExecutionType {
+    Insert,
+    Update,
+}
