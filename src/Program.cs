@@ -56,6 +56,7 @@ app.MapGrpcService<DocBannerService>();
 app.MapGrpcService<VisitorService>();
 app.MapGrpcService<TechnicianService>();
 app.MapGrpcService<UserService>();
+app.MapGrpcService<ResidenceService>();
 
 app.Run();
 

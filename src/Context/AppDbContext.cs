@@ -60,6 +60,10 @@ public class AppDbContext : DbContext {
     public DbSet<Parking> Parkings { get; set; }
     public DbSet<Building> Buildings { get; set; }
     public DbSet<Technician> Technicians { get; set; }
+    public DbSet<ResidenceBuilding> ResBuildings { get; set; }
+    public DbSet<ResidenceDoc> ResidenceDocs { get; set; }
+    public DbSet<Document> Documents { get; set; }
+    public DbSet<UnitParking> UnitParking { get; set; }
     public DbSet<TechnicianDocs> TechnicianDocs { get; set; }
 
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
@@ -80,7 +84,15 @@ public class AppDbContext : DbContext {
             new Role { RoleId = 5, RoleName = "User", RoleType = "Resident" },
             new Role { RoleId = 6, RoleName = "Technician", RoleType = "Technician" });
         modelBuilder.Entity<ResidenceFacility>().ToView(null);
-        modelBuilder.Entity<Residence>().ToTable("Residences");
+        modelBuilder.Entity<Residence>(e => {
+            e.ToTable("Residences");
+            e.HasOne(x => x.Management).WithMany().HasForeignKey(x => x.ManagementId).HasPrincipalKey(x => x.Id);
+            e.HasMany(x => x.Buildings).WithOne().HasForeignKey(x => x.ResId).HasPrincipalKey(x => x.Id);
+            e.HasMany(x => x.Documents).WithOne().HasForeignKey(x => x.ResId).HasPrincipalKey(x => x.Id);
+            e.HasMany(x => x.Facilities).WithOne().HasForeignKey(x => x.ResidenceId);
+        });
+        modelBuilder.Entity<Management>().HasMany(x => x.Documents).WithOne().HasForeignKey(x => x.ManagementId).HasPrincipalKey(x => x.Id);
+        modelBuilder.Entity<ResidenceFacilityLink>().Property(x => x.FacilityId).HasConversion(v => Guid.Parse(v), v => v.ToString());
         modelBuilder.Entity<User>().HasOne(x => x.Residence).WithMany().HasForeignKey(x => x.ResidenceId).HasPrincipalKey(x => x.Id);
         modelBuilder.Entity<Complaint>(e => {
             e.Navigation(x => x.User).AutoInclude();
@@ -95,6 +107,7 @@ public class AppDbContext : DbContext {
         modelBuilder.Entity<ResidenceRecord>(e => {
             e.HasBaseType((string?)null).ToView("Residences").HasKey(x => x.ID);
             e.Ignore(x => x.Id).Property(x => x.ID).HasColumnName("Id");
+            e.Ignore(x => x.Management).Ignore(x => x.Buildings).Ignore(x => x.Documents).Ignore(x => x.Facilities);
         });
     }
 

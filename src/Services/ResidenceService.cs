@@ -263,7 +263,7 @@ public partial class ResidenceService : RpcResidence.RpcResidenceBase
 
         //Facilities
         var facilitiesAll = await Db.Facilities.ToListAsync();
-        var facilities = await Db.ResidenceFacilities.Where(i => i.ResId == residence.Id).ToListAsync();
+        var facilities = await Db.ResidenceFacilityLinks.Where(i => i.ResId == residence.Id).ToListAsync();
         foreach (var item in facilities)
         {
             resRequest.Facilities.Add(new ResFacility

@@ -50,8 +50,8 @@ public class FacilityServiceTests(ServiceFixture fixture) {
         var (other, _) = await Insert("other");
         var (residence, otherResidence) = (Guid.NewGuid(), Guid.NewGuid());
         await fixture.Db(db => {
-            db.ResidenceFacilityLinks.Add(new ResidenceFacilityLink { ResidenceId = residence, FacilityId = Guid.Parse(own) });
-            db.ResidenceFacilityLinks.Add(new ResidenceFacilityLink { ResidenceId = otherResidence, FacilityId = Guid.Parse(other) });
+            db.Residences.Add(new Residence { ResidenceId = residence, Name = "Pools own", Facilities = [new() { FacilityId = own }] });
+            db.Residences.Add(new Residence { ResidenceId = otherResidence, Name = "Pools other", Facilities = [new() { FacilityId = other }] });
             return db.SaveChangesAsync();
         });
 

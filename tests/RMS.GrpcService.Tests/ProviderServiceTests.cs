@@ -18,17 +18,10 @@ public class ProviderServiceTests(ServiceFixture fixture) {
     private static SerProviderRequest Request(int resId, string name) =>
         new() { ResId = resId, Name = name, Email = $"{name}@rms.test", Specialty = "Plumbing", Notes = "24h", ContactNumber = "0100", ContactNumber2 = "0200" };
 
-    // Billing answers unpaid; these tests pay (test code only) to reach the writes behind the check.
-    private async Task<T> Paid<T>(Func<Task<T>> work) {
-        ADSetting.ROStatus = false;
-        try { return await work(); }
-        finally { ADSetting.ROStatus = true; }
-    }
-
     private async Task<(int ResId, int Id, Metadata Admin)> Insert(string name) {
         var resId = await Residence();
         var admin = await fixture.SignIn($"admin.{name}@provider.rms.test", 1);
-        await Paid(() => _client.InsertSerProviderAsync(Request(resId, name), admin).ResponseAsync);
+        await ServiceFixture.Paid(() => _client.InsertSerProviderAsync(Request(resId, name), admin).ResponseAsync);
         return (resId, await fixture.Db(db => db.SerProviders.Where(x => x.Name == name).Select(x => x.Id).SingleAsync()), admin);
     }
 
@@ -47,7 +40,7 @@ public class ProviderServiceTests(ServiceFixture fixture) {
     public async Task InsertSerProvider_StoresItAndRefusesKnownNameAndUnknownResidence() {
         var (resId, _, admin) = await Insert("insert");
 
-        var known = await Assert.ThrowsAsync<RpcException>(() => Paid(() => _client.InsertSerProviderAsync(Request(resId, "insert"), admin).ResponseAsync));
+        var known = await Assert.ThrowsAsync<RpcException>(() => ServiceFixture.Paid(() => _client.InsertSerProviderAsync(Request(resId, "insert"), admin).ResponseAsync));
         var unknown = await Assert.ThrowsAsync<RpcException>(() => _client.InsertSerProviderAsync(Request(-1, "other"), admin).ResponseAsync);
 
         Assert.Equal(StatusCode.AlreadyExists, known.StatusCode);
@@ -60,11 +53,11 @@ public class ProviderServiceTests(ServiceFixture fixture) {
         var request = Request(resId, "updated");
         request.Id = id;
 
-        Assert.True((await Paid(() => _client.UpdateSerProviderAsync(request, admin).ResponseAsync)).IsSuccess);
+        Assert.True((await ServiceFixture.Paid(() => _client.UpdateSerProviderAsync(request, admin).ResponseAsync)).IsSuccess);
 
         Assert.Equal("updated", await fixture.Db(db => db.SerProviders.Where(x => x.Id == id).Select(x => x.Name).SingleAsync()));
         request.Id = -1;
-        var error = await Assert.ThrowsAsync<RpcException>(() => Paid(() => _client.UpdateSerProviderAsync(request, admin).ResponseAsync));
+        var error = await Assert.ThrowsAsync<RpcException>(() => ServiceFixture.Paid(() => _client.UpdateSerProviderAsync(request, admin).ResponseAsync));
         Assert.Equal(GlobalStaticConstants.SER_PROVIDER_NOT_FOUND, error.Status.Detail);
     }
 

@@ -55,6 +55,13 @@ public sealed class ServiceFixture : IDisposable {
         return Bearer(response.AccessJwt);
     }
 
+    // Billing answers unpaid; tests pay (test code only) to reach the writes behind the check.
+    public static async Task<T> Paid<T>(Func<Task<T>> work) {
+        ADSetting.ROStatus = false;
+        try { return await work(); }
+        finally { ADSetting.ROStatus = true; }
+    }
+
     public void Dispose() {
         Channel.Dispose();
         _factory.Dispose();

@@ -16,4 +16,9 @@ public class Facility {
     public DateTime DateCreated { get; set; }
     [Column("createdby")]
     public Guid CreatedBy { get; set; }
+    // The residence service's names for the key, in text, and the name.
+    [NotMapped]
+    public string Id { get => FacilityId.ToString(); set => FacilityId = Guid.Parse(value); }
+    [NotMapped]
+    public string Name { get => FacilityName; set => FacilityName = value; }
 }

@@ -14,12 +14,14 @@ public class ResidenceFacility {
     public string FacilityDescription { get; set; } = string.Empty;
 }
 
-// The link between a residence and a facility, joined by that SQL.
+// The link between a residence and a facility, joined by that SQL; the residence service names the facility's key in text.
 [Table("residencefacility")]
 [PrimaryKey(nameof(ResidenceId), nameof(FacilityId))]
 public class ResidenceFacilityLink {
     [Column("residenceid")]
     public Guid ResidenceId { get; set; }
     [Column("facilityid")]
-    public Guid FacilityId { get; set; }
+    public string FacilityId { get; set; } = string.Empty;
+    [Column("resid")]
+    public int ResId { get; set; }
 }

@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace RMS.Utility.Models;
 
 // A visitor registered for a unit (Type 1 or 4) or by an admin (Type 0 or 3, CreatedAdmin); Status 1 active, 0 deleted.
@@ -26,14 +28,19 @@ public class Visitor {
     public int ParkingId { get; set; }
 }
 
-// An overnight parking number given to a visitor, out of a unit's or a building's pool (BuildingNo).
+// A parking number of a residence; one given to a visitor for the night comes out of a unit's or a building's pool (BuildingNo).
 public class Parking {
     public int Id { get; set; }
     public int ParkingNo { get; set; }
+    [NotMapped]
+    public int ParkingNumber => ParkingNo;
+    public bool IsFree { get; set; }
     public int UnitId { get; set; }
     public int VisitorId { get; set; }
     public int UserId { get; set; }
-    public int ResidenceId { get; set; }
+    public int ResId { get; set; }
+    [NotMapped]
+    public int ResidenceId { get => ResId; set => ResId = value; }
     public int BuildingNo { get; set; }
     public string Title { get; set; } = string.Empty;
     public string Description { get; set; } = string.Empty;
@@ -44,6 +51,7 @@ public class Parking {
 // A building with its pool of free parking numbers.
 public class Building {
     public int Id { get; set; }
+    public string Name { get; set; } = string.Empty;
     public List<int> Parking { get; set; } = [];
     public DateTime? InsertedDate { get; set; }
 }
