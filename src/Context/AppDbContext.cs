@@ -93,8 +93,10 @@ public class AppDbContext : DbContext {
         });
         modelBuilder.Entity<Management>().HasMany(x => x.Documents).WithOne().HasForeignKey(x => x.ManagementId).HasPrincipalKey(x => x.Id);
         modelBuilder.Entity<ResidenceFacilityLink>().Property(x => x.FacilityId).HasConversion(v => Guid.Parse(v), v => v.ToString());
-        modelBuilder.Entity<User>().HasOne(x => x.Residence).WithMany().HasForeignKey(x => x.ResidenceId).HasPrincipalKey(x => x.Id);
+        // A deleted residence leaves its users and complaints without one.
+        modelBuilder.Entity<User>().HasOne(x => x.Residence).WithMany().HasForeignKey(x => x.ResidenceId).HasPrincipalKey(x => x.Id).OnDelete(DeleteBehavior.SetNull);
         modelBuilder.Entity<Complaint>(e => {
+            e.HasOne(x => x.Residence).WithMany().OnDelete(DeleteBehavior.SetNull);
             e.Navigation(x => x.User).AutoInclude();
             e.Navigation(x => x.Residence).AutoInclude();
             e.Navigation(x => x.ComplaintDocs).AutoInclude();

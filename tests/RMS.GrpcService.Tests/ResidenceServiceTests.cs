@@ -141,13 +141,15 @@ public class ResidenceServiceTests(ServiceFixture fixture) {
     }
 
     [Fact]
-    public async Task DeleteResidence_RemovesTheResidenceWithItsParts() {
+    public async Task DeleteResidence_RemovesTheResidenceWithItsPartsAndKeepsItsUsers() {
         var (id, admin) = await Insert("deleted");
+        var user = await fixture.AddUser("resident@deleted.residence.rms.test", setup: u => u.ResidenceId = id);
 
         var response = await _client.DeleteResidenceAsync(new ResidenceLookupModel { Id = id }, admin);
 
         Assert.Equal(GlobalStaticConstants.RESIDENCE_DELETE_SUCCESS, response.Message);
         Assert.False(await fixture.Db(db => db.ResidenceDocs.AnyAsync(x => x.ResId == id)));
+        Assert.Null(await fixture.Db(db => db.Users.Where(x => x.Id == user.Id).Select(x => x.ResidenceId).SingleAsync()));
         Assert.Equal(StatusCode.NotFound, await Error(() => _client.DeleteResidenceAsync(new ResidenceLookupModel { Id = id }, admin).ResponseAsync));
     }
 
