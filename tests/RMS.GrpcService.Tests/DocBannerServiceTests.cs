@@ -14,11 +14,7 @@ public class DocBannerServiceTests(ServiceFixture fixture) {
     // A residence, an admin and a banner "<name>" of that residence with one document; the banner's id.
     private async Task<(int Residence, int Banner, Grpc.Core.Metadata Admin)> Insert(string name) {
         var admin = await fixture.SignIn($"{name}@banner.rms.test", 3);
-        var residence = await fixture.Db(async db => {
-            var entity = db.Residences.Add(new Residence { ResidenceId = Guid.NewGuid(), Name = name });
-            await db.SaveChangesAsync();
-            return entity.Entity.Id;
-        });
+        var residence = (await fixture.AddResidence(name)).Id;
         var request = new DocBannerRequest { Title = name, ResidenceId = residence, IsActive = true, Document = { Doc($"{name}.pdf") } };
         Assert.Equal(ResultConstant.SUCCESS, (await _client.InsertDocBannerAsync(request, admin)).Result);
         return (residence, await fixture.Db(db => db.TbDocBanner.Where(x => x.Title == name).Select(x => x.ID).SingleAsync()), admin);

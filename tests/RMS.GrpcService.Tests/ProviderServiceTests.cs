@@ -8,18 +8,11 @@ namespace RMS.GrpcService.Tests;
 public class ProviderServiceTests(ServiceFixture fixture) {
     private readonly RpcSerProvider.RpcSerProviderClient _client = new(fixture.Channel);
 
-    private Task<int> Residence() => fixture.Db(async db => {
-        var residence = new Residence { ResidenceId = Guid.NewGuid(), Name = "Providers" };
-        db.Residences.Add(residence);
-        await db.SaveChangesAsync();
-        return residence.Id;
-    });
-
     private static SerProviderRequest Request(int resId, string name) =>
         new() { ResId = resId, Name = name, Email = $"{name}@rms.test", Specialty = "Plumbing", Notes = "24h", ContactNumber = "0100", ContactNumber2 = "0200" };
 
     private async Task<(int ResId, int Id, Metadata Admin)> Insert(string name) {
-        var resId = await Residence();
+        var resId = (await fixture.AddResidence("Providers")).Id;
         var admin = await fixture.SignIn($"admin.{name}@provider.rms.test", 1);
         await ServiceFixture.Paid(() => _client.InsertSerProviderAsync(Request(resId, name), admin).ResponseAsync);
         return (resId, await fixture.Db(db => db.SerProviders.Where(x => x.Name == name).Select(x => x.Id).SingleAsync()), admin);
@@ -27,7 +20,7 @@ public class ProviderServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task InsertSerProvider_RefusedWhileUnpaid() {
-        var resId = await Residence();
+        var resId = (await fixture.AddResidence("Providers")).Id;
         var admin = await fixture.SignIn("unpaid@provider.rms.test", 1);
 
         var error = await Assert.ThrowsAsync<RpcException>(() => _client.InsertSerProviderAsync(Request(resId, "unpaid"), admin).ResponseAsync);

@@ -39,12 +39,6 @@ public class ResidenceServiceTests(ServiceFixture fixture) {
         return (await fixture.Db(db => db.Residences.Where(x => x.Name == name).Select(x => x.Id).SingleAsync()), admin);
     }
 
-    private Task<int> ResidenceWithoutManagement(string name) => fixture.Db(async db => {
-        var residence = db.Residences.Add(new Residence { ResidenceId = Guid.NewGuid(), Name = name }).Entity;
-        await db.SaveChangesAsync();
-        return residence.Id;
-    });
-
     private static async Task<StatusCode> Error(Func<Task> call) => (await Assert.ThrowsAsync<RpcException>(call)).StatusCode;
 
     [Fact]
@@ -111,7 +105,7 @@ public class ResidenceServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task GetResidenceById_RefusesUnknownResidenceAndResidenceWithoutManagement() {
-        var id = await ResidenceWithoutManagement("unmanaged");
+        var id = (await fixture.AddResidence("unmanaged")).Id;
 
         var unmanaged = await Assert.ThrowsAsync<RpcException>(() => _client.GetResidenceByIdAsync(new ResidenceLookupModel { Id = id }).ResponseAsync);
 
@@ -155,7 +149,7 @@ public class ResidenceServiceTests(ServiceFixture fixture) {
 
     // Two units, one of them deactivated, each with a parking number; one number is taken and one belongs to another residence.
     private async Task<(int Id, int ActiveUnit, int DeactiveUnit, int Taken, Metadata Guard)> Parkings(string name) {
-        var id = await ResidenceWithoutManagement(name);
+        var id = (await fixture.AddResidence(name)).Id;
         var (active, deactive, taken) = await fixture.Db(async db => {
             var active = new Unit { ResId = id };
             var deactive = new Unit { ResId = id, ActivationState = ActivationStatus.Deactive };

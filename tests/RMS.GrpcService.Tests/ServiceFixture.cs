@@ -45,6 +45,12 @@ public sealed class ServiceFixture : IDisposable {
         });
     }
 
+    public Task<Residence> AddResidence(string name) => Db(async db => {
+        var residence = db.Residences.Add(new Residence { ResidenceId = Guid.NewGuid(), Name = name }).Entity;
+        await db.SaveChangesAsync();
+        return residence;
+    });
+
     public static Metadata Bearer(string token) => new() { { "Authorization", $"Bearer {token}" } };
 
     // A new user of the role, signed in through AppUserAuthenticate; the headers carry its token.

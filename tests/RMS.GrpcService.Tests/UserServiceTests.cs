@@ -8,12 +8,6 @@ namespace RMS.GrpcService.Tests;
 public class UserServiceTests(ServiceFixture fixture) {
     private readonly RpcUser.RpcUserClient _client = new(fixture.Channel);
 
-    private Task<Residence> AddResidence(string name) => fixture.Db(async db => {
-        var residence = db.Residences.Add(new Residence { ResidenceId = Guid.NewGuid(), Name = name }).Entity;
-        await db.SaveChangesAsync();
-        return residence;
-    });
-
     private static UserResidenceModel Model(Residence residence) => new() { ResidenceId = residence.ResidenceId.ToString(), Id = residence.Id, Name = residence.Name };
 
     // A user inserted through InsertUser (anonymous) into the residence.
@@ -24,7 +18,7 @@ public class UserServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task InsertUser_StoresHashedPasswordCodeAndResidence() {
-        var residence = await AddResidence("insert-user");
+        var residence = await fixture.AddResidence("insert-user");
 
         var user = await Insert("new@user.rms.test", residence);
 
@@ -36,7 +30,7 @@ public class UserServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task InsertUser_KnownEmailAnswersWarningWithNewOtpCode() {
-        var user = await Insert("known@user.rms.test", await AddResidence("known-user"));
+        var user = await Insert("known@user.rms.test", await fixture.AddResidence("known-user"));
 
         var response = await _client.InsertUserAsync(new UserRequest { Email = user.Email });
 
@@ -47,7 +41,7 @@ public class UserServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task UpdateUser_ChangesUserAndResidenceAndRefusesUnknownUser() {
-        var residence = await AddResidence("update-user");
+        var residence = await fixture.AddResidence("update-user");
         var user = await Insert("update@user.rms.test", residence);
         var admin = await fixture.SignIn("admin@update-user.rms.test", 2);
         var request = new UserRequest { Id = user.Id, UserId = user.UserId, Email = user.Email, FirstName = "Ola", RoleId = 5, UserResidence = Model(residence) };
@@ -63,7 +57,7 @@ public class UserServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task GetUserById_ReturnsUserAndRefusesUnknownId() {
-        var user = await Insert("get@user.rms.test", await AddResidence("get-user"));
+        var user = await Insert("get@user.rms.test", await fixture.AddResidence("get-user"));
         var admin = await fixture.SignIn("admin@get-user.rms.test", 1);
 
         Assert.Equal(user.Email, (await _client.GetUserByIdAsync(new UserLookupModel { UserId = user.UserId }, admin)).Email);
@@ -73,7 +67,7 @@ public class UserServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task GetAllUsers_ListsEveryUser() {
-        var user = await Insert("all@user.rms.test", await AddResidence("all-user"));
+        var user = await Insert("all@user.rms.test", await fixture.AddResidence("all-user"));
 
         var users = await _client.GetAllUsersAsync(new(), await fixture.SignIn("admin@all-user.rms.test", 3));
 
@@ -82,9 +76,9 @@ public class UserServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task GetAllResidentUsers_ListsOnlyUsersOfTheResidence() {
-        var residence = await AddResidence("resident-users");
+        var residence = await fixture.AddResidence("resident-users");
         var user = await Insert("resident@user.rms.test", residence);
-        await Insert("other@user.rms.test", await AddResidence("other-users"));
+        await Insert("other@user.rms.test", await fixture.AddResidence("other-users"));
 
         var users = await _client.GetAllResidentUsersAsync(new ResidenceUserLookupModel { ResidenceId = residence.ResidenceId.ToString() }, await fixture.SignIn("admin@resident-users.rms.test", 2));
 
@@ -93,7 +87,7 @@ public class UserServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task DeleteUser_RemovesUserAndOtpCodes() {
-        var user = await Insert("delete@user.rms.test", await AddResidence("delete-user"));
+        var user = await Insert("delete@user.rms.test", await fixture.AddResidence("delete-user"));
         await _client.InsertUserAsync(new UserRequest { Email = user.Email });
 
         var response = await _client.DeleteUserAsync(new UserLookupModel { UserId = user.UserId }, await fixture.SignIn("admin@delete-user.rms.test", 2));
