@@ -47,6 +47,18 @@ public class ComplaintServiceTests(ServiceFixture fixture) {
     }
 
     [Fact]
+    public async Task InsertComplaint_ForAUnitThatNoUserHas_FilesNothingAndTheListStillReads() {
+        var setup = await Residence("nouser");
+        await Insert(setup, "2026-12-01");
+        var request = new ComplaintRequest { Username = setup.Account, UnitNumber = setup.Prefix + "99", SubmittedDate = "2026-12-02" };
+
+        Assert.Equal(0, (await _client.InsertComplaintAsync(request, setup.Admin)).ResponseResult);
+
+        Assert.False(await fixture.Db(db => db.Complaints.AnyAsync(x => x.UnitNumber == request.UnitNumber)));
+        Assert.Single((await _client.GetAllComplaintsAsync(new ResComplaintLookupModel { UnitNumber = setup.Prefix }, setup.Admin)).Complaints);
+    }
+
+    [Fact]
     public async Task UpdateComplaint_ReplacesTheDocsOfThatComplaintOnly() {
         var setup = await Residence("update");
         var first = await Insert(setup, "2026-12-01", "update-a.png");

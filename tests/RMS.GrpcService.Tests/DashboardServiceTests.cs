@@ -1,4 +1,5 @@
 using Google.Protobuf.WellKnownTypes;
+using Microsoft.EntityFrameworkCore;
 using RMS.Utility.Models;
 
 namespace RMS.GrpcService.Tests;
@@ -28,17 +29,20 @@ public class DashboardServiceTests(ServiceFixture fixture) {
     }
 
     [Fact]
-    public async Task ManagementAdminProvider_CountsTheResidencesComplaintsPerMonth() {
-        var residence = new Residence { ResidenceId = Guid.NewGuid(), UnitNumber = "D-1", DBIdentifier = "dash-1" };
+    public async Task ManagementAdminProvider_CountsTheResidencesComplaintsPerMonthAndHowSoonTheyWereResolved() {
         await fixture.Db(db => {
-            db.Residences.Add(residence);
-            db.Complaints.AddRange(
-                new Complaint { Residence = residence, DBIdentifier = "dash-1", SubmittedDate = new DateTime(2026, 3, 5, 0, 0, 0, DateTimeKind.Utc), ResoveCountOver60 = true },
-                new Complaint { Residence = residence, DBIdentifier = "dash-1", SubmittedDate = new DateTime(2026, 3, 9, 0, 0, 0, DateTimeKind.Utc), ResoveCountNotOver60 = true },
-                new Complaint { Residence = residence, DBIdentifier = "dash-1", SubmittedDate = new DateTime(2026, 7, 1, 0, 0, 0, DateTimeKind.Utc) });
+            db.Residences.Add(new Residence { ResidenceId = Guid.NewGuid(), UserName = "acc-dash", UnitNumber = "D-1", DBIdentifier = "dash-1" });
             return db.SaveChangesAsync();
         });
+        await fixture.AddUser("resident@dashboard.rms.test", setup: u => u.UnitCode = "D-112");
         var admin = await fixture.SignIn("management@dashboard.rms.test", 3);
+        var complaints = new RpcComplaint.RpcComplaintClient(fixture.Channel);
+        // Resolved after 88 days, after 32 days, not at all.
+        foreach (var (submitted, resolved) in new[] { ("2026-03-05", "2026-06-01"), ("2026-03-09", "2026-04-10"), ("2026-07-01", "") }) {
+            await complaints.InsertComplaintAsync(new ComplaintRequest { Username = "acc-dash", UnitNumber = "D-112", SubmittedDate = submitted }, admin);
+            var id = await fixture.Db(db => db.Complaints.MaxAsync(x => x.Id));
+            await complaints.UpdateComplaintAsync(new ComplaintRequest { ComplaintId = id, UnitNumber = "D-112", IsResolved = resolved != "", ResolvedDate = resolved }, admin);
+        }
 
         var response = await _client.ManagementAdminProviderAsync(new DResidenceLookupModel { UnitNumber = "D-1" }, admin);
         var unknown = await _client.ManagementAdminProviderAsync(new DResidenceLookupModel { UnitNumber = "none" }, admin);

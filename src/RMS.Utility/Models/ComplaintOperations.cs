@@ -8,15 +8,17 @@ namespace RMS.Utility.Models;
 public static class ComplaintOperations {
     private static AppDbContext Db => new HttpContextAccessor().HttpContext!.RequestServices.GetRequiredService<AppDbContext>();
 
-    // The complaint of a unit of the residence account named by Username; the saved-row count.
+    // The complaint of a unit of the residence account named by Username; the saved-row count (0 when no user has the unit).
     public static async Task<int> ComplaintInsertOperation(this ComplaintRequest request) {
         var db = Db;
         var residence = await db.Residences.FirstAsync(x => x.UserName == request.Username);
+        var user = await db.Users.FirstOrDefaultAsync(x => x.UnitCode == request.UnitNumber);
+        if (user == null) return 0;
         var complaint = new Complaint {
             Residence = residence,
             DBIdentifier = residence.DBIdentifier,
             ResidenceName = residence.Name,
-            User = await db.Users.FirstOrDefaultAsync(x => x.UnitCode == request.UnitNumber),
+            User = user,
             Username = request.Username,
             UnitNumber = request.UnitNumber,
             SubmittedDate = Convert.ToDateTime(request.SubmittedDate),
@@ -36,6 +38,10 @@ public static class ComplaintOperations {
         var complaint = await db.Complaints.FirstAsync(x => x.Id == request.ComplaintId);
         Fill(complaint, request);
         complaint.ModifiedDate = DateTime.UtcNow.ToString();
+        // A resolved complaint counts as resolved within 60 days of its submission or after them.
+        var days = complaint.IsResolved && DateTime.TryParse(complaint.ResolvedDate, out var resolved) ? (resolved - complaint.SubmittedDate).TotalDays : (double?)null;
+        complaint.ResoveCountNotOver60 = days <= 60;
+        complaint.ResoveCountOver60 = days > 60;
         await SaveFiles(request);
         return await db.SaveChangesAsync();
     }
