@@ -76,13 +76,7 @@ public class AppDbContext : DbContext {
     }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder) {
-        modelBuilder.Entity<Role>().HasData(
-            new Role { RoleId = 1, RoleName = "SuperAdministrator", RoleType = "Admin" },
-            new Role { RoleId = 2, RoleName = "Administrator", RoleType = "Admin" },
-            new Role { RoleId = 3, RoleName = "ManagementAdmin", RoleType = "Management" },
-            new Role { RoleId = 4, RoleName = "SecurityGuard", RoleType = "Guard" },
-            new Role { RoleId = 5, RoleName = "User", RoleType = "Resident" },
-            new Role { RoleId = 6, RoleName = "Technician", RoleType = "Technician" });
+        modelBuilder.Entity<Role>().HasData(Role.Seeded);
         modelBuilder.Entity<ResidenceFacility>().ToView(null);
         modelBuilder.Entity<Residence>(e => {
             e.ToTable("Residences");

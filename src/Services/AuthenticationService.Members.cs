@@ -10,6 +10,6 @@ public partial class AuthenticationService {
     private readonly AuthConfig _authConfig;
 
     private Task<User?> GetUserEmail(string email) {
-        return _db.Users.FirstOrDefaultAsync(x => x.Email == email);
+        return _db.Users.Include(x => x.Residence).FirstOrDefaultAsync(x => x.Email == email);
     }
 }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Context;
+using RMS.Utility.Helpers;
 using RMS.Utility.Models;
 using RMS.Utility.Models.Enums;
 using RMS.Utility.Statics;
@@ -21,7 +22,8 @@ public partial class TechnicianService {
             var account = await db.Users.FirstOrDefaultAsync(x => x.Email == request.Email);
             if (account == null) {
                 account = new User { Email = request.Email, UserName = request.Email.Split('@')[0], ContactNo = request.PhoneNumber, RoleId = (int)RoleTypes.Technician,
-                    FirstName = request.Firstname, MiddleName = request.Middlename, LastName = request.Lastname };
+                    FirstName = request.Firstname, MiddleName = request.Middlename, LastName = request.Lastname,
+                    Password = HelperMethods.HashPasswordWithArgon2id(HelperMethods.GenerateSecurityToken()) };
                 db.Users.Add(account);
                 await db.SaveChangesAsync();
             }

@@ -49,6 +49,7 @@ public class UserService : RpcUser.RpcUserBase
             OtpTracker toInsert = new()
             {
                 UserId = ifExists.UserId,
+                Email = ifExists.Email,
                 OtpId = ifExists.Id,
                 ExpiresAt = DateTime.UtcNow.AddMinutes(5),
                 OtpCode = HelperMethods.GenerateOtpCode(),

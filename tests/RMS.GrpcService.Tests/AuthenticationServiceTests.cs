@@ -19,13 +19,14 @@ public class AuthenticationServiceTests(ServiceFixture fixture) {
     private Task<User> Stored(int id) => fixture.Db(db => db.Users.AsNoTracking().FirstAsync(x => x.Id == id));
 
     [Fact]
-    public async Task AppUserAuthenticate_SignsInAndForcesOldDeviceOut() {
-        var user = await AddUser("app.user@rms.test", setup: u => u.DeviceToken = "old");
+    public async Task AppUserAuthenticate_SignsInWithTheResidencesDomainAndForcesOldDeviceOut() {
+        var residence = await fixture.AddResidence("app-user", "app.rms.test");
+        var user = await AddUser("app.user@rms.test", setup: u => { u.DeviceToken = "old"; u.ResidenceId = residence.Id; });
 
         var response = await _client.AppUserAuthenticateAsync(SignIn(user.Email));
 
         Assert.Equal(Config.Success, response.Response);
-        Assert.Equal("User", response.Role);
+        Assert.Equal(("User", "app.rms.test", residence.Id, "app.rms.test"), (response.Role, response.ResidentDomain, response.ResidenceId, response.AppUrl));
         Assert.NotEmpty(response.AccessJwt);
         Assert.False(response.IsLogin);
         Assert.Equal(string.Empty, (await Stored(user.Id)).DeviceToken);
@@ -73,7 +74,7 @@ public class AuthenticationServiceTests(ServiceFixture fixture) {
         var response = await _client.AppWorkerAuthenticateAsync(SignIn(user.Email));
 
         Assert.Equal(Config.Success, response.Response);
-        Assert.Equal("Technician", response.Role);
+        Assert.Equal(("Technician", "", 0, ""), (response.Role, response.ResidentDomain, response.ResidenceId, response.AppUrl));
     }
 
     [Fact]
@@ -138,10 +139,7 @@ public class AuthenticationServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task AccountActivate_DeactivatesThroughStoredProcedure() {
         var user = await AddUser("activate@rms.test");
-        await fixture.Db(db => {
-            db.OtpTrackers.Add(new OtpTracker { Email = user.Email });
-            return db.SaveChangesAsync();
-        });
+        await new RpcUser.RpcUserClient(fixture.Channel).InsertUserAsync(new UserRequest { Email = user.Email });
 
         var response = await _client.AccountActivateAsync(new AccountActivateRequest { Id = user.Id, Activate = false });
 

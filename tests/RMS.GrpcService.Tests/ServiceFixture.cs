@@ -45,8 +45,8 @@ public sealed class ServiceFixture : IDisposable {
         });
     }
 
-    public Task<Residence> AddResidence(string name) => Db(async db => {
-        var residence = db.Residences.Add(new Residence { ResidenceId = Guid.NewGuid(), Name = name }).Entity;
+    public Task<Residence> AddResidence(string name, string domain = "") => Db(async db => {
+        var residence = db.Residences.Add(new Residence { ResidenceId = Guid.NewGuid(), Name = name, ResDomain = domain, AppUrl = domain }).Entity;
         await db.SaveChangesAsync();
         return residence;
     });

@@ -1,6 +1,7 @@
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Microsoft.EntityFrameworkCore;
+using RMS.Utility.Models;
 using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
@@ -32,6 +33,25 @@ public class TechnicianServiceTests(ServiceFixture fixture) {
         var pending = await _client.GetPendingTechnicianByIdAsync(new(), await fixture.SignIn("tech-pending@technician.rms.test", 6));
         var listed = Assert.Single(pending.TechnicianList, x => x.AccountId == accountId);
         Assert.Equal(["insert-id"], listed.Documents.Select(x => x.Name));
+        var auth = new RpcAuthentication.RpcAuthenticationClient(fixture.Channel);
+        Assert.Equal("invalid credentials", (await auth.AppWorkerAuthenticateAsync(new AuthenticationRequest { Email = account.Email, Password = "" })).Response);
+        await auth.ResetPasswordAsync(new ResetPasswordRequest { Email = account.Email, NewPassword = "fresh" });
+        Assert.NotEmpty((await auth.AppWorkerAuthenticateAsync(new AuthenticationRequest { Email = account.Email, Password = "fresh", CurrentDate = "2026-12-24T10:00:00" })).AccessJwt);
+    }
+
+    [Fact]
+    public async Task InsertTechnician_ByAManagementAdminIsManagedByHisManagement() {
+        var admin = await fixture.SignIn("manager@technician.rms.test", 3);
+        var management = await fixture.Db(async db => {
+            var account = await db.Users.SingleAsync(x => x.Email == "manager@technician.rms.test");
+            var added = db.Managements.Add(new Management { AccountId = account.Id }).Entity;
+            await db.SaveChangesAsync();
+            return added;
+        });
+
+        var id = (await _client.InsertTechnicianAsync(Request("managed"), admin)).TechnicianID;
+
+        Assert.Equal(management.ManagementId.ToString(), await fixture.Db(db => db.Technicians.Where(x => x.TechnicianID == id).Select(x => x.ManagedBy).SingleAsync()));
     }
 
     [Fact]

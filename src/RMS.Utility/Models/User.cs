@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Context;
-using RMS.Utility.Models.Enums;
 
 namespace RMS.Utility.Models;
 
@@ -16,9 +15,10 @@ public class User {
     public bool IsUpdate { get; set; }
     public string DeviceToken { get; set; } = string.Empty;
     public string? RefreshToken { get; set; }
-    public string? ResidentDomain { get; set; }
+    // The domain and app address of the user's residence.
+    public string? ResidentDomain => Residence?.ResDomain;
     public int? ResidenceId { get; set; }
-    public string? AppUrl { get; set; }
+    public string? AppUrl => Residence?.AppUrl;
     public string? CompanyName { get; set; }
     public string UnitCode { get; set; } = string.Empty;
     // The user name of the residence account (Residence.UserName) that the user belongs to.
@@ -39,7 +39,8 @@ public class User {
     public string DeviceId => DeviceToken;
     public string Mobile => ContactNo;
     public string Name => $"{FirstName} {LastName}".Trim();
-    public string Role => ((RoleTypes)RoleId).ToString();
+    // The role type of the user's seeded role (e.g. "Management" for a ManagementAdmin).
+    public string Role => Entities.Role.Seeded.FirstOrDefault(x => x.RoleId == RoleId)?.RoleType ?? string.Empty;
 
     public static Task<User?> GetById(int id, AppDbContext db) => db.Users.FirstOrDefaultAsync(x => x.Id == id);
 }
