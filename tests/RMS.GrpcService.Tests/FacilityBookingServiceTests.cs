@@ -93,7 +93,8 @@ public class FacilityBookingServiceTests(ServiceFixture fixture) {
             case "email": request.Admin.BookingPersonEmail = ""; break;
         }
 
-        Assert.Equal((message, ResultConstant.FAIL), ((await _client.InsertFacilityBookingAsync(request, setup.Resident)).Message, ResultConstant.FAIL));
+        var insert = await _client.InsertFacilityBookingAsync(request, setup.Resident);
+        Assert.Equal((message, ResultConstant.FAIL), (insert.Message, insert.Result));
         var update = await _client.UpdateFacilityBookingAsync(request, setup.Resident);
         Assert.Equal((message, ResultConstant.FAIL), (update.Message, update.Result));
     }
