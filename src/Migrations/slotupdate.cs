@@ -10,6 +10,8 @@ namespace RMS.GrpcService.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
+            // PostgreSQL turns an integer into an integer[] only by a USING clause, which AlterColumn does not write.
+            migrationBuilder.Sql("ALTER TABLE \"Buildings\" ALTER COLUMN \"Parking\" TYPE integer[] USING ARRAY[\"Parking\"];");
             migrationBuilder.AlterColumn<int[]>(
                 name: "Parking",
                 table: "Buildings",
@@ -22,6 +24,7 @@ namespace RMS.GrpcService.Migrations
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.Sql("ALTER TABLE \"Buildings\" ALTER COLUMN \"Parking\" TYPE integer USING coalesce(\"Parking\"[1], 0);");
             migrationBuilder.AlterColumn<int>(
                 name: "Parking",
                 table: "Buildings",

@@ -81,7 +81,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                 if (!Directory.Exists(root))
                     Directory.CreateDirectory(root);
 
-                imageName = $"{Guid.NewGuid()}{document.FileType}";
+                imageName = $"{Guid.NewGuid()}{Path.GetExtension(document.FileType)}";
 
                 string filePath = Path.Combine(root, imageName);
 
@@ -156,7 +156,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
         string imageStorePath;
         string imageName;
 
-        var ifExists = await _db.Announcements.FirstOrDefaultAsync(x => x.ActiveStatus && x.AnnouncementId == request.AnnouncementId);
+        var ifExists = await _db.Announcements.FirstOrDefaultAsync(x => x.ActiveStatus && x.AnnouncementId == request.AnnouncementId && (_authConfig.UserRole != "User" || x.Email == _authConfig.Email));
 
         if (ifExists is null) {
             return new AnnouncementResponse {
@@ -189,7 +189,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                 if (!Directory.Exists(root))
                     Directory.CreateDirectory(root);
 
-                imageName = $"{Guid.NewGuid()}{document.FileType}";
+                imageName = $"{Guid.NewGuid()}{Path.GetExtension(document.FileType)}";
 
                 string filePath = Path.Combine(root, imageName);
 
@@ -219,6 +219,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
 
             if (listDocuments is not null || !listDocuments.Any()) {
                 _db.AnnouncementDocs.RemoveRange(listDocuments);
+                listDocuments.ForEach(x => File.Delete(x.FilePath));
             }
 
         }
@@ -265,7 +266,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]
     public override async Task<AnnouncementsList> GetAnnouncementByUserId(AnnouncementRequest request, ServerCallContext context) {
 
-        var announcements = await _db.Announcements.Where(x => x.ActiveStatus && x.Email == request.Email && x.RequestCategory == request.RequestCategory)
+        var announcements = await _db.Announcements.Where(x => x.ActiveStatus && x.Email == (_authConfig.UserRole == "User" ? _authConfig.Email : request.Email) && x.RequestCategory == request.RequestCategory)
                                                    .OrderByDescending(x => x.AnnouncementId).ToListAsync();
 
         AnnouncementsList announcementResponses = new();
@@ -309,7 +310,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]
     public override async Task<AnnouncementsList> GetNoticeByUserId(AnnouncementRequest request, ServerCallContext context) {
 
-        var announcements = await _db.Announcements.Where(x => x.ActiveStatus && x.Email == request.Email && x.RequestCategory == request.RequestCategory)
+        var announcements = await _db.Announcements.Where(x => x.ActiveStatus && x.Email == (_authConfig.UserRole == "User" ? _authConfig.Email : request.Email) && x.RequestCategory == request.RequestCategory)
                                                    .OrderByDescending(x => x.AnnouncementId).ToListAsync();
 
         AnnouncementsList announcementResponses = new();
@@ -355,6 +356,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
         };
     }
 
+    [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]
     public override async Task<AnnouncementDocsModel> GetAnnouncementDocById(AnnouncementDocLookupModel request, ServerCallContext context) {
 
         var item = await _db.AnnouncementDocs.FirstOrDefaultAsync(x => x.AttachmentId == request.AttachmentId);

@@ -428,7 +428,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
 
 
 
-        string findStatus = $"{_authConfig.UserName} Deactivated" + (ifExists.ActiveStatus ? " " : $" {request.Id}");
+        string findStatus = $"{_authConfig.UserName} {(request.Activate ? "Deactivated" : "Activated")}" + (ifExists.ActiveStatus ? " " : $" {request.Id}");
 
         await _db.Datarepositories.AddAsync(new Datarepository() {
             AdminId = request.Id,
@@ -446,7 +446,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
 
     public override async Task<DeviceTokenResponse> AppDeviceTokenUpdate(DeviceTokenRequest request, ServerCallContext context) {
 
-        var ifExists = await _db.Users.FirstOrDefaultAsync(x => x.Email == request.Email && x.ActiveStatus);
+        var ifExists = await _db.Users.FirstOrDefaultAsync(x => x.Email == request.Email && x.Email == _authConfig.Email && x.ActiveStatus);
 
         if (ifExists is null) {
             return new DeviceTokenResponse {

@@ -45,7 +45,7 @@ namespace RMS.GrpcService.Services
                                     ComplaintId = complaint.Id,
                                     OriginalFileName = item.OriginalFileName,
                                     FileType = item.DocType,
-                                    ModifiedFileName = item.ModifiedFileName,
+                                    ModifiedFileName = System.IO.Path.GetFileName(item.ModifiedFileName),
                                     UnitNumber = item.UnitNumber
 
                                 });
@@ -120,8 +120,8 @@ namespace RMS.GrpcService.Services
                                     ComplaintId = complaint.Id,
                                     OriginalFileName = item.OriginalFileName,
                                     FileType = item.DocType,
-                                    ModifiedFileName = item.ModifiedFileName
-
+                                    ModifiedFileName = System.IO.Path.GetFileName(item.ModifiedFileName),
+                                    UnitNumber = item.UnitNumber
                                 });
                             }
 
@@ -143,7 +143,7 @@ namespace RMS.GrpcService.Services
 
                         var emailModel = new SendNotification(DB)
                         {
-                            EmailToId = selectedUser.AccountUserName,
+                            EmailToId = selectedUser?.AccountUserName,
                             EmailBody = $"Your updated complaint has been successfully recorded! Thank you for bringing this to our attention. Thank you for your message and rest assured that our Residence Management will deal with it immediately.",
                             EmailSubject = "Update Complaint",
                             DBIdentifier = complaint.DBIdentifier,
@@ -227,6 +227,7 @@ namespace RMS.GrpcService.Services
             });
         }
 
+        [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]
         public async override Task<ComplaintDocsModel> GetComplaintDocById(ComplaintDocLookupModel request, ServerCallContext context)
         {
             return await Task.Run(async () =>
@@ -411,8 +412,8 @@ namespace RMS.GrpcService.Services
 
             return await Task.Run(async () =>
             {
-                var FromDate = Convert.ToDateTime(request.FromDate);
-                var ToDate = Convert.ToDateTime(request.ToDate);
+                var FromDate = string.IsNullOrEmpty(request.FromDate) ? DateTime.MinValue : Convert.ToDateTime(request.FromDate);
+                var ToDate = string.IsNullOrEmpty(request.ToDate) ? DateTime.MaxValue : Convert.ToDateTime(request.ToDate).Date.AddDays(1).AddTicks(-1);
                 var residence = await DB.Set<Residence>().FirstOrDefaultAsync(x => x.UnitNumber == request.UnitNumber);
                 if (residence != null)
                 {

@@ -50,9 +50,9 @@ namespace RMS.GrpcService.Services
                     .ToList();
                     ///Get the users list filter with specific range and grouped by Month
 
-                    j = Users.Count > 0 ? Users.FirstOrDefault().User.Count() : 0;
-                    k = Users.Count > 1 ? Users[1].User.Count() : 0;
-                    l = Users.Count > 2 ? Users[2].User.Count() : 0;
+                    j = Users.FirstOrDefault(x => x.Month == 1)?.User.Count() ?? 0;
+                    k = Users.FirstOrDefault(x => x.Month == 2)?.User.Count() ?? 0;
+                    l = Users.FirstOrDefault(x => x.Month == 3)?.User.Count() ?? 0;
 
                     var userPermonths = new List<SuperAdminResponse.Types.UserPerMonth>
                     {
@@ -78,9 +78,9 @@ namespace RMS.GrpcService.Services
                             .Select(g => new { Month = g.Key, Residences = g })
                             .ToList();
 
-                    i = residences.Count > 0 ? residences.FirstOrDefault().Residences.Count() : 0;
-                    j = residences.Count > 1 ? residences[1].Residences.Count() : 0;
-                    k = residences.Count > 2 ? residences[2].Residences.Count() : 0;
+                    i = residences.FirstOrDefault(x => x.Month == 1)?.Residences.Count() ?? 0;
+                    j = residences.FirstOrDefault(x => x.Month == 2)?.Residences.Count() ?? 0;
+                    k = residences.FirstOrDefault(x => x.Month == 3)?.Residences.Count() ?? 0;
 
 
                     var residencePermonth = new List<SuperAdminResponse.Types.ResidencePerMonth>

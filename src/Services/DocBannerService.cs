@@ -198,6 +198,7 @@ namespace RMS.GrpcService.Services
         /// <param name="request">DocBannerDocLookupModel</param>
         /// <param name="context">ServerCallContext</param>
         /// <returns>Task<DocBannerDocsModel></returns>
+        [Authorize(Roles = UserRoleConstant.Multiple_superAdmin_Admin_ManagementAdmin_User_Technician_SecurityGuard)]
         public override async Task<DocBannerDocsModel> GetDocBannerDocById(DocBannerDocLookupModel request, ServerCallContext context)
         {
             var docBannerDoc = await _db.TbDocBannerDocs.FirstOrDefaultAsync(x => x.ID == request.Id && x.IsActive == true);

@@ -17,6 +17,7 @@ namespace RMS.GrpcService.Services
     public class FacilityBookingService : RpcFacilityBooking.RpcFacilityBookingBase
     {
         private readonly AppDbContext _db;
+        private readonly AuthConfig _authConfig;
 
         /// <summary>
         /// Facility Booking Service Definition
@@ -26,6 +27,7 @@ namespace RMS.GrpcService.Services
         public FacilityBookingService(AppDbContext db, AuthConfig authConfig)
         {
             _db = db;
+            _authConfig = authConfig;
         }
 
 
@@ -199,7 +201,7 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = UserRoleConstant.Multiple_superAdmin_Admin_ManagementAdmin_User)]
         public override async Task<FacilityBookingResponse> UpdateFacilityBooking(FacilityBookingRequest request, ServerCallContext context)
         {
-            var ifExists = await _db.TbFacilityBooking.FirstOrDefaultAsync(x => x.Id == request.Id);
+            var ifExists = await _db.TbFacilityBooking.FirstOrDefaultAsync(x => x.Id == request.Id && (_authConfig.UserRole != "User" || x.UserId == _authConfig.UserId));
             if (ifExists == null)
             {
                 return new FacilityBookingResponse()
@@ -367,13 +369,21 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = UserRoleConstant.Multiple_superAdmin_Admin_ManagementAdmin_User)]
         public override async Task<FacilityBookingResponse> StatusUpdateFacilityBooking(FacilityBookingRequest request, ServerCallContext context)
         {
-            var ifExists = await _db.TbFacilityBooking.FirstOrDefaultAsync(x => x.Id == request.Id);
+            var ifExists = await _db.TbFacilityBooking.FirstOrDefaultAsync(x => x.Id == request.Id && (_authConfig.UserRole != "User" || x.UserId == _authConfig.UserId));
             if (ifExists == null)
             {
                 return new FacilityBookingResponse()
                 {
                     Result = ResultConstant.FAIL,
                     Message = MessageConstant.RECORD_NOT_FOUND
+                };
+            }
+            if (_authConfig.UserRole == "User" && ((request.BookingStatus == BookingStatus.Approved && ifExists.BookingStatus != (int)BookingStatusEnum.Approved) || (int)request.PaymentStatus > ifExists.PaymentStatus))
+            {
+                return new FacilityBookingResponse()
+                {
+                    Result = ResultConstant.FAIL,
+                    Message = MessageConstant.RECORD_UPDATE_FAILED
                 };
             }
             ifExists.PaymentStatus = (int)request.PaymentStatus;
@@ -497,7 +507,7 @@ namespace RMS.GrpcService.Services
             var startTime = bookingHours[0].Trim();
             var endTime = bookingHours.Length > 1 ? bookingHours[1].Trim() : startTime;
             DateTime bookingDateStart = request.DateBooking.ToDateTime().Date;
-            DateTime bookingDateEnd = request.DateBooking.ToDateTime().Date;
+            DateTime bookingDateEnd = request.DateBooking.ToDateTime().Date.AddDays(1).AddTicks(-1);
 
             if (ValidationUtility.IsObjectExists(residence))
             {
@@ -552,7 +562,7 @@ namespace RMS.GrpcService.Services
             var user = await _db.TbUser.SingleOrDefaultAsync(x => x.ID == request.UserId);
             FacilityBookingsList facilityBookingsList = new FacilityBookingsList();
 
-            if (ValidationUtility.IsObjectExists(user))
+            if (ValidationUtility.IsObjectExists(user) && (_authConfig.UserRole != "User" || user.ID == _authConfig.UserId))
             {
                 var allFacilityBookings = await _db.TbFacilityBooking.Where(x => x.UserId == request.UserId).ToListAsync();
                 var getFacilityBookings = allFacilityBookings.Select(x => new FacilityBookingRequest

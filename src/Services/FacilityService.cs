@@ -96,7 +96,7 @@ namespace RMS.GrpcService.Services
           FacilityId = ifExists.FacilityId.ToString(),
           FacilityName = ifExists.FacilityName,
           FacilityDescription = ifExists.FacilityDescription,
-          DateAdded = DateTime.Now.ToString(),
+          DateAdded = ifExists.DateCreated.ToString(),
           CreatedBy = ""
         };
       }

@@ -164,6 +164,7 @@ namespace RMS.GrpcService.Services
       return await Task.FromResult(managementsList);
     }
 
+    [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
     public override async Task<ManagementDocModel> GetManagementDocById(ManagementDocLookUpModel request, ServerCallContext context)
     {
       ManagementDoc ifExists = await _db.ManagementDocs.FirstOrDefaultAsync(e => e.ManageDocId == Guid.Parse(request.DocId));

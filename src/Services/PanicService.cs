@@ -37,7 +37,7 @@ public partial class PanicService : RpcPanic.RpcPanicBase
         users.Add(await User.GetById(installBy, Db));
 
         using var notification = new SendNotification();
-        notification.SendBackgroundNotification(users.Select(i => i.DeviceId).ToList(), "عنصر الانذار", $@"{residence.Name} - { await Db.Panics.Where(i => i.Id == id).Select(i => i.PanicType).FirstOrDefaultAsync()}");
+        notification.SendBackgroundNotification(users.Where(i => i != null).Select(i => i.DeviceId).ToList(), "عنصر الانذار", $@"{residence.Name} - { await Db.Panics.Where(i => i.Id == id).Select(i => i.PanicType).FirstOrDefaultAsync()}");
 
         return new() { Message = GlobalStaticConstants.PANIC_INSERT_SUCCESS, IsSuccess = true };
     }

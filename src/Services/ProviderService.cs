@@ -72,6 +72,8 @@ public partial class ProviderService : RpcSerProvider.RpcSerProviderBase
             Notes = serProvider.Notes,
             ActivationStatus = (int)serProvider.ActivationStatus,
             ResId = serProvider.ResId,
+            ContactNumber = serProvider.ContactNumber,
+            ContactNumber2 = serProvider.ContactNumber2,
             Id = serProvider.Id
 
         };

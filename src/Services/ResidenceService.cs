@@ -174,7 +174,7 @@ public partial class ResidenceService : RpcResidence.RpcResidenceBase
         return new() { Message = GlobalStaticConstants.RESIDENCE_UPDATE_SUCCESS, IsSuccess = true };
     }
 
-    [AllowAnonymous]
+    [Authorize(Roles = nameof(RoleTypes.SuperAdministrator) + "," + nameof(RoleTypes.Administrator) + "," + nameof(RoleTypes.ManagementAdmin) + "," + nameof(RoleTypes.SecurityGuard) + "," + nameof(RoleTypes.User))]
     public override async Task<ResidenceRequest> GetResidenceById(ResidenceLookupModel request, ServerCallContext context)
     {
         var residence = await Residence.GetById(request.Id, Db) ?? throw new RpcException(new Status(StatusCode.NotFound, GlobalStaticConstants.RESIDENCE_NOT_FOUND));
@@ -311,7 +311,7 @@ public partial class ResidenceService : RpcResidence.RpcResidenceBase
         return resList;
     }
 
-    [AllowAnonymous]
+    [Authorize(Roles = nameof(RoleTypes.SuperAdministrator) + "," + nameof(RoleTypes.Administrator) + "," + nameof(RoleTypes.ManagementAdmin) + "," + nameof(RoleTypes.SecurityGuard) + "," + nameof(RoleTypes.User))]
     public async override Task<ResidenceDocModel> GetResidenceDocById(ResidenceDocLookUpModel request, ServerCallContext context)
     {
         var resDoc = await ResidenceDoc.GetById(request.ResId, Db) ?? throw new RpcException(new Status(StatusCode.NotFound, GlobalStaticConstants.RESIDENCE_NOT_FOUND));

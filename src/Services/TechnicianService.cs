@@ -11,6 +11,7 @@ using RMS.Utility.Models;
 using Google.Protobuf.WellKnownTypes;
 using static RMS.GrpcService.RpcTechnician;
 using RMS.Utility.Statics;
+using RMS.Utility.CustomExceptions;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 
@@ -85,7 +86,7 @@ namespace RMS.GrpcService.Services
         {
             TechniciansList result = new();
             List<TechnicianRequest> details = new();
-            var data = await _db.Technicians.Where(x => x.Status == TaskInfo.Pending).ToListAsync();
+            var data = await _db.Technicians.Where(x => x.Status == TaskInfo.Pending && x.AccountId == request.AccountId && (_authConfig.UserRole != "Technician" || x.AccountId == _authConfig.UserId)).ToListAsync();
 
             foreach (var item in data)
             {
@@ -156,7 +157,7 @@ namespace RMS.GrpcService.Services
         {
             TechniciansList result = new();
             List<TechnicianRequest> details = new();
-            var data = await _db.Technicians.Where(x => x.Status == TaskInfo.Approved).ToListAsync();
+            var data = await _db.Technicians.Where(x => x.Status == TaskInfo.Approved && x.AccountId == request.AccountId && (_authConfig.UserRole != "Technician" || x.AccountId == _authConfig.UserId)).ToListAsync();
 
             foreach (var item in data)
             {
@@ -228,7 +229,7 @@ namespace RMS.GrpcService.Services
         {
             TechniciansList result = new();
             List<TechnicianRequest> details = new();
-            var data = await _db.Technicians.Where(x => x.Status == TaskInfo.Complete).ToListAsync();
+            var data = await _db.Technicians.Where(x => x.Status == TaskInfo.Complete && x.AccountId == request.AccountId && (_authConfig.UserRole != "Technician" || x.AccountId == _authConfig.UserId)).ToListAsync();
 
             foreach (var item in data)
             {
@@ -335,7 +336,11 @@ namespace RMS.GrpcService.Services
 
             var user = await _db.Users.Where(x => x.Id.ToString() == claims[0].Value).FirstOrDefaultAsync();
             var management = await _db.Managements.Where(x => x.AccountId == user.Id).FirstOrDefaultAsync();
-            var saveResult = await _db.Technicians.Where(x => x.AccountId == request.AccountId).FirstOrDefaultAsync();
+            var saveResult = await _db.Technicians.Where(x => x.AccountId == request.AccountId && (_authConfig.UserRole != "User" || x.AccountId == user.Id)).FirstOrDefaultAsync();
+            if (saveResult == null)
+            {
+                return new TechnicianResponse { ErrorDetails = "Invalid account id." };
+            }
 
             var foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: user, executionType: ExecutionType.Update, returnUserId: saveResult.AccountId);
             if (request.Documents.Count > 0)
@@ -385,7 +390,8 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
         public override async Task<TechnicianDocsModel> ViewTechnicianById(TechnicianLookupModel request, ServerCallContext context)
         {
-            var ifExists = await _db.TechnicianDocs.Where(x => x.AccountId == request.AccountId && x.Name == request.Name).FirstOrDefaultAsync();
+            var ifExists = await _db.TechnicianDocs.Where(x => x.AccountId == request.AccountId && x.Name == request.Name).FirstOrDefaultAsync()
+                ?? throw new NotFoundException($"Document {request.Name} of account {request.AccountId} is not found");
 
             return await Task.FromResult(new TechnicianDocsModel
             {
@@ -399,7 +405,8 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
         public override async Task<TechnicianRequest> GetTechnicianById(TechnicianLookupModel request, ServerCallContext context)
         {
-            var data = await _db.Technicians.Where(x => x.AccountId == request.AccountId).FirstOrDefaultAsync();
+            var data = await _db.Technicians.Where(x => x.AccountId == request.AccountId).FirstOrDefaultAsync()
+                ?? throw new NotFoundException($"Technician of account {request.AccountId} is not found");
 
             var ifExists = new Technician
             {
@@ -646,6 +653,10 @@ namespace RMS.GrpcService.Services
             await _db.SaveChangesAsync();
 
             var ifExists = await _db.Technicians.Where(x => x.AccountId == request.AccountId).FirstOrDefaultAsync();
+            if (ifExists == null)
+            {
+                return new TechnicianResponse { ErrorDetails = "Invalid account id." };
+            }
 
             _db.Technicians.Remove(ifExists);
             await _db.SaveChangesAsync();
@@ -682,7 +693,7 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
         public override async Task<TechnicianImageResponse> GetTechnicianImageByAccountId(TechnicianImageRequest request, ServerCallContext context)
         {
-            var ifExists = await _db.Technicians.Where(x => x.AccountId == request.AccountId).FirstOrDefaultAsync();
+            var ifExists = await _db.Technicians.Where(x => x.AccountId == request.AccountId && (_authConfig.UserRole != "Technician" || x.AccountId == _authConfig.UserId)).FirstOrDefaultAsync();
 
             if (ifExists == null)
             {
@@ -703,7 +714,7 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
         public override async Task<TechnicianImageResponse> GetTechnicianDocByAccountId(TechnicianImageRequest request, ServerCallContext context)
         {
-            var ifExists = await _db.TechnicianDocs.Where(x => x.AccountId == request.AccountId && x.Name == request.Name).FirstOrDefaultAsync();
+            var ifExists = await _db.TechnicianDocs.Where(x => x.AccountId == request.AccountId && x.Name == request.Name && (_authConfig.UserRole != "Technician" || x.AccountId == _authConfig.UserId)).FirstOrDefaultAsync();
 
             if (ifExists == null)
             {

@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Authorization;
 using RMS.Utility.Helpers;
 using RMS.Utility.CustomExceptions;
+using RMS.GrpcService.Helper;
 
 
 namespace RMS.GrpcService.Services;
@@ -24,7 +25,7 @@ public class UserService : RpcUser.RpcUserBase
     [Authorize(Roles = $"{UserRolesEnum.SuperAdministrator},{UserRolesEnum.Administrator},{UserRolesEnum.ManagementAdmin},{UserRolesEnum.User}")]
     public override async Task<UserResponse> UpdateUser(UserRequest request, ServerCallContext context)
     {
-        User? ifExists = await Db.Users.FirstOrDefaultAsync(x => x.UserId == request.UserId);
+        User? ifExists = await Db.Users.FirstOrDefaultAsync(x => x.UserId == request.UserId && (Auth.UserRole != "User" || x.Id == Auth.UserId));
         if (ifExists == null) throw new NotFoundException($"User with id {request.UserId} is not found");
         User toInsert = request.Adapt<User>();
         Db.Entry(ifExists).CurrentValues.SetValues(toInsert);
@@ -62,15 +63,14 @@ public class UserService : RpcUser.RpcUserBase
             }
             _ = Db.OtpTrackers.Add(toInsert);
             int saveResult = await Db.SaveChangesAsync();
+            bool isSent = saveResult > 0 && await new SendEmail { userMail = ifExists.Email }.Execute("OTP code", $"Your OTP code is {toInsert.OtpCode}");
             return new()
             {
                 Response = new()
                 {
-                    Status = saveResult > 0 ? RpcStatusEnum.Warning : RpcStatusEnum.Fail,
-                    Message = saveResult > 0 ? $"User with email {request.Email} already exists, please confirm OTP code that is send through mail" : $"User with email {request.Email} already exists, and tried to sent otp code but something happend and we can not send otp code for now, please try again later"
-                },
-                OtpCode = saveResult > 0 ? toInsert.OtpCode : string.Empty,
-                SecurityToken = saveResult > 0 ? toInsert.SecurityToken : string.Empty
+                    Status = isSent ? RpcStatusEnum.Warning : RpcStatusEnum.Fail,
+                    Message = isSent ? $"User with email {request.Email} already exists, please confirm OTP code that is send through mail" : $"User with email {request.Email} already exists, and tried to sent otp code but something happend and we can not send otp code for now, please try again later"
+                }
             };
         }
         User user = request.Adapt<User>();
@@ -86,6 +86,7 @@ public class UserService : RpcUser.RpcUserBase
         {
             Response = new()
             {
+                Status = affectedRows > 0 ? RpcStatusEnum.Ok : RpcStatusEnum.Fail,
                 Message = affectedRows > 0 ? $"New user with {request.FirstName} is created" : $"User with {request.Email} already exists, your saving to database has failed, please try again"
             }
         };

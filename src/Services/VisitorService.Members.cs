@@ -23,6 +23,13 @@ public partial class VisitorService {
         return visitor;
     }
 
+    // No parking number is left to give: the visitor just saved is taken back and the insert fails.
+    private async Task<VisitorResponse> NoParkingNumber(Visitor visitor) {
+        _db.Visitors.Remove(visitor);
+        await _db.SaveChangesAsync();
+        return new VisitorResponse { IsSuccess = false, Message = "Visitor Couldn't Insert." };
+    }
+
     private async Task<Visitor> UpdateVisitorInfo(VisitorRequest request, Visitor visitor) {
         Fill(visitor, request);
         visitor.FromDate = Convert.ToDateTime($"{request.CheckInDate}T{request.CheckInTime}");

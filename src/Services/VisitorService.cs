@@ -71,6 +71,11 @@ namespace RMS.GrpcService.Services
                             {
                                 var chkBuilding = await _db.Buildings.FirstOrDefaultAsync(a => a.Id == user.BuildingId);
 
+                                if (chkBuilding == null || !chkBuilding.Parking.Any(a => a != request.ParkingNo))
+                                {
+                                    return await NoParkingNumber(visitor);
+                                }
+
                                 parkingNo = chkBuilding.Parking.Where(a => a != request.ParkingNo).ToList()[new Random().Next(0, chkBuilding.Parking.Where(a => a != request.ParkingNo).Count())];
 
                                 chkBuilding.Parking.Remove(parkingNo);
@@ -112,6 +117,11 @@ namespace RMS.GrpcService.Services
 
                             if (request.ParkingNo <= 0)
                             {
+                                if (!unit.Parkings.Any(a => a != request.ParkingNo))
+                                {
+                                    return await NoParkingNumber(visitor);
+                                }
+
                                 parkingNo = unit.Parkings.Where(a => a != request.ParkingNo).ToList()[new Random().Next(0, unit.Parkings.Where(a => a != request.ParkingNo).Count())];
 
                                 unit.Parkings.Remove(parkingNo);
@@ -208,6 +218,11 @@ namespace RMS.GrpcService.Services
                             {
                                 var chkBuilding = await _db.Buildings.FirstOrDefaultAsync(a => a.Id == user.BuildingId);
 
+                                if (chkBuilding == null || !chkBuilding.Parking.Any(a => a != request.ParkingNo))
+                                {
+                                    return await NoParkingNumber(visitor);
+                                }
+
                                 parkingNo = chkBuilding.Parking.Where(a => a != request.ParkingNo).ToList()[new Random().Next(0, chkBuilding.Parking.Where(a => a != request.ParkingNo).Count())];
 
                                 chkBuilding.Parking.Remove(parkingNo);
@@ -249,6 +264,11 @@ namespace RMS.GrpcService.Services
 
                             if (request.ParkingNo <= 0)
                             {
+                                if (!unit.Parkings.Any(a => a != request.ParkingNo))
+                                {
+                                    return await NoParkingNumber(visitor);
+                                }
+
                                 parkingNo = unit.Parkings.Where(a=> a != request.ParkingNo).ToList()[new Random().Next(0, unit.Parkings.Where(a=> a != request.ParkingNo).Count())];
 
                                 unit.Parkings.Remove(parkingNo);
@@ -300,7 +320,7 @@ namespace RMS.GrpcService.Services
         {
             try
             {
-               var ifExists = await _db.Visitors.FirstOrDefaultAsync(a=> a.Id == request.Id);
+               var ifExists = await _db.Visitors.FirstOrDefaultAsync(a=> a.Id == request.Id && (!User.IsInRole("User") || a.UserId == UserId));
 
                 if(ifExists != null)
                 {
@@ -357,7 +377,7 @@ namespace RMS.GrpcService.Services
         {
             try
             {
-                var ifExists = await _db.Visitors.FirstOrDefaultAsync(a => (a.Id == request.Id));
+                var ifExists = await _db.Visitors.FirstOrDefaultAsync(a => (a.Id == request.Id) && (!User.IsInRole("User") || a.UserId == UserId));
 
                 if (ifExists != null)
                 {
@@ -413,7 +433,7 @@ namespace RMS.GrpcService.Services
         {
             try
             {
-                var visitor = await _db.Visitors.FirstOrDefaultAsync(a => a.Id == request.VisitorId);
+                var visitor = await _db.Visitors.FirstOrDefaultAsync(a => a.Id == request.VisitorId && (!User.IsInRole("User") || a.UserId == UserId));
 
                 return await GetVisitorRequest(visitor);
             }
@@ -525,6 +545,10 @@ namespace RMS.GrpcService.Services
                     if (building != null)
                     {
                         info = await ValuesHelper.BuildingDetails(building, _db);
+                    }
+                    else if (request.BuildingId <= 0)
+                    {
+                        info = await ValuesHelper.ResidenceDetails(residence, _db);
                     }
 
                     var visitorsCount = getVisitors.Where(a => (info.Units.Contains(a.UnitId)) || (a.Type == 0 && info.Users.Select(a => a.Id).ToArray().Contains(a.CreatedAdmin))).Count();
@@ -653,6 +677,10 @@ namespace RMS.GrpcService.Services
                     {
                         info = await ValuesHelper.BuildingDetails(building, _db);
                     }
+                    else if (request.BuildingId <= 0)
+                    {
+                        info = await ValuesHelper.ResidenceDetails(residence, _db);
+                    }
 
                     var visitorsCount = getVisitors.Where(a => (info.Units.Contains(a.UnitId)) || (a.Type == 0 && info.Users.Select(a => a.Id).ToArray().Contains(a.CreatedAdmin))).Count();
 
@@ -780,6 +808,10 @@ namespace RMS.GrpcService.Services
                     {
                         info = await ValuesHelper.BuildingDetails(building, _db);
                     }
+                    else if (request.BuildingId <= 0)
+                    {
+                        info = await ValuesHelper.ResidenceDetails(residence, _db);
+                    }
 
                     var visitorsCount = getVisitors.Where(a => (info.Units.Contains(a.UnitId)) || (a.Type == 0 && info.Users.Select(a => a.Id).ToArray().Contains(a.CreatedAdmin))).Count();
 
@@ -906,6 +938,10 @@ namespace RMS.GrpcService.Services
                     if (building != null)
                     {
                         info = await ValuesHelper.BuildingDetails(building, _db);
+                    }
+                    else if (request.BuildingId <= 0)
+                    {
+                        info = await ValuesHelper.ResidenceDetails(residence, _db);
                     }
 
                     var visitorsCount = getVisitors.Where(a => (info.Units.Contains(a.UnitId)) || (a.Type == 0 && info.Users.Select(a => a.Id).ToArray().Contains(a.CreatedAdmin))).Count();
@@ -1139,7 +1175,10 @@ namespace RMS.GrpcService.Services
 
                         if(visitorParking != null)
                         {
-                            unit.Parkings.Add(visitorParking.ParkingNo);
+                            if (visitor.ParkingNo <= 0)
+                            {
+                                unit.Parkings.Add(visitorParking.ParkingNo);
+                            }
                             unit.InsertedDate = DateTime.Now.ToUniversalTime();
 
                             _db.Attach(unit).State = EntityState.Modified;

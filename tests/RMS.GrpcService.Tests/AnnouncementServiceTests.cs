@@ -117,7 +117,7 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
         await Insert("byuser.rms.test", "writer@byuser.rms.test");
 
         var response = await _client.GetAnnouncementByUserIdAsync(new AnnouncementRequest { Email = "writer@byuser.rms.test", RequestCategory = Config.Announcement },
-            await fixture.SignIn("reader@byuser.rms.test", 5));
+            await fixture.SignIn("writer@byuser.rms.test", 5));
 
         Assert.Equal(".txt", Assert.Single(Assert.Single(response.Announcements).Images).FileType);
     }
@@ -125,7 +125,7 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task GetNoticeByUserId_ListsOnlyTheAskedCategory() {
         await Insert("bynotice.rms.test", "writer@bynotice.rms.test");
-        var user = await fixture.SignIn("reader@bynotice.rms.test", 5);
+        var user = await fixture.SignIn("writer@bynotice.rms.test", 5);
 
         var notices = await _client.GetNoticeByUserIdAsync(new AnnouncementRequest { Email = "writer@bynotice.rms.test", RequestCategory = Config.Notice }, user);
         var announcements = await _client.GetNoticeByUserIdAsync(new AnnouncementRequest { Email = "writer@bynotice.rms.test", RequestCategory = Config.Announcement }, user);
@@ -139,7 +139,7 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
         var announcement = await Insert("doc.rms.test", "writer@doc.rms.test");
         var doc = await fixture.Db(db => db.AnnouncementDocs.SingleAsync(x => x.AnnouncementId == announcement.AnnouncementId));
 
-        var response = await _client.GetAnnouncementDocByIdAsync(new AnnouncementDocLookupModel { AttachmentId = doc.AttachmentId });
+        var response = await _client.GetAnnouncementDocByIdAsync(new AnnouncementDocLookupModel { AttachmentId = doc.AttachmentId }, await fixture.SignIn("reader@doc.rms.test", 5));
 
         Assert.Equal("minutes", File.ReadAllText(response.FilePath));
         Assert.True(response.ActiveStatus);

@@ -151,8 +151,9 @@ public class AuthenticationServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task AppDeviceTokenUpdate_StoresToken() {
         var user = await AddUser("device@rms.test");
+        var token = (await _client.AppUserAuthenticateAsync(SignIn(user.Email))).AccessJwt;
 
-        var response = await _client.AppDeviceTokenUpdateAsync(new DeviceTokenRequest { Email = user.Email, DeviceToken = "new-device" });
+        var response = await _client.AppDeviceTokenUpdateAsync(new DeviceTokenRequest { Email = user.Email, DeviceToken = "new-device" }, ServiceFixture.Bearer(token));
 
         Assert.Equal(Config.Success, response.Response);
         Assert.Equal("new-device", (await Stored(user.Id)).DeviceToken);

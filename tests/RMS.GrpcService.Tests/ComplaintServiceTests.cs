@@ -92,12 +92,12 @@ public class ComplaintServiceTests(ServiceFixture fixture) {
         var id = await Insert(setup, "2026-12-01", "doc-a.png");
         var docId = await fixture.Db(db => db.ComplaintDocs.Where(x => x.ComplaintId == id).Select(x => x.Id).SingleAsync());
 
-        var doc = await _client.GetComplaintDocByIdAsync(new ComplaintDocLookupModel { Id = docId });
+        var doc = await _client.GetComplaintDocByIdAsync(new ComplaintDocLookupModel { Id = docId }, setup.Admin);
         var image = await _client.GetComplaintImageByAccountIdAsync(new ComplaintImageRequest { ComplaintDocId = docId }, setup.Admin);
 
         Assert.Equal((setup.Unit, Doc("x").ImageBase64String), (doc.UnitNumber, doc.ImageBase64String));
         Assert.Equal("doc-a.png", image.ComplaintDocsModel.OriginalFileName);
-        Assert.Equal(0, (await _client.GetComplaintDocByIdAsync(new ComplaintDocLookupModel { Id = -1 })).ResponseResult);
+        Assert.Equal(0, (await _client.GetComplaintDocByIdAsync(new ComplaintDocLookupModel { Id = -1 }, setup.Admin)).ResponseResult);
     }
 
     [Fact]
@@ -119,11 +119,13 @@ public class ComplaintServiceTests(ServiceFixture fixture) {
         var setup = await Residence("filter");
         await Insert(setup, "2026-10-01");
         var inside = await Insert(setup, "2026-12-01");
+        var lastDay = await Insert(setup, "2026-12-15T10:00");
 
         var request = new ComplaintRequest { UnitNumber = setup.Prefix, FromDate = "2026-11-15", ToDate = "2026-12-15" };
         var list = await _client.GetFiltterAllComplaintsAsync(request, setup.Admin);
 
-        Assert.Equal((inside, "2026-12-01"), (Assert.Single(list.Complaints).ComplaintId, list.Complaints[0].SubmittedDate));
+        Assert.Equal([(inside, "2026-12-01"), (lastDay, "2026-12-15")], list.Complaints.Select(x => (x.ComplaintId, x.SubmittedDate)).Order());
+        Assert.Equal(3, (await _client.GetFiltterAllComplaintsAsync(new ComplaintRequest { UnitNumber = setup.Prefix }, setup.Admin)).Complaints.Count);
     }
 
     [Fact]

@@ -8,10 +8,10 @@ namespace RMS.GrpcService.Tests;
 public class DashboardServiceTests(ServiceFixture fixture) {
     private readonly RpcDashboard.RpcDashboardClient _client = new(fixture.Channel);
 
-    private static int Sum(SuperAdminResponse.Types.UserPerMonth? m) => m is null ? 0 : m.January + m.February + m.March;
+    private static int[] Months(SuperAdminResponse response) => response.UserPerMonth.Select(m => new[] { m.January, m.February, m.March }).SingleOrDefault() ?? new int[3];
 
     [Fact]
-    public async Task SuperAdminProvider_CountsRowsAndUsersOfTheLastThreeMonths() {
+    public async Task SuperAdminProvider_CountsRowsAndUsersOfTheLastThreeMonthsUnderTheirMonth() {
         var admin = await fixture.SignIn("super@dashboard.rms.test", 1);
         var before = await _client.SuperAdminProviderAsync(new Empty(), admin);
 
@@ -25,7 +25,10 @@ public class DashboardServiceTests(ServiceFixture fixture) {
 
         Assert.Equal(before.TotalNoOfUser + 2, after.TotalNoOfUser);
         Assert.Equal(before.TotalNoOfComplaint + 1, after.TotalNoOfComplaint);
-        Assert.Equal(Sum(before.UserPerMonth.SingleOrDefault()) + 1, Sum(after.UserPerMonth.Single()));
+        // Last month's user counts under its own month, when that month is one the answer has.
+        var expected = Months(before);
+        if (DateTime.UtcNow.AddMonths(-1).Month <= 3) expected[DateTime.UtcNow.AddMonths(-1).Month - 1]++;
+        Assert.Equal(expected, Months(after));
     }
 
     [Fact]

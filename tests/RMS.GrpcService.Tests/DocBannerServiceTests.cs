@@ -51,7 +51,7 @@ public class DocBannerServiceTests(ServiceFixture fixture) {
         var (residence, banner, admin) = await Insert("get");
 
         var read = await _client.GetDocBannerByIdAsync(new DocBannerLookupModel { Id = banner }, admin);
-        var doc = await _client.GetDocBannerDocByIdAsync(new DocBannerDocLookupModel { Id = read.Document[0].Id });
+        var doc = await _client.GetDocBannerDocByIdAsync(new DocBannerDocLookupModel { Id = read.Document[0].Id }, admin);
 
         Assert.Equal((residence, "get.pdf"), (read.ResidenceId, doc.Name));
         Assert.Equal(0, (await _client.GetDocBannerByIdAsync(new DocBannerLookupModel { Id = -1 }, admin)).Id);

@@ -38,7 +38,7 @@ public class FacilityBookingServiceTests(ServiceFixture fixture) {
         });
         var authentication = new RpcAuthentication.RpcAuthenticationClient(fixture.Channel);
         var signIn = await authentication.AppUserAuthenticateAsync(new AuthenticationRequest { Email = resident.Email, Password = "secret", CurrentDate = "2026-12-24T10:00:00" });
-        await authentication.AppDeviceTokenUpdateAsync(new DeviceTokenRequest { Email = resident.Email, DeviceToken = $"booking-device-{name}" });
+        await authentication.AppDeviceTokenUpdateAsync(new DeviceTokenRequest { Email = resident.Email, DeviceToken = $"booking-device-{name}" }, ServiceFixture.Bearer(signIn.AccessJwt));
         return new Setup(request, ServiceFixture.Bearer(signIn.AccessJwt), await fixture.SignIn($"admin-{name}@booking.rms.test", 3));
     }
 
@@ -121,7 +121,8 @@ public class FacilityBookingServiceTests(ServiceFixture fixture) {
         var id = await Book(setup);
         var status = new FacilityBookingRequest { Id = id, BookingStatus = BookingStatus.Approved, PaymentStatus = PaymentStatus.Paid };
 
-        Assert.Equal(ResultConstant.SUCCESS, (await _client.StatusUpdateFacilityBookingAsync(status, setup.Resident)).Result);
+        Assert.Equal(ResultConstant.FAIL, (await _client.StatusUpdateFacilityBookingAsync(status, setup.Resident)).Result);
+        Assert.Equal(ResultConstant.SUCCESS, (await _client.StatusUpdateFacilityBookingAsync(status, setup.Admin)).Result);
         var item = Assert.Single((await Filter(setup)).FacilityBookingsList_);
         Assert.Equal((id, BookingStatus.Approved, PaymentStatus.Paid), (item.Id, item.BookingStatus, item.PaymentStatus));
 
@@ -133,9 +134,12 @@ public class FacilityBookingServiceTests(ServiceFixture fixture) {
     }
 
     [Fact]
-    public async Task GetAllFillterFacilityBookings_LeavesOutHoursOutsideTheSchedule() {
+    public async Task GetAllFillterFacilityBookings_FindsTheDaysBookingsAndLeavesOutHoursOutsideTheSchedule() {
         var setup = await Residence("hours");
+        setup.Request.DateBooking = new DateTime(2027, 1, 4, 10, 0, 0, DateTimeKind.Utc).ToTimestamp();
         await Book(setup);
+        setup.Request.DateBooking = Monday;
+        Assert.Single((await Filter(setup)).FacilityBookingsList_);
         setup.Request.Admin.Bookinghour = "08:00-09:00";
 
         Assert.Empty((await Filter(setup)).FacilityBookingsList_);

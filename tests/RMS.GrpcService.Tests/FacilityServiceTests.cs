@@ -39,8 +39,12 @@ public class FacilityServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task GetFacilityById_ReadsFacilityOrAnswersEmpty() {
         var (id, admin) = await Insert("get");
+        var created = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        await fixture.Db(db => db.Facilities.Where(x => x.FacilityId == Guid.Parse(id)).ExecuteUpdateAsync(s => s.SetProperty(x => x.DateCreated, created)));
 
-        Assert.Equal("Pool get", (await _client.GetFacilityByIdAsync(new FacilityLookupModel { FacilityId = id }, admin)).FacilityName);
+        var facility = await _client.GetFacilityByIdAsync(new FacilityLookupModel { FacilityId = id }, admin);
+
+        Assert.Equal(("Pool get", created.ToString()), (facility.FacilityName, facility.DateAdded));
         Assert.Equal("", (await _client.GetFacilityByIdAsync(new FacilityLookupModel { FacilityId = Unknown }, admin)).FacilityName);
     }
 

@@ -57,10 +57,10 @@ public class ManagementServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task GetManagementDocById_ReturnsTheDocument() {
-        var (id, _) = await Insert("doc@management.rms.test");
+        var (id, admin) = await Insert("doc@management.rms.test");
         var docId = await fixture.Db(db => db.ManagementDocs.Where(x => x.ManagementId == id).Select(x => x.ManageDocId).SingleAsync());
 
-        var doc = await _client.GetManagementDocByIdAsync(new ManagementDocLookUpModel { DocId = docId.ToString() });
+        var doc = await _client.GetManagementDocByIdAsync(new ManagementDocLookUpModel { DocId = docId.ToString() }, admin);
 
         Assert.Equal(("licence", "content"), (doc.DocName, doc.DocContent));
     }

@@ -40,6 +40,7 @@ public class PanicServiceTests(ServiceFixture fixture) {
         Assert.Equal(GlobalStaticConstants.PANIC_INSERT_SUCCESS, response.Message);
         var message = await fixture.Push.WaitFor(m => m.Contains("installer-device-insert"));
         Assert.Contains("Tower insert - Fire", message);
+        Assert.True((await _client.InsertPanicAsync(Alarm((await fixture.AddResidence("Tower without installer")).Id), resident)).IsSuccess);
     }
 
     [Fact]

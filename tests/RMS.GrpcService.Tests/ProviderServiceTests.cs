@@ -58,7 +58,9 @@ public class ProviderServiceTests(ServiceFixture fixture) {
     public async Task GetSerProviderById_ReturnsIt() {
         var (_, id, admin) = await Insert("byid");
 
-        Assert.Equal("byid", (await _client.GetSerProviderByIdAsync(new SerProviderLookupModel { Id = id }, admin)).Name);
+        var provider = await _client.GetSerProviderByIdAsync(new SerProviderLookupModel { Id = id }, admin);
+
+        Assert.Equal(("byid", "0200"), (provider.Name, provider.ContactNumber2));
     }
 
     [Fact]

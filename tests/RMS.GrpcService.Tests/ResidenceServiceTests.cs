@@ -106,11 +106,12 @@ public class ResidenceServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task GetResidenceById_RefusesUnknownResidenceAndResidenceWithoutManagement() {
         var id = (await fixture.AddResidence("unmanaged")).Id;
+        var guard = await fixture.SignIn("guard@unmanaged.residence.rms.test", 4);
 
-        var unmanaged = await Assert.ThrowsAsync<RpcException>(() => _client.GetResidenceByIdAsync(new ResidenceLookupModel { Id = id }).ResponseAsync);
+        var unmanaged = await Assert.ThrowsAsync<RpcException>(() => _client.GetResidenceByIdAsync(new ResidenceLookupModel { Id = id }, guard).ResponseAsync);
 
         Assert.Equal((StatusCode.NotFound, GlobalStaticConstants.MANAGEMENT_IS_NOT_FOUND), (unmanaged.StatusCode, unmanaged.Status.Detail));
-        Assert.Equal(StatusCode.NotFound, await Error(() => _client.GetResidenceByIdAsync(new ResidenceLookupModel { Id = -1 }).ResponseAsync));
+        Assert.Equal(StatusCode.NotFound, await Error(() => _client.GetResidenceByIdAsync(new ResidenceLookupModel { Id = -1 }, guard).ResponseAsync));
     }
 
     [Fact]
@@ -125,13 +126,13 @@ public class ResidenceServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task GetResidenceDocById_ReadsTheDocumentOrAnswersNotFound() {
-        var (id, _) = await Insert("document");
+        var (id, admin) = await Insert("document");
         var docId = await fixture.Db(db => db.ResidenceDocs.Where(x => x.ResId == id).Select(x => x.Id).SingleAsync());
 
-        var doc = await _client.GetResidenceDocByIdAsync(new ResidenceDocLookUpModel { ResId = docId });
+        var doc = await _client.GetResidenceDocByIdAsync(new ResidenceDocLookUpModel { ResId = docId }, admin);
 
         Assert.Equal((docId, "Deed", "deed-document", id), (doc.Id, doc.Name, doc.FileId, doc.ResId));
-        Assert.Equal(StatusCode.NotFound, await Error(() => _client.GetResidenceDocByIdAsync(new ResidenceDocLookUpModel { ResId = -1 }).ResponseAsync));
+        Assert.Equal(StatusCode.NotFound, await Error(() => _client.GetResidenceDocByIdAsync(new ResidenceDocLookUpModel { ResId = -1 }, admin).ResponseAsync));
     }
 
     [Fact]

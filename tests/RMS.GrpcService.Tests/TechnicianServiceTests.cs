@@ -26,12 +26,12 @@ public class TechnicianServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task InsertTechnician_CreatesPendingTechnicianWithAccountAndDocuments() {
-        var (accountId, _) = await Insert(Request("insert"));
+        var (accountId, admin) = await Insert(Request("insert"));
 
         var account = await fixture.Db(db => db.Users.SingleAsync(x => x.Id == accountId));
         Assert.Equal(("insert@technician.rms.test", (int)RoleTypes.Technician), (account.Email, account.RoleId));
-        var pending = await _client.GetPendingTechnicianByIdAsync(new(), await fixture.SignIn("tech-pending@technician.rms.test", 6));
-        var listed = Assert.Single(pending.TechnicianList, x => x.AccountId == accountId);
+        var pending = await _client.GetPendingTechnicianByIdAsync(new() { AccountId = accountId }, admin);
+        var listed = Assert.Single(pending.TechnicianList);
         Assert.Equal(["insert-id"], listed.Documents.Select(x => x.Name));
         var auth = new RpcAuthentication.RpcAuthenticationClient(fixture.Channel);
         Assert.Equal("invalid credentials", (await auth.AppWorkerAuthenticateAsync(new AuthenticationRequest { Email = account.Email, Password = "" })).Response);
@@ -66,7 +66,7 @@ public class TechnicianServiceTests(ServiceFixture fixture) {
         Assert.StartsWith("Technician's request has been cancelled", cancelled.SuccessDetails);
         await fixture.Smtp.WaitFor(m => m.Contains("approve@technician.rms.test") && m.Contains("has been approved"));
         await fixture.Smtp.WaitFor(m => m.Contains("cancel@technician.rms.test") && m.Contains("has been cancelled"));
-        Assert.Contains((await _client.GetActiveTechnicianByIdAsync(new(), admin)).TechnicianList, x => x.AccountId == approvedId);
+        Assert.Equal(approvedId, Assert.Single((await _client.GetActiveTechnicianByIdAsync(new() { AccountId = approvedId }, admin)).TechnicianList).AccountId);
         Assert.False(await fixture.Db(db => db.Technicians.AnyAsync(x => x.AccountId == cancelledId)));
         var unknown = await _client.StatusUpdateTechnicianAsync(new TechnicianRequest { Email = "cancel@technician.rms.test", Status = "approved" }, admin);
         Assert.Equal("Provided email address is either deactivated or does not exists", unknown.ErrorDetails);
@@ -76,7 +76,7 @@ public class TechnicianServiceTests(ServiceFixture fixture) {
     public async Task GetCompleteTechnicianById_ListsCompletedTechnicians() {
         var (accountId, admin) = await Insert(Request("complete", "complete"));
 
-        Assert.Contains((await _client.GetCompleteTechnicianByIdAsync(new(), admin)).TechnicianList, x => x.AccountId == accountId);
+        Assert.Equal(accountId, Assert.Single((await _client.GetCompleteTechnicianByIdAsync(new() { AccountId = accountId }, admin)).TechnicianList).AccountId);
     }
 
     [Fact]

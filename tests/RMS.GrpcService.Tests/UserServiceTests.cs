@@ -29,14 +29,14 @@ public class UserServiceTests(ServiceFixture fixture) {
     }
 
     [Fact]
-    public async Task InsertUser_KnownEmailAnswersWarningWithNewOtpCode() {
+    public async Task InsertUser_KnownEmailAnswersWarningAndMailsNewOtpCode() {
         var user = await Insert("known@user.rms.test", await fixture.AddResidence("known-user"));
 
         var response = await _client.InsertUserAsync(new UserRequest { Email = user.Email });
 
-        Assert.Equal(RpcStatusEnum.Warning, response.Response.Status);
-        Assert.Matches("^[0-9]{6}$", response.OtpCode);
-        Assert.Equal(response.OtpCode, await fixture.Db(db => db.OtpTrackers.Where(x => x.UserId == user.UserId).Select(x => x.OtpCode).SingleAsync()));
+        Assert.Equal((RpcStatusEnum.Warning, ""), (response.Response.Status, response.OtpCode));
+        var code = await fixture.Db(db => db.OtpTrackers.Where(x => x.UserId == user.UserId).Select(x => x.OtpCode).SingleAsync());
+        await fixture.Smtp.WaitFor(m => m.Contains(user.Email) && m.Contains($"Your OTP code is {code}"));
     }
 
     [Fact]

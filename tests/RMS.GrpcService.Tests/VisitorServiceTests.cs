@@ -24,7 +24,7 @@ public class VisitorServiceTests(ServiceFixture fixture) {
         var resident = await fixture.AddUser(email, setup: u => { u.ResidenceId = residence; u.BuildingId = building; });
         var authentication = new RpcAuthentication.RpcAuthenticationClient(fixture.Channel);
         var signIn = await authentication.AppUserAuthenticateAsync(new AuthenticationRequest { Email = email, Password = "secret", CurrentDate = "2026-12-24T10:00:00" });
-        await authentication.AppDeviceTokenUpdateAsync(new DeviceTokenRequest { Email = email, DeviceToken = $"visitor-device-{name}" });
+        await authentication.AppDeviceTokenUpdateAsync(new DeviceTokenRequest { Email = email, DeviceToken = $"visitor-device-{name}" }, ServiceFixture.Bearer(signIn.AccessJwt));
         return new Setup(residence, building, unit, resident.Id, ServiceFixture.Bearer(signIn.AccessJwt), await fixture.SignIn($"admin-{name}@visitor.rms.test", 3));
     }
 
@@ -71,6 +71,11 @@ public class VisitorServiceTests(ServiceFixture fixture) {
         var buildingVisitor = Id(response);
 
         Assert.Equal([0], await Pools(setup));
+        // The pools have no number left: the inserts fail and keep no visitor.
+        var visitors = await fixture.Db(db => db.Visitors.CountAsync());
+        Assert.False((await _client.InsertVisitorAsync(fromUnit, setup.Admin)).IsSuccess);
+        Assert.False((await _client.UserInsertVisitorAsync(fromBuilding, setup.User)).IsSuccess);
+        Assert.Equal(visitors, await fixture.Db(db => db.Visitors.CountAsync()));
         var overnight = await _client.GetAllOvernightParkingVisitorsAsync(new ResidenceVisitorLookupModel { ResidenceId = setup.Residence, Take = 10 }, setup.Admin);
         Assert.Equal(["Unit car"], Names(overnight));
         Assert.Equal(setup.Building, await fixture.Db(db => db.Parkings.Where(x => x.VisitorId == buildingVisitor).Select(x => x.BuildingNo).SingleAsync()));
@@ -113,7 +118,7 @@ public class VisitorServiceTests(ServiceFixture fixture) {
     }
 
     [Fact]
-    public async Task GetAllVisitors_ShowsAUserOnlyHisUnitsVisitors() {
+    public async Task GetAllVisitors_ShowsAUserOnlyHisUnitsVisitorsAndASuperAdministratorTheResidences() {
         var setup = await Residence("all");
         var otherUnit = await fixture.Db(async db => {
             var unit = db.Units.Add(new Unit { ResId = setup.Residence, OwnerEmail = "other@visitor.rms.test" }).Entity;
@@ -126,6 +131,7 @@ public class VisitorServiceTests(ServiceFixture fixture) {
 
         Assert.Equal(["Mine"], Names(await _client.GetAllVisitorsAsync(lookup, setup.User)));
         Assert.Equal(["Other", "Mine"], Names(await _client.GetAllVisitorsAsync(lookup, setup.Admin)));
+        Assert.Equal(["Other", "Mine"], Names(await _client.GetAllVisitorsAsync(lookup, await fixture.SignIn("super@all.visitor.rms.test", 1))));
     }
 
     [Fact]

@@ -64,7 +64,7 @@ public static class ComplaintOperations {
     private static async Task SaveFiles(ComplaintRequest request) {
         Directory.CreateDirectory(Directory.GetCurrentDirectory() + "/Images/");
         foreach (var doc in request.ComplaintDocs.Where(x => !string.IsNullOrEmpty(x.ImageBase64String)))
-            await File.WriteAllBytesAsync(Path.Combine(Directory.GetCurrentDirectory() + "/Images/", doc.ModifiedFileName), Convert.FromBase64String(doc.ImageBase64String));
+            await File.WriteAllBytesAsync(Path.Combine(Directory.GetCurrentDirectory() + "/Images/", Path.GetFileName(doc.ModifiedFileName)), Convert.FromBase64String(doc.ImageBase64String));
     }
 
     // The file's content as base64; empty when there is no such file.
