@@ -9,7 +9,7 @@ public partial class AnnouncementService {
     private readonly AuthConfig _authConfig;
 
     // The active residence of the domain that the caller (email) works in.
-    private Task<Residence?> GetResidenceId(string email, string domain) {
+    private Task<Residence?> GetResidence(string email, string domain) {
         return _db.Residences.AsNoTracking().FirstOrDefaultAsync(x => x.ActiveStatus && x.ResDomain == domain);
     }
 }

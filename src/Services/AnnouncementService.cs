@@ -89,7 +89,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                 await File.WriteAllBytesAsync(filePath, document.Documents.ToArray());
 
                 // Create a new AnnouncementDoc object
-                AnnouncementDocs avatar = new() {
+                AnnouncementDocs announcementDoc = new() {
                     AnnouncementId = announcement.AnnouncementId,
                     FileName = imageName,
                     UploadDate = DateTime.UtcNow,
@@ -98,7 +98,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                     Announcement = announcement,
                 };
 
-                await _db.AnnouncementDocs.AddAsync(avatar);
+                await _db.AnnouncementDocs.AddAsync(announcementDoc);
             }
         }
 
@@ -107,8 +107,6 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
         await _db.SaveChangesAsync();
 
         if (request.RequestCategory == Config.Notice) {
-            var userEmail = string.Empty;
-
             foreach (var user in request.Users) {
 
                 SendNotification sendNotification = new() {
@@ -119,8 +117,6 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                     AnnouncementCategory = Config.Notice,
                     AppUrl = ifResidenceExists.AppUrl,
                 };
-
-                userEmail = user.UserEmail;
 
                 await sendNotification.App();
             }
@@ -197,7 +193,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                 await File.WriteAllBytesAsync(filePath, document.Documents.ToArray());
 
                 // Create a new AnnouncementDoc object
-                AnnouncementDocs avatar = new() {
+                AnnouncementDocs announcementDoc = new() {
                     AnnouncementId = ifExists.AnnouncementId,
                     FileName = imageName,
                     UploadDate = DateTime.UtcNow,
@@ -206,7 +202,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                     Announcement = ifExists,
                 };
 
-                await _db.AnnouncementDocs.AddAsync(avatar);
+                await _db.AnnouncementDocs.AddAsync(announcementDoc);
             }
         }
 
@@ -379,7 +375,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
     public override async Task<AnnouncementsList> GetAllAnnouncements(ResAnnouncementLookupModel request, ServerCallContext context) {
 
-        var residence = await GetResidenceId(request.Email, request.Domain);
+        var residence = await GetResidence(request.Email, request.Domain);
 
         if (residence is null) {
             return new AnnouncementsList();

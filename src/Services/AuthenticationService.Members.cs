@@ -9,7 +9,7 @@ public partial class AuthenticationService {
     private readonly AppDbContext _db;
     private readonly AuthConfig _authConfig;
 
-    private Task<User?> GetUserEmail(string email) {
+    private Task<User?> GetUserByEmail(string email) {
         return _db.Users.Include(x => x.Residence).FirstOrDefaultAsync(x => x.Email == email);
     }
 }

@@ -24,7 +24,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
 
     public override async Task<AppAuthenticationResponse> AppUserAuthenticate(AuthenticationRequest request, ServerCallContext context) {
 
-        var user = await GetUserEmail(request.Email);
+        var user = await GetUserByEmail(request.Email);
 
         bool isLogin = false;
 
@@ -32,15 +32,15 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
         if (user is null || request.Password != user.Password) {
 
             if (user is null) {
-                var residents = await _db.Residents.FirstOrDefaultAsync(x => x.ActiveStatus && x.ResidentEmail == request.Email);
+                var resident = await _db.Residents.FirstOrDefaultAsync(x => x.ActiveStatus && x.ResidentEmail == request.Email);
 
-                if (residents is null) {
+                if (resident is null) {
                     return new AppAuthenticationResponse {
                         Response = "Invalid Credentials",
                     };
                 }
 
-                user = await GetUserEmail(residents.Email);
+                user = await GetUserByEmail(resident.Email);
 
                 if (user is null || request.Password != user.Password) {
                     return new AppAuthenticationResponse {
@@ -111,20 +111,20 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
     public override async Task<AppAuthenticationResponse> AppGuardAuthenticate(AuthenticationRequest request, ServerCallContext context) {
         bool isLogin = false;
 
-        var user = await GetUserEmail(request.Email);
+        var user = await GetUserByEmail(request.Email);
 
         if (user is null || request.Password != user.Password) {
 
             if (user is null) {
-                var residents = await _db.Residents.FirstOrDefaultAsync(x => x.ActiveStatus && x.ResidentEmail == request.Email);
+                var resident = await _db.Residents.FirstOrDefaultAsync(x => x.ActiveStatus && x.ResidentEmail == request.Email);
 
-                if (residents is null) {
+                if (resident is null) {
                     return new AppAuthenticationResponse {
                         Response = "invalid credentials",
                     };
                 }
 
-                user = await GetUserEmail(residents.Email);
+                user = await GetUserByEmail(resident.Email);
 
                 if (user is null || request.Password != user.Password) {
                     return new AppAuthenticationResponse {
@@ -193,20 +193,20 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
     public override async Task<AppAuthenticationResponse> AppWorkerAuthenticate(AuthenticationRequest request, ServerCallContext context) {
         bool isLogin = false;
 
-        var user = await GetUserEmail(request.Email);
+        var user = await GetUserByEmail(request.Email);
 
         if (user is null || request.Password != user.Password) {
 
             if (user is null) {
-                var residents = await _db.Residents.FirstOrDefaultAsync(x => x.ActiveStatus && x.ResidentEmail == request.Email);
+                var resident = await _db.Residents.FirstOrDefaultAsync(x => x.ActiveStatus && x.ResidentEmail == request.Email);
 
-                if (residents is null) {
+                if (resident is null) {
                     return new AppAuthenticationResponse {
                         Response = "invalid credentials",
                     };
                 }
 
-                user = await GetUserEmail(residents.Email);
+                user = await GetUserByEmail(resident.Email);
 
                 if (user is null || request.Password != user.Password) {
                     return new AppAuthenticationResponse {
@@ -272,7 +272,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
     }
 
     public override async Task<AuthenticationResponse> Authenticate(AuthenticationRequest request, ServerCallContext context) {
-        var user = await GetUserEmail(request.Email);
+        var user = await GetUserByEmail(request.Email);
 
         if (user is null || request.Password != user.Password || (user.Id == 3 && request.CompanyCode != user.CompanyName)) {
             return new AuthenticationResponse();
@@ -318,7 +318,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
     #region Password Forget And Reset
 
     public override async Task<ForgotPasswordResponse> ForgotPassword(ForgotPasswordRequest request, ServerCallContext context) {
-        var user = await GetUserEmail(request.Email);
+        var user = await GetUserByEmail(request.Email);
 
         if (user is null) {
             return new ForgotPasswordResponse() {
@@ -345,7 +345,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
     }
 
     public override async Task<ResetPasswordResponse> ResetPassword(ResetPasswordRequest request, ServerCallContext context) {
-        var user = await GetUserEmail(request.Email);
+        var user = await GetUserByEmail(request.Email);
 
         if (user is null) {
             return new ResetPasswordResponse {
@@ -363,7 +363,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
     #endregion
 
     public override async Task<AuthenticationResponse> RefreshToken(AuthenticationRequest request, ServerCallContext context) {
-        var user = await GetUserEmail(request.Email);
+        var user = await GetUserByEmail(request.Email);
 
         if (user is null || user.RefreshToken != request.RefreshToken) {
             return new AuthenticationResponse();
@@ -409,9 +409,9 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
             };
         }
 
-        var userdata = await _db.OtpTrackers.FirstOrDefaultAsync(x => x.ActiveStatus && ifExists.Email == x.Email);
+        var otpTracker = await _db.OtpTrackers.FirstOrDefaultAsync(x => x.ActiveStatus && ifExists.Email == x.Email);
 
-        if (userdata is null) {
+        if (otpTracker is null) {
             return new AccountActivateResponse {
                 Response = "No such user data exists",
             };
@@ -419,7 +419,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
 
         ifExists.ActiveStatus = request.Activate;
 
-        userdata.ActiveStatus = false;
+        otpTracker.ActiveStatus = false;
 
         await _db.Database.ExecuteSqlInterpolatedAsync($"EXEC UpdateUserActiveStatus {request.Id},{request.Activate}");
 

@@ -244,7 +244,7 @@ namespace RMS.GrpcService.Services
                 var base64 = await System.IO.Path.Combine(System.IO.Directory
                     .GetCurrentDirectory() + "/Images/", item.ModifiedFileName)
                     .ConvertBase64();
-                var ComplaintDocsModel = new ComplaintDocsModel
+                var complaintDocsModel = new ComplaintDocsModel
                 {
                     ComplaintDocsId = item.Id,
 
@@ -255,7 +255,7 @@ namespace RMS.GrpcService.Services
                     UnitNumber = item.Complaint.UnitNumber
 
                 };
-                return ComplaintDocsModel;
+                return complaintDocsModel;
             });
         }
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]

@@ -35,15 +35,15 @@ namespace RMS.GrpcService.Services
                 var j = 0;
                 var k = 0;
                 var l = 0;
-                var currentDate = DateTime.Now.AddMonths(-3);
+                var threeMonthsAgo = DateTime.Now.AddMonths(-3);
                 ///the window: the three months up to now
-                var threeMonthsFromNow = DateTime.Now;
+                var now = DateTime.Now;
                 var UserCount = await DB.Users.CountAsync();
                 ///Get the total Users 
                 if (UserCount > 0)
                 {
                     ///If the db result greater than 0 then go
-                    var Users = (await DB.Users.Where(x => x.CreatedDate >= currentDate && x.CreatedDate <= threeMonthsFromNow)
+                    var Users = (await DB.Users.Where(x => x.CreatedDate >= threeMonthsAgo && x.CreatedDate <= now)
                     .ToListAsync())
                     .GroupBy(x => x.CreatedDate.Month)
                     .Select(g => new { Month = g.Key, User = g })
@@ -72,7 +72,7 @@ namespace RMS.GrpcService.Services
                 if (ResCount > 0)
                 {
                     var residences = (await DB.residences
-                        .Where(x => x.CreatedDate >= currentDate && x.CreatedDate <= threeMonthsFromNow)
+                        .Where(x => x.CreatedDate >= threeMonthsAgo && x.CreatedDate <= now)
                             .ToListAsync())
                             .GroupBy(x => x.CreatedDate.Month)
                             .Select(g => new { Month = g.Key, Residences = g })

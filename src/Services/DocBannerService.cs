@@ -46,7 +46,7 @@ namespace RMS.GrpcService.Services
             }
             else
             {
-                DocBanner db = new DocBanner
+                DocBanner docBanner = new DocBanner
                 {
                     Title = request.Title,
                     ResidenceId = request.ResidenceId,
@@ -54,7 +54,7 @@ namespace RMS.GrpcService.Services
                     IsActive = request.IsActive,
                 };
 
-                var docBannerId = await _db.TbDocBanner.AddAsync(db);
+                var docBannerEntry = await _db.TbDocBanner.AddAsync(docBanner);
                 int saved = await _db.SaveChangesAsync();
                 if (saved > 0)
                 {
@@ -65,7 +65,7 @@ namespace RMS.GrpcService.Services
                             Path = item.Path,
                             Type = item.Type,
                             Name = item.Name,
-                            DocBannerID = docBannerId.Entity.ID
+                            DocBannerID = docBannerEntry.Entity.ID
                         };
                         await _db.TbDocBannerDocs.AddAsync(docBannerDocs);
                         await _db.SaveChangesAsync();

@@ -135,7 +135,7 @@ namespace RMS.GrpcService.Services
                     Result = ResultConstant.FAIL
                 };
             }
-            FacilityBooking db = new FacilityBooking
+            FacilityBooking facilityBooking = new FacilityBooking
             {
                 UserId = request.UserId,
                 ResidenceId = request.ResidenceId,
@@ -157,7 +157,7 @@ namespace RMS.GrpcService.Services
                 BookingPersonPhone = request.Admin.BookingPersonPhone,
                 BookingPersonEmail = request.Admin.BookingPersonEmail,
             };
-            var dbFacility = await _db.TbFacilityBooking.AddAsync(db);
+            var facilityBookingEntry = await _db.TbFacilityBooking.AddAsync(facilityBooking);
             var saved = await _db.SaveChangesAsync();
 
             if(saved > 0)
@@ -172,7 +172,7 @@ namespace RMS.GrpcService.Services
                     ToUser = null,
                     ResidenceID = request.ResidenceId,
                     RelatedTo = (int)NotificationTypeEnum.Facility,
-                    UniqueId = dbFacility.Entity.Id
+                    UniqueId = facilityBookingEntry.Entity.Id
                 };
                 await handler.SendNotificationToAll(notification);
                 return new FacilityBookingResponse
@@ -249,8 +249,8 @@ namespace RMS.GrpcService.Services
                 };
 
             }
-            var eqId = await _db.TbEquipmentFacility.Where(x => x.Id == request.Admin.EquipmentfacilityId && x.IsActive == true).SingleOrDefaultAsync();
-            if (eqId == null)
+            var eq = await _db.TbEquipmentFacility.Where(x => x.Id == request.Admin.EquipmentfacilityId && x.IsActive == true).SingleOrDefaultAsync();
+            if (eq == null)
             {
                 return new FacilityBookingResponse()
                 {

@@ -101,11 +101,11 @@ namespace RMS.GrpcService.Services
 
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
     public override async Task<InquiryRequest> GetInquiryById(InquiryLookupModel request, ServerCallContext context)    {
-      InquiryRequest encoded = new InquiryRequest();
+      InquiryRequest inquiryRequest = new InquiryRequest();
       Inquiry ifExists = await _db.Inquirys.FirstOrDefaultAsync(e => e.InquiryId == Guid.Parse(request.InquiryId));
       if (ifExists is not null)
       {
-        encoded = new()
+        inquiryRequest = new()
         {
           InquiryId = ifExists.InquiryId.ToString().ToUpper(),
           PropertyBeingInquiredFor = ifExists.ResidenceId.ToString().ToUpper(),
@@ -116,7 +116,7 @@ namespace RMS.GrpcService.Services
           Message = ifExists.Message
         };
       }
-      return await Task.FromResult(encoded);
+      return await Task.FromResult(inquiryRequest);
     }
 
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]

@@ -27,7 +27,7 @@ namespace RMS.GrpcService.Services
         Management ifExists = await _db.Managements.FirstOrDefaultAsync(e => e.EmailAddress == request.EmailAddress);
         if (ifExists is null)
         {
-          Management obj = new()
+          Management management = new()
           {
             FirstName = request.FirstName,
             LastName = request.LastName,
@@ -36,7 +36,7 @@ namespace RMS.GrpcService.Services
             MobileNumber = request.MobileNumber,
             CreatedBy = Guid.Parse(request.CreatedBy)
           };
-          _ = _db.Managements.Add(obj);
+          _ = _db.Managements.Add(management);
           _ = await _db.SaveChangesAsync();
           foreach (ManagementDocModel doc in request.ManagementDoc)
           {
@@ -45,7 +45,7 @@ namespace RMS.GrpcService.Services
               ManageDocContent = doc.DocContent,
               ManageDocName = doc.DocName,
               ManageDocType = doc.DocType,
-              ManagementId = obj.ManagementId
+              ManagementId = management.ManagementId
             };
             _db.ManagementDocs.Add(manageDoc);
             _ = await _db.SaveChangesAsync();
@@ -83,10 +83,10 @@ namespace RMS.GrpcService.Services
           ifExists!.EmailAddress = request.EmailAddress;
           ifExists!.MobileNumber = request.MobileNumber;
           _ = await _db.SaveChangesAsync();
-          List<ManagementDoc> query = await _db.ManagementDocs.Where(e => e.ManagementId == ifExists.ManagementId).ToListAsync();
-          if (query.Count > 0)
+          List<ManagementDoc> oldDocs = await _db.ManagementDocs.Where(e => e.ManagementId == ifExists.ManagementId).ToListAsync();
+          if (oldDocs.Count > 0)
           {
-            _db.ManagementDocs.RemoveRange(query);
+            _db.ManagementDocs.RemoveRange(oldDocs);
             _ = await _db.SaveChangesAsync();
           }
           foreach (ManagementDocModel manageDoc in request.ManagementDoc)

@@ -20,7 +20,7 @@ public partial class PanicService : RpcPanic.RpcPanicBase
     [Authorize(Roles = nameof(RoleTypes.SuperAdministrator) + "," + nameof(RoleTypes.Administrator) + "," + nameof(RoleTypes.ManagementAdmin) + "," + nameof(RoleTypes.User))]
     public async override Task<PanicResponse> InsertPanic(PanicRequest request, ServerCallContext context)
     {
-        Panic Panic = new()
+        Panic panic = new()
         {
             PanicType = (PanicTypes)request.PanicType,
             CreationDate = request.CreationDate.ToDateTime(),
@@ -29,7 +29,7 @@ public partial class PanicService : RpcPanic.RpcPanicBase
         };
 
         var residence = (await Residence.GetById(request.ResId, Db)) ?? throw new RpcException(new Status(StatusCode.NotFound, GlobalStaticConstants.RESIDENCE_NOT_FOUND));
-        int id = await Panic.Insert(Db);
+        int id = await panic.Insert(Db);
 
         var installBy = await Db.Installs.Where(s => s.ResId == request.ResId).Select(i => i.UserId).FirstOrDefaultAsync();
 

@@ -249,8 +249,8 @@ public partial class ResidenceService : RpcResidence.RpcResidenceBase
         };
 
         //management documents
-        var resMganagementDocs = await Db.Documents.Where(i => i.ManagementId == residence.ManagementId).ToListAsync();
-        foreach (var item in resMganagementDocs)
+        var resManagementDocs = await Db.Documents.Where(i => i.ManagementId == residence.ManagementId).ToListAsync();
+        foreach (var item in resManagementDocs)
         {
             resRequest.Management.Documents.Add(new ManagementDocModel
             {
@@ -315,14 +315,14 @@ public partial class ResidenceService : RpcResidence.RpcResidenceBase
     public async override Task<ResidenceDocModel> GetResidenceDocById(ResidenceDocLookUpModel request, ServerCallContext context)
     {
         var resDoc = await ResidenceDoc.GetById(request.ResId, Db) ?? throw new RpcException(new Status(StatusCode.NotFound, GlobalStaticConstants.RESIDENCE_NOT_FOUND));
-        ResidenceDocModel resIdoc = new()
+        ResidenceDocModel resDocModel = new()
         {
             Id = resDoc.Id,
             Name = resDoc.Name,
             FileId = resDoc.FileId,
             ResId = resDoc.ResId
         };
-        return resIdoc;
+        return resDocModel;
     }
 
     [Authorize(Roles = nameof(RoleTypes.SuperAdministrator) + "," + nameof(RoleTypes.Administrator) + "," + nameof(RoleTypes.ManagementAdmin))]

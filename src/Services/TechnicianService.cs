@@ -330,22 +330,22 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]
         public override async Task<TechnicianResponse> UpdateTechnician(TechnicianRequest request, ServerCallContext context)
         {
-            var serverCallContext = context.GetHttpContext();
-            var authenticate = await serverCallContext.AuthenticateAsync(CookieAuthenticationDefaults.AuthenticationScheme);
+            var httpContext = context.GetHttpContext();
+            var authenticate = await httpContext.AuthenticateAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             List<Claim> claims = authenticate.Principal.Claims.ToList();
 
             var user = await _db.Users.Where(x => x.Id.ToString() == claims[0].Value).FirstOrDefaultAsync();
             var management = await _db.Managements.Where(x => x.AccountId == user.Id).FirstOrDefaultAsync();
-            var saveResult = await _db.Technicians.Where(x => x.AccountId == request.AccountId && (_authConfig.UserRole != "User" || x.AccountId == user.Id)).FirstOrDefaultAsync();
-            if (saveResult == null)
+            var technician = await _db.Technicians.Where(x => x.AccountId == request.AccountId && (_authConfig.UserRole != "User" || x.AccountId == user.Id)).FirstOrDefaultAsync();
+            if (technician == null)
             {
                 return new TechnicianResponse { ErrorDetails = "Invalid account id." };
             }
 
-            var foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: user, executionType: ExecutionType.Update, returnUserId: saveResult.AccountId);
+            var foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: user, executionType: ExecutionType.Update, returnUserId: technician.AccountId);
             if (request.Documents.Count > 0)
             {
-                var checkAll = await _db.TechnicianDocs.Where(x => x.AccountId == saveResult.AccountId).ToListAsync();
+                var checkAll = await _db.TechnicianDocs.Where(x => x.AccountId == technician.AccountId).ToListAsync();
 
                 foreach (var remove in checkAll)
                 {
@@ -358,7 +358,7 @@ namespace RMS.GrpcService.Services
                 {
                     var data = new TechnicianDocs
                     {
-                        AccountId = saveResult.AccountId,
+                        AccountId = technician.AccountId,
                         Name = document.Name,
                         Extension = document.Extension,
                         Image = Convert.FromBase64String(document.Image),
@@ -371,7 +371,7 @@ namespace RMS.GrpcService.Services
             }
             else
             {
-                var checkAll = await _db.TechnicianDocs.Where(x => x.AccountId == saveResult.AccountId).ToListAsync();
+                var checkAll = await _db.TechnicianDocs.Where(x => x.AccountId == technician.AccountId).ToListAsync();
 
                 foreach (var remove in checkAll)
                 {

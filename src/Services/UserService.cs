@@ -27,8 +27,8 @@ public class UserService : RpcUser.RpcUserBase
     {
         User? ifExists = await Db.Users.FirstOrDefaultAsync(x => x.UserId == request.UserId && (Auth.UserRole != "User" || x.Id == Auth.UserId));
         if (ifExists == null) throw new NotFoundException($"User with id {request.UserId} is not found");
-        User toInsert = request.Adapt<User>();
-        Db.Entry(ifExists).CurrentValues.SetValues(toInsert);
+        User toUpdate = request.Adapt<User>();
+        Db.Entry(ifExists).CurrentValues.SetValues(toUpdate);
         Residence residenceIfExists = await Db.Residences.FindAsync(request.UserResidence?.Adapt<Residence>().ResidenceId);
         if (residenceIfExists != null) Db.Entry(residenceIfExists).CurrentValues.SetValues(request.UserResidence.Adapt<Residence>());
         int affectedRows = await Db.SaveChangesAsync();
@@ -37,7 +37,7 @@ public class UserService : RpcUser.RpcUserBase
             Status = affectedRows > 0 ? RpcStatusEnum.Ok : RpcStatusEnum.Fail,
             Message = affectedRows > 0 ? $"User with ID {ifExists.Id} is successfully updated" : $"User with ID {ifExists.Id} is not successfully updated"
         };
-        return new() { Response = response, User = affectedRows > 0 ? toInsert.Adapt<UserRequest>() : new UserRequest() };
+        return new() { Response = response, User = affectedRows > 0 ? toUpdate.Adapt<UserRequest>() : new UserRequest() };
     }
 
     [Authorize(AuthenticationSchemes = "Bearer")]
