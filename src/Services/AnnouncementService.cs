@@ -247,13 +247,13 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
             AdminMessage = ifExists.AdminMessage!,
             AnnouncementType = ifExists.AnnouncementType,
             FeedbackMessage = ifExists.FeedbackMessage!,
-            AdminReadTime = ifExists.AdminReadTime.ToString()!,
+            AdminReadTime = ifExists.AdminReadTime.ToString(),
             MarkReadByAdmin = ifExists.MarkReadByAdmin,
             RequestCategory = ifExists.RequestCategory,
             ResId = ifExists.ResId,
-            EventDate = ifExists.EventDate.ToString()!,
-            StartTime = ifExists.StartTime.ToString()!,
-            EndTime = ifExists.EndTime.ToString()!,
+            EventDate = ifExists.EventDate.ToString(),
+            StartTime = ifExists.StartTime.ToString(),
+            EndTime = ifExists.EndTime.ToString(),
             ApproveStatus = ifExists.ApproveStatus,
         };
     }
@@ -276,7 +276,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                 AnnouncementTitle = item.AnnouncementTitle!,
                 AdminMessage = item.AdminMessage!,
                 FeedbackMessage = item.FeedbackMessage!,
-                AdminReadTime = item.AdminReadTime.ToString()!,
+                AdminReadTime = item.AdminReadTime.ToString(),
                 AnnouncementType = item.AnnouncementType,
                 MarkReadByAdmin = item.MarkReadByAdmin,
                 RequestCategory = item.RequestCategory,
@@ -320,13 +320,13 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                 AnnouncementTitle = item.AnnouncementTitle!,
                 AdminMessage = item.AdminMessage!,
                 FeedbackMessage = item.FeedbackMessage!,
-                AdminReadTime = item.AdminReadTime.ToString()!,
+                AdminReadTime = item.AdminReadTime.ToString(),
                 AnnouncementType = item.AnnouncementType,
                 MarkReadByAdmin = item.MarkReadByAdmin,
                 RequestCategory = item.RequestCategory,
-                EventDate = item.EventDate.ToString()!,
-                StartTime = item.StartTime.ToString()!,
-                EndTime = item.EndTime.ToString()!,
+                EventDate = item.EventDate.ToString(),
+                StartTime = item.StartTime.ToString(),
+                EndTime = item.EndTime.ToString(),
                 ResId = item.ResId,
                 ApproveStatus = item.ApproveStatus,
             };
@@ -389,7 +389,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
 
 
 
-        var announcements = await _db.Announcements.Where(x => x.ActiveStatus && x.ResId == residence!.ResId &&
+        var announcements = await _db.Announcements.Where(x => x.ActiveStatus && x.ResId == residence.ResId &&
                                                                x.Readstatus == state).OrderByDescending(x => x.AnnouncementId).ToListAsync();
 
 
@@ -408,13 +408,13 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase {
                 AnnouncementTitle = item.AnnouncementTitle!,
                 AdminMessage = item.AdminMessage!,
                 FeedbackMessage = item.FeedbackMessage!,
-                AdminReadTime = item.AdminReadTime.ToString()!,
+                AdminReadTime = item.AdminReadTime.ToString(),
                 AnnouncementType = item.AnnouncementType,
                 MarkReadByAdmin = item.MarkReadByAdmin,
                 RequestCategory = item.RequestCategory,
-                EventDate = item.EventDate.ToString()!,
-                StartTime = item.StartTime.ToString()!,
-                EndTime = item.EndTime.ToString()!,
+                EventDate = item.EventDate.ToString(),
+                StartTime = item.StartTime.ToString(),
+                EndTime = item.EndTime.ToString(),
                 ResId = item.ResId,
                 ApproveStatus = item.ApproveStatus,
             };

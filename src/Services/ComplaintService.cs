@@ -357,11 +357,11 @@ namespace RMS.GrpcService.Services
                         }
                         list.Add(model);
                     }
-                    var unitNumberLength = int.Parse(residence.UnitNumber.Length.ToString());
+                    var unitNumberLength = residence.UnitNumber.Length;
                     
                     foreach (var item in list)
                     {
-                        var complaintUnitNumberLength = int.Parse(item.UnitNumber.Length.ToString());
+                        var complaintUnitNumberLength = item.UnitNumber.Length;
                         switch (complaintUnitNumberLength - unitNumberLength)
                         {
                             case 2:
@@ -474,10 +474,10 @@ namespace RMS.GrpcService.Services
                         }
                         list.Add(model);
                     }
-                    var unitNumberLength = int.Parse(residence.UnitNumber.Length.ToString());
+                    var unitNumberLength = residence.UnitNumber.Length;
                     foreach (var item in list)
                     {
-                        var complaintUnitNumberLength = int.Parse(item.UnitNumber.Length.ToString());
+                        var complaintUnitNumberLength = item.UnitNumber.Length;
                         switch (complaintUnitNumberLength - unitNumberLength)
                         {
                             case 2:

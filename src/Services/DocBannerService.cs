@@ -233,7 +233,7 @@ namespace RMS.GrpcService.Services
                 {
                     Id = item.ID,
                     ResidenceId = item.ResidenceId,
-                    Title = item.Title.ToString(),
+                    Title = item.Title,
                     IsActive = item.IsActive,
 
                 });

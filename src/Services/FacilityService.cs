@@ -34,22 +34,22 @@ namespace RMS.GrpcService.Services
           };
           _db.Facilities.Add(facility);
           await _db.SaveChangesAsync();
-          return await Task.FromResult(new FacilityResponse
+          return new FacilityResponse
           {
             ResponseMessage = $"Successfully added {request.FacilityName}"
-          });
+          };
         }
-        return await Task.FromResult(new FacilityResponse
+        return new FacilityResponse
         {
           ResponseMessage = $"{request.FacilityName} already exists"
-        });
+        };
       }
       catch (Exception e)
       {
-        return await Task.FromResult(new FacilityResponse
+        return new FacilityResponse
         {
           ResponseMessage = e.Message
-        });
+        };
       }
     }
 
@@ -66,22 +66,22 @@ namespace RMS.GrpcService.Services
           existing.CreatedBy = Guid.Parse(request.CreatedBy);
           existing.DateCreated = DateTime.Now;
           await _db.SaveChangesAsync();
-          return await Task.FromResult(new FacilityResponse
+          return new FacilityResponse
           {
             ResponseMessage = $"Found {existing.FacilityName}"
-          });
+          };
         }
-        return await Task.FromResult(new FacilityResponse
+        return new FacilityResponse
         {
           ResponseMessage = $"Facility Not Found"
-        });
+        };
       }
       catch (Exception e)
       {
-        return await Task.FromResult(new FacilityResponse
+        return new FacilityResponse
         {
           ResponseMessage = e.Message
-        });
+        };
       }
     }
 
@@ -100,7 +100,7 @@ namespace RMS.GrpcService.Services
           CreatedBy = ""
         };
       }
-      return await Task.FromResult(facility);
+      return facility;
     }
 
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]
@@ -112,9 +112,9 @@ namespace RMS.GrpcService.Services
                         LEFT JOIN ResidenceFacility ON Facility.FacilityId = ResidenceFacility.FacilityId
                         WHERE ResidenceFacility.ResidenceId = {0}";
       List<RMS.Utility.Models.ResidenceFacility> ifExist = await _db.ResidenceFacilities.FromSqlRaw(query, Guid.Parse(request.ResidenceId)).ToListAsync();
-      if (ifExist!.Any())
+      if (ifExist.Any())
       {
-        foreach (RMS.Utility.Models.ResidenceFacility item in ifExist!)
+        foreach (RMS.Utility.Models.ResidenceFacility item in ifExist)
         {
           facilities.Add(new FacilityRequest()
           {
@@ -125,7 +125,7 @@ namespace RMS.GrpcService.Services
         }
         lists.FacilitiesList_.Add(facilities);
       }
-      return await Task.FromResult(lists);
+      return lists;
     }
 
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -147,7 +147,7 @@ namespace RMS.GrpcService.Services
         }
         lists.FacilitiesList_.Add(facilities);
       }
-      return await Task.FromResult(lists);
+      return lists;
     }
 
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -157,34 +157,34 @@ namespace RMS.GrpcService.Services
         Facility ifExists = await _db.Facilities.FirstOrDefaultAsync(e => e.FacilityId == Guid.Parse(request.FacilityId));
         if (ifExists is null)
         {
-          return await Task.FromResult(new FacilityResponse
+          return new FacilityResponse
           {
             ResponseMessage = "Not found"
-          });
+          };
         }
-        _db.Facilities.Remove(ifExists!);
+        _db.Facilities.Remove(ifExists);
         int result = await _db.SaveChangesAsync();
         if (result > -1)
         {
-          return await Task.FromResult(new FacilityResponse
+          return new FacilityResponse
           {
             ResponseMessage = "Successfully removed"
-          });
+          };
         }
         else
         {
-          return await Task.FromResult(new FacilityResponse
+          return new FacilityResponse
           {
             ResponseMessage = "No item removed"
-          });
+          };
         }
       }
       catch (Exception e)
       {
-        return await Task.FromResult(new FacilityResponse
+        return new FacilityResponse
         {
           ResponseMessage = e.Message
-        });
+        };
       }
     }
   }

@@ -42,23 +42,23 @@ namespace RMS.GrpcService.Services
           int result = await _db.SaveChangesAsync();
           if (result > -1)
           {
-            return await Task.FromResult(new InquiryResponse
+            return new InquiryResponse
             {
               ResponseMessage = $"Successfully added {request.PropertyBeingInquiredFor}"
-            });
+            };
           }
         }
-        return await Task.FromResult(new InquiryResponse
+        return new InquiryResponse
         {
           ResponseMessage = "No property information was given"
-        });
+        };
       }
       catch (Exception e)
       {
-        return await Task.FromResult(new InquiryResponse
+        return new InquiryResponse
         {
           ResponseMessage = e.Message
-        });
+        };
       }
     }
 
@@ -79,23 +79,23 @@ namespace RMS.GrpcService.Services
           int result = await _db.SaveChangesAsync();
           if (result > -1)
           {
-            return await Task.FromResult(new InquiryResponse
+            return new InquiryResponse
             {
               ResponseMessage = $"Successfully updated {request.PropertyBeingInquiredFor}"
-            });
+            };
           }
         }
-        return await Task.FromResult(new InquiryResponse
+        return new InquiryResponse
         {
           ResponseMessage = "Inquiry not found"
-        });
+        };
       }
       catch (Exception e)
       {
-        return await Task.FromResult(new InquiryResponse
+        return new InquiryResponse
         {
           ResponseMessage = e.Message
-        });
+        };
       }
     }
 
@@ -116,7 +116,7 @@ namespace RMS.GrpcService.Services
           Message = ifExists.Message
         };
       }
-      return await Task.FromResult(inquiryRequest);
+      return inquiryRequest;
     }
 
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]
@@ -129,7 +129,7 @@ namespace RMS.GrpcService.Services
         if (residence is not null)
         {
           List<RMS.Utility.Models.Inquiry.Inquiry> ifExist = await _db.Inquirys.Where(e => e.ResidenceId == residence.ResidenceId).ToListAsync();
-          foreach (var item in ifExist!)
+          foreach (var item in ifExist)
           {
             lookUps.Add(new InquiryRequest()
             {
@@ -145,7 +145,7 @@ namespace RMS.GrpcService.Services
           lists.InquirysList_.Add(lookUps);
         }
       }
-      return await Task.FromResult(lists);
+      return lists;
     }
 
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -157,39 +157,39 @@ namespace RMS.GrpcService.Services
           RMS.Utility.Models.Inquiry.Inquiry ifExists = await _db.Inquirys.FirstOrDefaultAsync(e => e.InquiryId == Guid.Parse(request.InquiryId));
           if (ifExists is null)
           {
-            return await Task.FromResult(new InquiryResponse
+            return new InquiryResponse
             {
               ResponseMessage = "Inquiry not found"
-            });
+            };
           }
-          _db.Inquirys.Remove(ifExists!);
+          _db.Inquirys.Remove(ifExists);
           int result = await _db.SaveChangesAsync();
           if (result > -1)
           {
-            return await Task.FromResult(new InquiryResponse
+            return new InquiryResponse
             {
               ResponseMessage = "Successfully removed"
-            });
+            };
           }
           else
           {
-            return await Task.FromResult(new InquiryResponse
+            return new InquiryResponse
             {
               ResponseMessage = "No item removed"
-            });
+            };
           }
         }
-        return await Task.FromResult(new InquiryResponse
+        return new InquiryResponse
         {
           ResponseMessage = "No information was given for deletion"
-        });
+        };
       }
       catch (Exception e)
       {
-        return await Task.FromResult(new InquiryResponse
+        return new InquiryResponse
         {
           ResponseMessage = e.Message
-        });
+        };
       }
     }
   }

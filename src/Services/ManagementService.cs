@@ -50,22 +50,22 @@ namespace RMS.GrpcService.Services
             _db.ManagementDocs.Add(manageDoc);
             _ = await _db.SaveChangesAsync();
           }
-          return await Task.FromResult(new ManagementResponse
+          return new ManagementResponse
           {
             ResponseMessage = $"Successfully added {request.FirstName} {request.LastName}"
-          });
+          };
         }
-        return await Task.FromResult(new ManagementResponse
+        return new ManagementResponse
         {
           ResponseMessage = $"{request.FirstName} {request.LastName} not added"
-        });
+        };
       }
       catch (Exception e)
       {
-        return await Task.FromResult(new ManagementResponse
+        return new ManagementResponse
         {
           ResponseMessage = e.Message
-        });
+        };
       }
     }
 
@@ -77,11 +77,11 @@ namespace RMS.GrpcService.Services
         Management ifExists = await _db.Managements.FirstOrDefaultAsync(e => e.ManagementId == Guid.Parse(request.ManageId));
         if (ifExists is not null)
         {
-          ifExists!.FirstName = request.FirstName;
-          ifExists!.LastName = request.LastName;
-          ifExists!.DateCreated = DateTime.Now;
-          ifExists!.EmailAddress = request.EmailAddress;
-          ifExists!.MobileNumber = request.MobileNumber;
+          ifExists.FirstName = request.FirstName;
+          ifExists.LastName = request.LastName;
+          ifExists.DateCreated = DateTime.Now;
+          ifExists.EmailAddress = request.EmailAddress;
+          ifExists.MobileNumber = request.MobileNumber;
           _ = await _db.SaveChangesAsync();
           List<ManagementDoc> oldDocs = await _db.ManagementDocs.Where(e => e.ManagementId == ifExists.ManagementId).ToListAsync();
           if (oldDocs.Count > 0)
@@ -101,22 +101,22 @@ namespace RMS.GrpcService.Services
             _ = _db.ManagementDocs.Add(doc);
             _ = await _db.SaveChangesAsync();
           }
-          return await Task.FromResult(new ManagementResponse
+          return new ManagementResponse
           {
             ResponseMessage = $"Successfully update {request.FirstName} {request.LastName}"
-          });
+          };
         }
-        return await Task.FromResult(new ManagementResponse
+        return new ManagementResponse
         {
           ResponseMessage = $"{request.FirstName} {request.LastName} not found"
-        });
+        };
       }
       catch (Exception e)
       {
-        return await Task.FromResult(new ManagementResponse
+        return new ManagementResponse
         {
           ResponseMessage = e.Message
-        });
+        };
       }
     }
 
@@ -133,10 +133,10 @@ namespace RMS.GrpcService.Services
           LastName = ifExists.LastName,
           EmailAddress = ifExists.EmailAddress,
           MobileNumber = ifExists.MobileNumber,
-          DateCreated = $"{ifExists!.DateCreated:F}"
+          DateCreated = $"{ifExists.DateCreated:F}"
         };
       }
-      return await Task.FromResult(lookupManagementModel);
+      return lookupManagementModel;
     }
 
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -147,7 +147,7 @@ namespace RMS.GrpcService.Services
       List<Management> ifExist = await _db.Managements.Where(e => !string.IsNullOrEmpty(e.FirstName)).ToListAsync();
       if (ifExist.Any())
       {
-        foreach (var item in ifExist!)
+        foreach (var item in ifExist)
         {
           lookUps.Add(new ManagementRequest()
           {
@@ -161,7 +161,7 @@ namespace RMS.GrpcService.Services
         }
         managementsList.ManagementsList_.Add(lookUps);
       }
-      return await Task.FromResult(managementsList);
+      return managementsList;
     }
 
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -179,7 +179,7 @@ namespace RMS.GrpcService.Services
           DocContent = ifExists.ManageDocContent!
         };
       }
-      return await Task.FromResult(docModel);
+      return docModel;
     }
 
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -189,10 +189,10 @@ namespace RMS.GrpcService.Services
         Management ifExists = await _db.Managements.FirstOrDefaultAsync(e => e.ManagementId == Guid.Parse(request.ManagementId));
         if (ifExists is null)
         {
-          return await Task.FromResult(new ManagementResponse
+          return new ManagementResponse
           {
             ResponseMessage = "Not found"
-          });
+          };
         }
         List<ManagementDoc> ifExistmanageDoc = await _db.ManagementDocs.Where(e => e.ManagementId == ifExists.ManagementId).ToListAsync();
         if (ifExistmanageDoc.Count > 0)
@@ -200,29 +200,29 @@ namespace RMS.GrpcService.Services
           _db.ManagementDocs.RemoveRange(ifExistmanageDoc);
           _ = await _db.SaveChangesAsync();
         }
-        _ = _db.Managements.Remove(ifExists!);
+        _ = _db.Managements.Remove(ifExists);
         int result = await _db.SaveChangesAsync();
         if (result > -1)
         {
-          return await Task.FromResult(new ManagementResponse
+          return new ManagementResponse
           {
             ResponseMessage = "Successfully removed"
-          });
+          };
         }
         else
         {
-          return await Task.FromResult(new ManagementResponse
+          return new ManagementResponse
           {
             ResponseMessage = "No item removed"
-          });
+          };
         }
       }
       catch (Exception e)
       {
-        return await Task.FromResult(new ManagementResponse
+        return new ManagementResponse
         {
           ResponseMessage = e.Message
-        });
+        };
       }
     }
   }

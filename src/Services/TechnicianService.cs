@@ -31,10 +31,10 @@ namespace RMS.GrpcService.Services
             var ifExists = await _db.Technicians.Where(x => x.Email.Equals(request.Email.ToLower()) && x.Status.Equals(TaskInfo.Pending)).FirstOrDefaultAsync();
             if (ifExists == null)
             {
-                return await Task.FromResult(new TechnicianResponse
+                return new TechnicianResponse
                 {
                     ErrorDetails = "Provided email address is either deactivated or does not exists"
-                });
+                };
             }
 
             var trimmed = request.Status.Trim();
@@ -52,10 +52,10 @@ namespace RMS.GrpcService.Services
                     Subject = "Your Technician's request has been approved."
                 };
                 var sendNotification = notification.MailNotification();
-                return await Task.FromResult(new TechnicianResponse
+                return new TechnicianResponse
                 {
                     SuccessDetails = "Technician's request has been approved. He may now login to his account."
-                });
+                };
             }
             else if (trimmed == TaskInfo.Cancelled)
             {
@@ -69,16 +69,16 @@ namespace RMS.GrpcService.Services
 
                 _db.Technicians.RemoveRange(ifExists);
                 await _db.SaveChangesAsync();
-                return await Task.FromResult(new TechnicianResponse
+                return new TechnicianResponse
                 {
                     SuccessDetails = "Technician's request has been cancelled. He may contact our technical support to learn more."
-                });
+                };
             }
 
-            return await Task.FromResult(new TechnicianResponse
+            return new TechnicianResponse
             {
                 ErrorDetails = "Invalid key."
-            });
+            };
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
@@ -149,7 +149,7 @@ namespace RMS.GrpcService.Services
             }
             result.TechnicianList.AddRange(details);
 
-            return await Task.FromResult(result);
+            return result;
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
@@ -221,7 +221,7 @@ namespace RMS.GrpcService.Services
 
             result.TechnicianList.AddRange(details);
 
-            return await Task.FromResult(result);
+            return result;
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
@@ -278,7 +278,7 @@ namespace RMS.GrpcService.Services
 
             result.TechnicianList.AddRange(details);
 
-            return await Task.FromResult(result);
+            return result;
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -321,10 +321,10 @@ namespace RMS.GrpcService.Services
             }
 
             await _db.SaveChangesAsync();
-            return await Task.FromResult(new TechnicianResponse
+            return new TechnicianResponse
             {
                 TechnicianID = foreignKey
-            });
+            };
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]
@@ -381,10 +381,10 @@ namespace RMS.GrpcService.Services
                 await _db.SaveChangesAsync();
             }
 
-            return await Task.FromResult(new TechnicianResponse
+            return new TechnicianResponse
             {
                 TechnicianID = foreignKey
-            });
+            };
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -393,13 +393,13 @@ namespace RMS.GrpcService.Services
             var ifExists = await _db.TechnicianDocs.Where(x => x.AccountId == request.AccountId && x.Name == request.Name).FirstOrDefaultAsync()
                 ?? throw new NotFoundException($"Document {request.Name} of account {request.AccountId} is not found");
 
-            return await Task.FromResult(new TechnicianDocsModel
+            return new TechnicianDocsModel
             {
                 AccountId = ifExists.AccountId,
                 Name = ifExists.Name,
                 Extension = ifExists.Extension,
                 Image = Convert.ToBase64String(ifExists.Image)
-            });
+            };
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -463,7 +463,7 @@ namespace RMS.GrpcService.Services
                 tmpRequest.Documents.Add(documents);
             }
 
-            return await Task.FromResult(tmpRequest);
+            return tmpRequest;
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -535,7 +535,7 @@ namespace RMS.GrpcService.Services
 
             result.TechnicianList.AddRange(details);
 
-            return await Task.FromResult(result);
+            return result;
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -638,7 +638,7 @@ namespace RMS.GrpcService.Services
 
             result.TechnicianList.AddRange(details);
 
-            return await Task.FromResult(result);
+            return result;
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -661,10 +661,10 @@ namespace RMS.GrpcService.Services
             _db.Technicians.Remove(ifExists);
             await _db.SaveChangesAsync();
 
-            return await Task.FromResult(new TechnicianResponse
+            return new TechnicianResponse
             {
                 SuccessDetails = "Technician removed successfully."
-            });
+            };
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
@@ -674,20 +674,20 @@ namespace RMS.GrpcService.Services
 
             if (ifExists == null)
             {
-                return await Task.FromResult(new TechnicianResponse
+                return new TechnicianResponse
                 {
                     ErrorDetails = "Document not found."
-                });
+                };
             }
 
             _db.TechnicianDocs.Remove(ifExists);
 
             await _db.SaveChangesAsync();
 
-            return await Task.FromResult(new TechnicianResponse
+            return new TechnicianResponse
             {
                 SuccessDetails = "Document removed successfully."
-            });
+            };
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
