@@ -11,7 +11,6 @@ using RMS.Utility.Helpers;
 using RMS.Utility.Models;
 using RMS.Utility.Models.Entities;
 using Path = System.IO.Path;
-using Skia = SkiaSharp;
 
 namespace RMS.GrpcService.Services;
 
