@@ -31,7 +31,6 @@ public class AppDbContext : DbContext {
     public DbSet<Announcement> Announcements { get; set; }
     public DbSet<AnnouncementDocs> AnnouncementDocs { get; set; }
     public DbSet<Noticeboard> Noticeboards { get; set; }
-    public DbSet<Residence> residences => Set<Residence>();
     public DbSet<CommiteeMember> commitees { get; set; }
     public DbSet<Inquiry> Inquirys { get; set; }
     public DbSet<Panic> Panics { get; set; }

@@ -77,7 +77,7 @@ namespace RMS.GrpcService.Services
         {
             return await Task.Run(async () =>
             {
-                var residence = await DB.residences.FirstOrDefaultAsync(x => x.UnitNumber == request.UnitNumber);
+                var residence = await DB.Residences.FirstOrDefaultAsync(x => x.UnitNumber == request.UnitNumber);
                 if (residence != null)
                 {
 

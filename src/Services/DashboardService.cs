@@ -68,10 +68,10 @@ namespace RMS.GrpcService.Services
 
                 }
                 ////Same as user 
-                var ResCount = await DB.residences.CountAsync();
+                var ResCount = await DB.Residences.CountAsync();
                 if (ResCount > 0)
                 {
-                    var residences = (await DB.residences
+                    var residences = (await DB.Residences
                         .Where(x => x.CreatedDate >= threeMonthsAgo && x.CreatedDate <= now)
                             .ToListAsync())
                             .GroupBy(x => x.CreatedDate.Month)

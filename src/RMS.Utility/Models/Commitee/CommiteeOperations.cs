@@ -32,7 +32,7 @@ public static class CommiteeOperations {
 
     // The member's residence is the one that holds the unit number.
     private static async Task<bool> Fill(CommiteeMember member, CommiteeRequest request, AppDbContext db) {
-        var residence = await db.residences.FirstOrDefaultAsync(x => x.UnitNumber == request.Unit);
+        var residence = await db.Residences.FirstOrDefaultAsync(x => x.UnitNumber == request.Unit);
         if (residence == null)
             return false;
         member.code = residence.DBIdentifier;
