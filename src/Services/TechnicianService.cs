@@ -284,34 +284,34 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
         public override async Task<TechnicianResponse> InsertTechnician(TechnicianRequest request, ServerCallContext context)
         {
-            var serverCallContext = context.GetHttpContext();
-            var authenticate = await serverCallContext.AuthenticateAsync(CookieAuthenticationDefaults.AuthenticationScheme);
+            var httpContext = context.GetHttpContext();
+            var authenticate = await httpContext.AuthenticateAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             List<Claim> claims = authenticate.Principal.Claims.ToList();
 
             var user = await _db.Users.Where(x => x.Id.ToString() == claims[0].Value).FirstOrDefaultAsync();
             var management = await _db.Managements.Where(x => x.AccountId == user.Id).FirstOrDefaultAsync();
-            var saveResult = await _db.Technicians.Where(x => x.Email == request.Email).FirstOrDefaultAsync();
+            var technician = await _db.Technicians.Where(x => x.Email == request.Email).FirstOrDefaultAsync();
             int foreignKey;
             if (user.Role == "Management")
             {
-                foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: management, executionType: ExecutionType.Insert, returnUserId: saveResult?.AccountId ?? 0);
+                foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: management, executionType: ExecutionType.Insert, returnUserId: technician?.AccountId ?? 0);
             }
             else
             {
-                foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: user, executionType: ExecutionType.Insert, returnUserId: saveResult?.AccountId ?? 0);
+                foreignKey = await SaveTechnicianAsync(db: _db, request: request, requestedBy: user, executionType: ExecutionType.Insert, returnUserId: technician?.AccountId ?? 0);
             }
-            saveResult = await _db.Technicians.FindAsync(foreignKey);
+            technician = await _db.Technicians.FindAsync(foreignKey);
 
 
             using var dbCtx = _db;
-            dbCtx.TechnicianDocs.RemoveRange(dbCtx.TechnicianDocs.Where(x => x.AccountId == saveResult.AccountId));
+            dbCtx.TechnicianDocs.RemoveRange(dbCtx.TechnicianDocs.Where(x => x.AccountId == technician.AccountId));
             await dbCtx.SaveChangesAsync();
 
             foreach (var document in request.Documents)
             {
                 var doc = new TechnicianDocs
                 {
-                    AccountId = saveResult.AccountId,
+                    AccountId = technician.AccountId,
                     Name = document.Name,
                     Extension = document.Extension,
                     Image = Convert.FromBase64String(document.Image),
