@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.HelperSettings;
 using RMS.Utility.Models;
 using RMS.Utility.Models.Entities;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -18,7 +19,7 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
             await db.SaveChangesAsync();
             return r;
         });
-        return (residence, await fixture.SignIn($"admin@{domain}", 2));
+        return (residence, await fixture.SignIn($"admin@{domain}", RoleTypes.Administrator));
     }
 
     private static AnnouncementRequest Announcement(string domain, string category = Config.Announcement) => new() {
@@ -72,7 +73,7 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task InsertAnnouncement_NeedsTokenOfAnAdministrator() {
-        var user = await fixture.SignIn("resident@token.rms.test", 5);
+        var user = await fixture.SignIn("resident@token.rms.test", RoleTypes.User);
 
         var refused = await Assert.ThrowsAsync<RpcException>(() => _client.InsertAnnouncementAsync(Announcement("token.rms.test")).ResponseAsync);
         var denied = await Assert.ThrowsAsync<RpcException>(() => _client.InsertAnnouncementAsync(Announcement("token.rms.test"), user).ResponseAsync);
@@ -90,7 +91,7 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
             RemoveDocsId = { oldDoc.AttachmentId }, Documents = { new AnnouncementDocument { FileType = ".pdf", Documents = ByteString.CopyFromUtf8("new") } },
         };
 
-        Assert.Equal(Config.Success, (await _client.UpdateAnnouncementAsync(request, await fixture.SignIn("admin2@update.rms.test", 3))).Response);
+        Assert.Equal(Config.Success, (await _client.UpdateAnnouncementAsync(request, await fixture.SignIn("admin2@update.rms.test", RoleTypes.ManagementAdmin))).Response);
 
         var stored = await fixture.Db(db => db.Announcements.AsNoTracking().SingleAsync(x => x.AnnouncementId == announcement.AnnouncementId));
         var docs = await fixture.Db(db => db.AnnouncementDocs.Where(x => x.AnnouncementId == announcement.AnnouncementId).ToListAsync());
@@ -99,14 +100,14 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
         Assert.Equal(new DateOnly(2027, 1, 2), stored.EventDate);
         Assert.Equal(".pdf", Path.GetExtension(Assert.Single(docs).FileName));
         Assert.Equal("new", File.ReadAllText(docs[0].FilePath));
-        Assert.Equal("Notice not found!", (await _client.UpdateAnnouncementAsync(new AnnouncementRequest { AnnouncementId = -1 }, await fixture.SignIn("admin3@update.rms.test", 1))).Response);
+        Assert.Equal("Notice not found!", (await _client.UpdateAnnouncementAsync(new AnnouncementRequest { AnnouncementId = -1 }, await fixture.SignIn("admin3@update.rms.test", RoleTypes.SuperAdministrator))).Response);
     }
 
     [Fact]
     public async Task GetAnnouncementById_ReturnsTheAnnouncement() {
         var announcement = await Insert("byid.rms.test", "writer@byid.rms.test");
 
-        var response = await _client.GetAnnouncementByIdAsync(new AnnouncementLookupModel { AnnouncementId = announcement.AnnouncementId }, await fixture.SignIn("reader@byid.rms.test", 1));
+        var response = await _client.GetAnnouncementByIdAsync(new AnnouncementLookupModel { AnnouncementId = announcement.AnnouncementId }, await fixture.SignIn("reader@byid.rms.test", RoleTypes.SuperAdministrator));
 
         Assert.Equal("Water", response.AnnouncementTitle);
         Assert.Equal(Config.Announcement, response.RequestCategory);
@@ -117,7 +118,7 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
         await Insert("byuser.rms.test", "writer@byuser.rms.test");
 
         var response = await _client.GetAnnouncementByUserIdAsync(new AnnouncementRequest { Email = "writer@byuser.rms.test", RequestCategory = Config.Announcement },
-            await fixture.SignIn("writer@byuser.rms.test", 5));
+            await fixture.SignIn("writer@byuser.rms.test", RoleTypes.User));
 
         Assert.Equal(".txt", Assert.Single(Assert.Single(response.Announcements).Images).FileType);
     }
@@ -125,7 +126,7 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task GetNoticeByUserId_ListsOnlyTheAskedCategory() {
         await Insert("bynotice.rms.test", "writer@bynotice.rms.test");
-        var user = await fixture.SignIn("writer@bynotice.rms.test", 5);
+        var user = await fixture.SignIn("writer@bynotice.rms.test", RoleTypes.User);
 
         var notices = await _client.GetNoticeByUserIdAsync(new AnnouncementRequest { Email = "writer@bynotice.rms.test", RequestCategory = Config.Notice }, user);
         var announcements = await _client.GetNoticeByUserIdAsync(new AnnouncementRequest { Email = "writer@bynotice.rms.test", RequestCategory = Config.Announcement }, user);
@@ -139,7 +140,7 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
         var announcement = await Insert("doc.rms.test", "writer@doc.rms.test");
         var doc = await fixture.Db(db => db.AnnouncementDocs.SingleAsync(x => x.AnnouncementId == announcement.AnnouncementId));
 
-        var response = await _client.GetAnnouncementDocByIdAsync(new AnnouncementDocLookupModel { AttachmentId = doc.AttachmentId }, await fixture.SignIn("reader@doc.rms.test", 5));
+        var response = await _client.GetAnnouncementDocByIdAsync(new AnnouncementDocLookupModel { AttachmentId = doc.AttachmentId }, await fixture.SignIn("reader@doc.rms.test", RoleTypes.User));
 
         Assert.Equal("minutes", File.ReadAllText(response.FilePath));
         Assert.True(response.ActiveStatus);
@@ -148,7 +149,7 @@ public class AnnouncementServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task DeleteAnnouncement_HidesItFromGetAllAndRefusesUnknownId() {
         var first = await Insert("all.rms.test", "first@all.rms.test");
-        var admin = await fixture.SignIn("deleter@all.rms.test", 1);
+        var admin = await fixture.SignIn("deleter@all.rms.test", RoleTypes.SuperAdministrator);
         var request = Announcement("all.rms.test");
         request.Email = "second@all.rms.test";
         await _client.InsertAnnouncementAsync(request, admin);

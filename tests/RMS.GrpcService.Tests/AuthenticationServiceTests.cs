@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.HelperSettings;
 using RMS.Utility.Models;
 using RMS.Utility.Models.Entities;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -13,8 +14,8 @@ public class AuthenticationServiceTests(ServiceFixture fixture) {
         new() { Email = email, Password = password, CurrentDate = "2026-12-24T10:00:00", DeviceInfo = "phone", DeviceToken = "token-1", UserStatus = true, CompanyCode = "RMS" };
 
     // Authenticate checks the company code of the user with Id 3, so every user here carries one.
-    private Task<User> AddUser(string email, int roleId = 5, Action<User>? setup = null) =>
-        fixture.AddUser(email, roleId, setup: u => { u.CompanyName = "RMS"; setup?.Invoke(u); });
+    private Task<User> AddUser(string email, RoleTypes role = RoleTypes.User, Action<User>? setup = null) =>
+        fixture.AddUser(email, role, setup: u => { u.CompanyName = "RMS"; setup?.Invoke(u); });
 
     private Task<User> Stored(int id) => fixture.Db(db => db.Users.AsNoTracking().FirstAsync(x => x.Id == id));
 
@@ -58,7 +59,7 @@ public class AuthenticationServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task AppGuardAuthenticate_SignsInGuard() {
-        var user = await AddUser("guard@rms.test", roleId: 4);
+        var user = await AddUser("guard@rms.test", RoleTypes.SecurityGuard);
 
         var response = await _client.AppGuardAuthenticateAsync(SignIn(user.Email));
 
@@ -69,7 +70,7 @@ public class AuthenticationServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task AppWorkerAuthenticate_SignsInTechnician() {
-        var user = await AddUser("worker@rms.test", roleId: 6);
+        var user = await AddUser("worker@rms.test", RoleTypes.Technician);
 
         var response = await _client.AppWorkerAuthenticateAsync(SignIn(user.Email));
 
@@ -79,7 +80,7 @@ public class AuthenticationServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task Authenticate_ChecksCategoryTypeAndStoresRefreshToken() {
-        var user = await AddUser("admin@rms.test", roleId: 1);
+        var user = await AddUser("admin@rms.test", RoleTypes.SuperAdministrator);
         var request = SignIn(user.Email);
 
         request.CategoryType = "Resident";
@@ -95,7 +96,7 @@ public class AuthenticationServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task RefreshToken_ReplacesTokenOnlyForTheStoredOne() {
-        var user = await AddUser("refresh@rms.test", roleId: 2);
+        var user = await AddUser("refresh@rms.test", RoleTypes.Administrator);
         var first = await _client.AuthenticateAsync(new AuthenticationRequest { Email = user.Email, Password = "secret", CategoryType = "Admin", CompanyCode = "RMS" });
 
         var refreshed = await _client.RefreshTokenAsync(new AuthenticationRequest { Email = user.Email, RefreshToken = first.RefreshJwt });

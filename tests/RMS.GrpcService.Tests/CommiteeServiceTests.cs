@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RMS.Utility.Models;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -20,7 +21,7 @@ public class CommiteeServiceTests(ServiceFixture fixture) {
 
     private async Task<int> Insert(string unit, string name) {
         await Residence(unit);
-        Assert.Equal(1, (await _client.InsertCommiteeAsync(Member(unit, name), await fixture.SignIn($"{name}.writer@rms.test", 5))).ResponseResult);
+        Assert.Equal(1, (await _client.InsertCommiteeAsync(Member(unit, name), await fixture.SignIn($"{name}.writer@rms.test", RoleTypes.User))).ResponseResult);
         return await fixture.Db(db => db.commitees.Where(x => x.Name == name).Select(x => x.Id).SingleAsync());
     }
 
@@ -31,13 +32,13 @@ public class CommiteeServiceTests(ServiceFixture fixture) {
         var member = await fixture.Db(db => db.commitees.SingleAsync(x => x.Id == id));
         Assert.Equal("code-C-1", member.code);
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(Directory.GetCurrentDirectory(), "Images", member.ImageName)));
-        Assert.Equal(0, (await _client.InsertCommiteeAsync(Member("no-such-unit", "x"), await fixture.SignIn("x.writer@rms.test", 5))).ResponseResult);
+        Assert.Equal(0, (await _client.InsertCommiteeAsync(Member("no-such-unit", "x"), await fixture.SignIn("x.writer@rms.test", RoleTypes.User))).ResponseResult);
     }
 
     [Fact]
     public async Task UpdateCommitee_ChangesMemberAndRefusesUnknownId() {
         var id = await Insert("C-2", "update");
-        var user = await fixture.SignIn("updater@rms.test", 5);
+        var user = await fixture.SignIn("updater@rms.test", RoleTypes.User);
         var request = Member("C-2", "updated");
         request.ComiteeId = id;
 
@@ -50,7 +51,7 @@ public class CommiteeServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task GetCommiteeById_ReturnsMemberWithImageOrEmptyWhenUnknown() {
         var id = await Insert("C-3", "byid");
-        var admin = await fixture.SignIn("byid.admin@rms.test", 1);
+        var admin = await fixture.SignIn("byid.admin@rms.test", RoleTypes.SuperAdministrator);
 
         var response = await _client.GetCommiteeByIdAsync(new CommiteeLookupModel { Id = id }, admin);
         var unknown = await _client.GetCommiteeByIdAsync(new CommiteeLookupModel { Id = -1 }, admin);
@@ -63,7 +64,7 @@ public class CommiteeServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task GetAllCommitees_ListsResidenceMembersAndEmptyImageWhenFileIsMissing() {
         var id = await Insert("C-4", "all");
-        var user = await fixture.SignIn("all.reader@rms.test", 5);
+        var user = await fixture.SignIn("all.reader@rms.test", RoleTypes.User);
         var member = await fixture.Db(db => db.commitees.SingleAsync(x => x.Id == id));
         File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "Images", member.ImageName));
 
@@ -78,7 +79,7 @@ public class CommiteeServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task DeleteCommitee_RemovesRowAndImage() {
         var id = await Insert("C-5", "delete");
-        var admin = await fixture.SignIn("delete.admin@rms.test", 2);
+        var admin = await fixture.SignIn("delete.admin@rms.test", RoleTypes.Administrator);
         var member = await fixture.Db(db => db.commitees.SingleAsync(x => x.Id == id));
 
         Assert.Equal(1, (await _client.DeleteCommiteeAsync(new CommiteeLookupModel { Id = id }, admin)).ResponseResult);

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RMS.Utility.Models;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -17,7 +18,7 @@ public class ComplaintServiceTests(ServiceFixture fixture) {
             return db.SaveChangesAsync();
         });
         await fixture.AddUser($"{name}@complaint.rms.test", setup: u => { u.UnitCode = prefix + "12"; u.FirstName = "Sara"; u.AccountUserName = account; });
-        return new Setup(account, prefix, prefix + "12", await fixture.SignIn($"admin-{name}@complaint.rms.test", 3));
+        return new Setup(account, prefix, prefix + "12", await fixture.SignIn($"admin-{name}@complaint.rms.test", RoleTypes.ManagementAdmin));
     }
 
     private static ComplaintDocsModel Doc(string file) =>

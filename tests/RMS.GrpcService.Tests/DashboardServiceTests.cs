@@ -1,6 +1,7 @@
 using Google.Protobuf.WellKnownTypes;
 using Microsoft.EntityFrameworkCore;
 using RMS.Utility.Models;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -12,7 +13,7 @@ public class DashboardServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task SuperAdminProvider_CountsRowsAndUsersOfTheLastThreeMonthsUnderTheirMonth() {
-        var admin = await fixture.SignIn("super@dashboard.rms.test", 1);
+        var admin = await fixture.SignIn("super@dashboard.rms.test", RoleTypes.SuperAdministrator);
         var before = await _client.SuperAdminProviderAsync(new Empty(), admin);
 
         await fixture.AddUser("last.month@dashboard.rms.test", setup: u => u.CreatedDate = DateTime.UtcNow.AddMonths(-1));
@@ -38,7 +39,7 @@ public class DashboardServiceTests(ServiceFixture fixture) {
             return db.SaveChangesAsync();
         });
         await fixture.AddUser("resident@dashboard.rms.test", setup: u => u.UnitCode = "D-112");
-        var admin = await fixture.SignIn("management@dashboard.rms.test", 3);
+        var admin = await fixture.SignIn("management@dashboard.rms.test", RoleTypes.ManagementAdmin);
         var complaints = new RpcComplaint.RpcComplaintClient(fixture.Channel);
         // Resolved after 88 days, after 32 days, not at all.
         foreach (var (submitted, resolved) in new[] { ("2026-03-05", "2026-06-01"), ("2026-03-09", "2026-04-10"), ("2026-07-01", "") }) {

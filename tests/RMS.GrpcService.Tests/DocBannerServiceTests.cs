@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Protos;
 using RMS.Utility.Models;
 using static RMS.Utility.AppConstant;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -13,7 +14,7 @@ public class DocBannerServiceTests(ServiceFixture fixture) {
 
     // A residence, an admin and a banner "<name>" of that residence with one document; the banner's id.
     private async Task<(int Residence, int Banner, Grpc.Core.Metadata Admin)> Insert(string name) {
-        var admin = await fixture.SignIn($"{name}@banner.rms.test", 3);
+        var admin = await fixture.SignIn($"{name}@banner.rms.test", RoleTypes.ManagementAdmin);
         var residence = (await fixture.AddResidence(name)).Id;
         var request = new DocBannerRequest { Title = name, ResidenceId = residence, IsActive = true, Document = { Doc($"{name}.pdf") } };
         Assert.Equal(ResultConstant.SUCCESS, (await _client.InsertDocBannerAsync(request, admin)).Result);

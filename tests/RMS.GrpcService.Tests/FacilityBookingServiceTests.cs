@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Protos;
 using RMS.Utility.Models;
 using static RMS.Utility.AppConstant;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -17,7 +18,7 @@ public class FacilityBookingServiceTests(ServiceFixture fixture) {
 
     // A residence with a resident (and his device), a facility open on Mondays 09:00-10:00, its equipment and a slot.
     private async Task<Setup> Residence(string name) {
-        var resident = await fixture.AddUser($"{name}@booking.rms.test", 5, setup: u => u.FirstName = "Omar");
+        var resident = await fixture.AddUser($"{name}@booking.rms.test", RoleTypes.User, setup: u => u.FirstName = "Omar");
         var request = await fixture.Db(async db => {
             var residence = new Residence { ResidenceId = Guid.NewGuid(), Name = name };
             var facility = new BookingFacility { Name = $"Hall {name}", BookingHour = 2 };
@@ -39,7 +40,7 @@ public class FacilityBookingServiceTests(ServiceFixture fixture) {
         var authentication = new RpcAuthentication.RpcAuthenticationClient(fixture.Channel);
         var signIn = await authentication.AppUserAuthenticateAsync(new AuthenticationRequest { Email = resident.Email, Password = "secret", CurrentDate = "2026-12-24T10:00:00" });
         await authentication.AppDeviceTokenUpdateAsync(new DeviceTokenRequest { Email = resident.Email, DeviceToken = $"booking-device-{name}" }, ServiceFixture.Bearer(signIn.AccessJwt));
-        return new Setup(request, ServiceFixture.Bearer(signIn.AccessJwt), await fixture.SignIn($"admin-{name}@booking.rms.test", 3));
+        return new Setup(request, ServiceFixture.Bearer(signIn.AccessJwt), await fixture.SignIn($"admin-{name}@booking.rms.test", RoleTypes.ManagementAdmin));
     }
 
     private async Task<int> Book(Setup setup) {

@@ -1,6 +1,7 @@
 using Google.Protobuf.WellKnownTypes;
 using Microsoft.EntityFrameworkCore;
 using RMS.Utility.Models;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -10,7 +11,7 @@ public class FacilityServiceTests(ServiceFixture fixture) {
     private static readonly string Unknown = Guid.NewGuid().ToString();
 
     private async Task<(string Id, Grpc.Core.Metadata Admin)> Insert(string name) {
-        var admin = await fixture.SignIn($"{name}@facility.rms.test", 1);
+        var admin = await fixture.SignIn($"{name}@facility.rms.test", RoleTypes.SuperAdministrator);
         var request = new FacilityRequest { FacilityName = $"Pool {name}", FacilityDescription = "Heated", CreatedBy = Guid.NewGuid().ToString() };
         Assert.Equal($"Successfully added Pool {name}", (await _client.InsertFacilityAsync(request, admin)).ResponseMessage);
         var id = await fixture.Db(db => db.Facilities.Where(x => x.FacilityName == $"Pool {name}").Select(x => x.FacilityId).SingleAsync());

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RMS.Utility.Models;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -14,7 +15,7 @@ public class InquiryServiceTests(ServiceFixture fixture) {
             db.Residences.Add(new Residence { ResidenceId = residence, Name = name });
             return db.SaveChangesAsync();
         });
-        var admin = await fixture.SignIn($"{name}@inquiry.rms.test", 1);
+        var admin = await fixture.SignIn($"{name}@inquiry.rms.test", RoleTypes.SuperAdministrator);
         var request = new InquiryRequest { PropertyBeingInquiredFor = residence.ToString(), Name = name, Email = "ask@rms.test", Phone = "0100", Message = "Free flat?" };
         Assert.Equal($"Successfully added {residence}", (await _client.InsertInquiryAsync(request, admin)).ResponseMessage);
         var id = await fixture.Db(db => db.Inquirys.Where(x => x.Name == name).Select(x => x.InquiryId).SingleAsync());

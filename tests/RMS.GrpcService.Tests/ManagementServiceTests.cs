@@ -1,5 +1,6 @@
 using Google.Protobuf.WellKnownTypes;
 using Microsoft.EntityFrameworkCore;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -13,7 +14,7 @@ public class ManagementServiceTests(ServiceFixture fixture) {
     };
 
     private async Task<(Guid Id, Grpc.Core.Metadata Admin)> Insert(string email) {
-        var admin = await fixture.SignIn($"admin.{email}", 1);
+        var admin = await fixture.SignIn($"admin.{email}", RoleTypes.SuperAdministrator);
         Assert.Equal("Successfully added Mona Said", (await _client.InsertManagementAsync(Request(email), admin)).ResponseMessage);
         return (await fixture.Db(db => db.Managements.Where(x => x.EmailAddress == email).Select(x => x.ManagementId).SingleAsync()), admin);
     }

@@ -12,8 +12,8 @@ public class PanicServiceTests(ServiceFixture fixture) {
 
     // A residence with its installer and one resident (with a device), and the resident's signed-in headers.
     private async Task<(int ResId, Metadata Resident)> Residence(string name) {
-        var installer = await fixture.AddUser($"installer@{name}.rms.test", 1, setup: u => u.DeviceToken = $"installer-device-{name}");
-        var resident = await fixture.AddUser($"resident@{name}.rms.test", 5, setup: u => { u.FirstName = "Rana"; u.LastName = name;});
+        var installer = await fixture.AddUser($"installer@{name}.rms.test", RoleTypes.SuperAdministrator, setup: u => u.DeviceToken = $"installer-device-{name}");
+        var resident = await fixture.AddUser($"resident@{name}.rms.test", RoleTypes.User, setup: u => { u.FirstName = "Rana"; u.LastName = name;});
         var resId = await fixture.Db(async db => {
             var residence = new Residence { ResidenceId = Guid.NewGuid(), Name = $"Tower {name}" };
             db.Residences.Add(residence);
@@ -58,7 +58,7 @@ public class PanicServiceTests(ServiceFixture fixture) {
         var (resId, resident) = await Residence("list");
         await _client.InsertPanicAsync(Alarm(resId), resident);
 
-        var items = (await _client.GetAllPanicsAsync(new PanicLookupModel { ResId = resId }, await fixture.SignIn("guard@list.rms.test", 4))).Items;
+        var items = (await _client.GetAllPanicsAsync(new PanicLookupModel { ResId = resId }, await fixture.SignIn("guard@list.rms.test", RoleTypes.SecurityGuard))).Items;
 
         var item = Assert.Single(items);
         Assert.Equal("resident@list.rms.test", item.User.Email);
@@ -70,7 +70,7 @@ public class PanicServiceTests(ServiceFixture fixture) {
         var (resId, resident) = await Residence("delete");
         await _client.InsertPanicAsync(Alarm(resId), resident);
         var id = await fixture.Db(db => db.Panics.Where(x => x.ResId == resId).Select(x => x.Id).SingleAsync());
-        var admin = await fixture.SignIn("admin@delete.rms.test", 2);
+        var admin = await fixture.SignIn("admin@delete.rms.test", RoleTypes.Administrator);
 
         Assert.True((await _client.DeletePanicAsync(new PanicLookupModel { Id = id }, admin)).IsSuccess);
 

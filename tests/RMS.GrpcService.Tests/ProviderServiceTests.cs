@@ -1,6 +1,7 @@
 using Grpc.Core;
 using Microsoft.EntityFrameworkCore;
 using RMS.Utility.Models;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -13,7 +14,7 @@ public class ProviderServiceTests(ServiceFixture fixture) {
 
     private async Task<(int ResId, int Id, Metadata Admin)> Insert(string name) {
         var resId = (await fixture.AddResidence("Providers")).Id;
-        var admin = await fixture.SignIn($"admin.{name}@provider.rms.test", 1);
+        var admin = await fixture.SignIn($"admin.{name}@provider.rms.test", RoleTypes.SuperAdministrator);
         await ServiceFixture.Paid(() => _client.InsertSerProviderAsync(Request(resId, name), admin).ResponseAsync);
         return (resId, await fixture.Db(db => db.SerProviders.Where(x => x.Name == name).Select(x => x.Id).SingleAsync()), admin);
     }
@@ -21,7 +22,7 @@ public class ProviderServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task InsertSerProvider_RefusedWhileUnpaid() {
         var resId = (await fixture.AddResidence("Providers")).Id;
-        var admin = await fixture.SignIn("unpaid@provider.rms.test", 1);
+        var admin = await fixture.SignIn("unpaid@provider.rms.test", RoleTypes.SuperAdministrator);
 
         var error = await Assert.ThrowsAsync<RpcException>(() => _client.InsertSerProviderAsync(Request(resId, "unpaid"), admin).ResponseAsync);
 
@@ -67,7 +68,7 @@ public class ProviderServiceTests(ServiceFixture fixture) {
     public async Task GetAllSerProviders_ListsTheResidencesProviders() {
         var (resId, id, _) = await Insert("all");
 
-        var items = (await _client.GetAllSerProvidersAsync(new ResSerProviderLookupModel { ResId = resId }, await fixture.SignIn("tech@provider.rms.test", 6))).Items;
+        var items = (await _client.GetAllSerProvidersAsync(new ResSerProviderLookupModel { ResId = resId }, await fixture.SignIn("tech@provider.rms.test", RoleTypes.Technician))).Items;
 
         Assert.Equal((id, "0200"), (Assert.Single(items).Id, items[0].ContactNumber2));
     }

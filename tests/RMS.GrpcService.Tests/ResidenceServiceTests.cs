@@ -33,7 +33,7 @@ public class ResidenceServiceTests(ServiceFixture fixture) {
     }
 
     private async Task<(int Id, Metadata Admin)> Insert(string name) {
-        var admin = await fixture.SignIn($"admin@{name}.residence.rms.test", 1);
+        var admin = await fixture.SignIn($"admin@{name}.residence.rms.test", RoleTypes.SuperAdministrator);
         var request = await Request(name);
         await ServiceFixture.Paid(() => _client.InsertResidenceAsync(request, admin).ResponseAsync);
         return (await fixture.Db(db => db.Residences.Where(x => x.Name == name).Select(x => x.Id).SingleAsync()), admin);
@@ -106,7 +106,7 @@ public class ResidenceServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task GetResidenceById_RefusesUnknownResidenceAndResidenceWithoutManagement() {
         var id = (await fixture.AddResidence("unmanaged")).Id;
-        var guard = await fixture.SignIn("guard@unmanaged.residence.rms.test", 4);
+        var guard = await fixture.SignIn("guard@unmanaged.residence.rms.test", RoleTypes.SecurityGuard);
 
         var unmanaged = await Assert.ThrowsAsync<RpcException>(() => _client.GetResidenceByIdAsync(new ResidenceLookupModel { Id = id }, guard).ResponseAsync);
 
@@ -161,7 +161,7 @@ public class ResidenceServiceTests(ServiceFixture fixture) {
             await db.SaveChangesAsync();
             return (active.Id, deactive.Id, taken.Id);
         });
-        return (id, active, deactive, taken, await fixture.SignIn($"guard@{name}.residence.rms.test", 4));
+        return (id, active, deactive, taken, await fixture.SignIn($"guard@{name}.residence.rms.test", RoleTypes.SecurityGuard));
     }
 
     [Fact]

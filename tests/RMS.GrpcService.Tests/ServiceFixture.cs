@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using RMS.GrpcService.Context;
 using RMS.Utility.Models;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -35,9 +36,9 @@ public sealed class ServiceFixture : IDisposable {
         return await work(scope.ServiceProvider.GetRequiredService<AppDbContext>());
     }
 
-    public Task<User> AddUser(string email, int roleId = 5, string password = "secret", Action<User>? setup = null) {
+    public Task<User> AddUser(string email, RoleTypes role = RoleTypes.User, string password = "secret", Action<User>? setup = null) {
         return Db(async db => {
-            var user = new User { Email = email, Password = password, UserName = email.Split('@')[0], ContactNo = "0100", RoleId = roleId };
+            var user = new User { Email = email, Password = password, UserName = email.Split('@')[0], ContactNo = "0100", RoleId = (int)role };
             setup?.Invoke(user);
             db.Users.Add(user);
             await db.SaveChangesAsync();
@@ -54,8 +55,8 @@ public sealed class ServiceFixture : IDisposable {
     public static Metadata Bearer(string token) => new() { { "Authorization", $"Bearer {token}" } };
 
     // A new user of the role, signed in through AppUserAuthenticate; the headers carry its token.
-    public async Task<Metadata> SignIn(string email, int roleId) {
-        await AddUser(email, roleId);
+    public async Task<Metadata> SignIn(string email, RoleTypes role) {
+        await AddUser(email, role);
         var response = await new RpcAuthentication.RpcAuthenticationClient(Channel).AppUserAuthenticateAsync(
             new AuthenticationRequest { Email = email, Password = "secret", CurrentDate = "2026-12-24T10:00:00" });
         return Bearer(response.AccessJwt);

@@ -19,7 +19,7 @@ public class TechnicianServiceTests(ServiceFixture fixture) {
 
     // A technician inserted by a new administrator; returns his account id and the administrator's headers.
     private async Task<(int AccountId, Metadata Admin)> Insert(TechnicianRequest request) {
-        var admin = await fixture.SignIn($"admin-{request.Firstname}@technician.rms.test", 2);
+        var admin = await fixture.SignIn($"admin-{request.Firstname}@technician.rms.test", RoleTypes.Administrator);
         var id = (await _client.InsertTechnicianAsync(request, admin)).TechnicianID;
         return (await fixture.Db(db => db.Technicians.Where(x => x.TechnicianID == id).Select(x => x.AccountId).SingleAsync()), admin);
     }
@@ -41,7 +41,7 @@ public class TechnicianServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task InsertTechnician_ByAManagementAdminIsManagedByHisManagement() {
-        var admin = await fixture.SignIn("manager@technician.rms.test", 3);
+        var admin = await fixture.SignIn("manager@technician.rms.test", RoleTypes.ManagementAdmin);
         var management = await fixture.Db(async db => {
             var account = await db.Users.SingleAsync(x => x.Email == "manager@technician.rms.test");
             var added = db.Managements.Add(new Management { AccountId = account.Id }).Entity;
@@ -116,7 +116,7 @@ public class TechnicianServiceTests(ServiceFixture fixture) {
 
     [Fact]
     public async Task GetAllTechniciansFilter_ByMonthLeavesOutTechnicianHiredInAnotherMonth() {
-        var admin = await fixture.SignIn("admin-filter@technician.rms.test", 2);
+        var admin = await fixture.SignIn("admin-filter@technician.rms.test", RoleTypes.Administrator);
         var march = new DateTime(2026, 3, 10, 0, 0, 0, DateTimeKind.Utc);
         await _client.InsertTechnicianAsync(Request("march", hired: march), admin);
         await _client.InsertTechnicianAsync(Request("april", hired: march.AddMonths(1)), admin);

@@ -1,6 +1,7 @@
 using Grpc.Core;
 using Microsoft.EntityFrameworkCore;
 using RMS.Utility.Models;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -12,7 +13,7 @@ public class UserServiceTests(ServiceFixture fixture) {
 
     // A user inserted through InsertUser (anonymous) into the residence.
     private async Task<User> Insert(string email, Residence residence) {
-        await _client.InsertUserAsync(new UserRequest { Email = email, Password = "secret", FirstName = "Una", RoleId = 5, UserResidence = Model(residence) });
+        await _client.InsertUserAsync(new UserRequest { Email = email, Password = "secret", FirstName = "Una", RoleId = (int)RoleTypes.User, UserResidence = Model(residence) });
         return await fixture.Db(db => db.Users.SingleAsync(x => x.Email == email));
     }
 
@@ -43,8 +44,8 @@ public class UserServiceTests(ServiceFixture fixture) {
     public async Task UpdateUser_ChangesUserAndResidenceAndRefusesUnknownUser() {
         var residence = await fixture.AddResidence("update-user");
         var user = await Insert("update@user.rms.test", residence);
-        var admin = await fixture.SignIn("admin@update-user.rms.test", 2);
-        var request = new UserRequest { Id = user.Id, UserId = user.UserId, Email = user.Email, FirstName = "Ola", RoleId = 5, UserResidence = Model(residence) };
+        var admin = await fixture.SignIn("admin@update-user.rms.test", RoleTypes.Administrator);
+        var request = new UserRequest { Id = user.Id, UserId = user.UserId, Email = user.Email, FirstName = "Ola", RoleId = (int)RoleTypes.User, UserResidence = Model(residence) };
         request.UserResidence.Name = "renamed";
 
         var response = await _client.UpdateUserAsync(request, admin);
@@ -58,7 +59,7 @@ public class UserServiceTests(ServiceFixture fixture) {
     [Fact]
     public async Task GetUserById_ReturnsUserAndRefusesUnknownId() {
         var user = await Insert("get@user.rms.test", await fixture.AddResidence("get-user"));
-        var admin = await fixture.SignIn("admin@get-user.rms.test", 1);
+        var admin = await fixture.SignIn("admin@get-user.rms.test", RoleTypes.SuperAdministrator);
 
         Assert.Equal(user.Email, (await _client.GetUserByIdAsync(new UserLookupModel { UserId = user.UserId }, admin)).Email);
         var error = await Assert.ThrowsAsync<RpcException>(() => _client.GetUserByIdAsync(new UserLookupModel { UserId = "unknown" }, admin).ResponseAsync);
@@ -69,7 +70,7 @@ public class UserServiceTests(ServiceFixture fixture) {
     public async Task GetAllUsers_ListsEveryUser() {
         var user = await Insert("all@user.rms.test", await fixture.AddResidence("all-user"));
 
-        var users = await _client.GetAllUsersAsync(new(), await fixture.SignIn("admin@all-user.rms.test", 3));
+        var users = await _client.GetAllUsersAsync(new(), await fixture.SignIn("admin@all-user.rms.test", RoleTypes.ManagementAdmin));
 
         Assert.Contains(users.Users, x => x.UserId == user.UserId);
     }
@@ -80,7 +81,7 @@ public class UserServiceTests(ServiceFixture fixture) {
         var user = await Insert("resident@user.rms.test", residence);
         await Insert("other@user.rms.test", await fixture.AddResidence("other-users"));
 
-        var users = await _client.GetAllResidentUsersAsync(new ResidenceUserLookupModel { ResidenceId = residence.ResidenceId.ToString() }, await fixture.SignIn("admin@resident-users.rms.test", 2));
+        var users = await _client.GetAllResidentUsersAsync(new ResidenceUserLookupModel { ResidenceId = residence.ResidenceId.ToString() }, await fixture.SignIn("admin@resident-users.rms.test", RoleTypes.Administrator));
 
         Assert.Equal([user.Email], users.Users.Select(x => x.Email));
     }
@@ -90,7 +91,7 @@ public class UserServiceTests(ServiceFixture fixture) {
         var user = await Insert("delete@user.rms.test", await fixture.AddResidence("delete-user"));
         await _client.InsertUserAsync(new UserRequest { Email = user.Email });
 
-        var response = await _client.DeleteUserAsync(new UserLookupModel { UserId = user.UserId }, await fixture.SignIn("admin@delete-user.rms.test", 2));
+        var response = await _client.DeleteUserAsync(new UserLookupModel { UserId = user.UserId }, await fixture.SignIn("admin@delete-user.rms.test", RoleTypes.Administrator));
 
         Assert.Equal(RpcStatusEnum.Ok, response.Response.Status);
         Assert.False(await fixture.Db(db => db.Users.AnyAsync(x => x.Id == user.Id)));

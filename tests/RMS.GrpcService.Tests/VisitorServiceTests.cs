@@ -1,6 +1,7 @@
 using Grpc.Core;
 using Microsoft.EntityFrameworkCore;
 using RMS.Utility.Models;
+using RMS.Utility.Models.Enums;
 
 namespace RMS.GrpcService.Tests;
 
@@ -25,7 +26,7 @@ public class VisitorServiceTests(ServiceFixture fixture) {
         var authentication = new RpcAuthentication.RpcAuthenticationClient(fixture.Channel);
         var signIn = await authentication.AppUserAuthenticateAsync(new AuthenticationRequest { Email = email, Password = "secret", CurrentDate = "2026-12-24T10:00:00" });
         await authentication.AppDeviceTokenUpdateAsync(new DeviceTokenRequest { Email = email, DeviceToken = $"visitor-device-{name}" }, ServiceFixture.Bearer(signIn.AccessJwt));
-        return new Setup(residence, building, unit, resident.Id, ServiceFixture.Bearer(signIn.AccessJwt), await fixture.SignIn($"admin-{name}@visitor.rms.test", 3));
+        return new Setup(residence, building, unit, resident.Id, ServiceFixture.Bearer(signIn.AccessJwt), await fixture.SignIn($"admin-{name}@visitor.rms.test", RoleTypes.ManagementAdmin));
     }
 
     private static VisitorRequest Visitor(Setup setup, string name, int unit = -1) => new() {
@@ -131,7 +132,7 @@ public class VisitorServiceTests(ServiceFixture fixture) {
 
         Assert.Equal(["Mine"], Names(await _client.GetAllVisitorsAsync(lookup, setup.User)));
         Assert.Equal(["Other", "Mine"], Names(await _client.GetAllVisitorsAsync(lookup, setup.Admin)));
-        Assert.Equal(["Other", "Mine"], Names(await _client.GetAllVisitorsAsync(lookup, await fixture.SignIn("super@all.visitor.rms.test", 1))));
+        Assert.Equal(["Other", "Mine"], Names(await _client.GetAllVisitorsAsync(lookup, await fixture.SignIn("super@all.visitor.rms.test", RoleTypes.SuperAdministrator))));
     }
 
     [Fact]
