@@ -35,8 +35,8 @@ namespace RMS.GrpcService.Services
                 var j = 0;
                 var k = 0;
                 var l = 0;
-                var threeMonthsAgo = DateTime.Now.AddMonths(-3);
-                ///the window: the three months up to now
+                var threeMonthsAgo = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-2);
+                ///the window: this calendar month and the two before it, up to now
                 var now = DateTime.Now;
                 var UserCount = await DB.Users.CountAsync();
                 ///Get the total Users 
@@ -50,9 +50,9 @@ namespace RMS.GrpcService.Services
                     .ToList();
                     ///Get the users list filter with specific range and grouped by Month
 
-                    j = Users.FirstOrDefault(x => x.Month == 1)?.User.Count() ?? 0;
-                    k = Users.FirstOrDefault(x => x.Month == 2)?.User.Count() ?? 0;
-                    l = Users.FirstOrDefault(x => x.Month == 3)?.User.Count() ?? 0;
+                    j = Users.FirstOrDefault(x => x.Month == threeMonthsAgo.Month)?.User.Count() ?? 0;
+                    k = Users.FirstOrDefault(x => x.Month == threeMonthsAgo.AddMonths(1).Month)?.User.Count() ?? 0;
+                    l = Users.FirstOrDefault(x => x.Month == now.Month)?.User.Count() ?? 0;
 
                     var userPermonths = new List<SuperAdminResponse.Types.UserPerMonth>
                     {
@@ -78,9 +78,9 @@ namespace RMS.GrpcService.Services
                             .Select(g => new { Month = g.Key, Residences = g })
                             .ToList();
 
-                    i = residences.FirstOrDefault(x => x.Month == 1)?.Residences.Count() ?? 0;
-                    j = residences.FirstOrDefault(x => x.Month == 2)?.Residences.Count() ?? 0;
-                    k = residences.FirstOrDefault(x => x.Month == 3)?.Residences.Count() ?? 0;
+                    i = residences.FirstOrDefault(x => x.Month == threeMonthsAgo.Month)?.Residences.Count() ?? 0;
+                    j = residences.FirstOrDefault(x => x.Month == threeMonthsAgo.AddMonths(1).Month)?.Residences.Count() ?? 0;
+                    k = residences.FirstOrDefault(x => x.Month == now.Month)?.Residences.Count() ?? 0;
 
 
                     var residencePermonth = new List<SuperAdminResponse.Types.ResidencePerMonth>

@@ -16,6 +16,7 @@ public class DashboardServiceTests(ServiceFixture fixture) {
         var admin = await fixture.SignIn("super@dashboard.rms.test", RoleTypes.SuperAdministrator);
         var before = await _client.SuperAdminProviderAsync(new Empty(), admin);
 
+        await fixture.AddUser("today@dashboard.rms.test");
         await fixture.AddUser("last.month@dashboard.rms.test", setup: u => u.CreatedDate = DateTime.UtcNow.AddMonths(-1));
         await fixture.AddUser("last.year@dashboard.rms.test", setup: u => u.CreatedDate = DateTime.UtcNow.AddYears(-1));
         await fixture.Db(db => {
@@ -24,11 +25,12 @@ public class DashboardServiceTests(ServiceFixture fixture) {
         });
         var after = await _client.SuperAdminProviderAsync(new Empty(), admin);
 
-        Assert.Equal(before.TotalNoOfUser + 2, after.TotalNoOfUser);
+        Assert.Equal(before.TotalNoOfUser + 3, after.TotalNoOfUser);
         Assert.Equal(before.TotalNoOfComplaint + 1, after.TotalNoOfComplaint);
-        // Last month's user counts under its own month, when that month is one the answer has.
+        // March is this month and February the month before it, on every date.
         var expected = Months(before);
-        if (DateTime.UtcNow.AddMonths(-1).Month <= 3) expected[DateTime.UtcNow.AddMonths(-1).Month - 1]++;
+        expected[1]++;
+        expected[2]++;
         Assert.Equal(expected, Months(after));
     }
 
