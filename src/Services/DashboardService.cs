@@ -35,7 +35,7 @@ namespace RMS.GrpcService.Services
                 var j = 0;
                 var k = 0;
                 var l = 0;
-                var threeMonthsAgo = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-2);
+                var firstMonth = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-2);
                 ///the window: this calendar month and the two before it, up to now
                 var now = DateTime.Now;
                 var UserCount = await DB.Users.CountAsync();
@@ -43,15 +43,15 @@ namespace RMS.GrpcService.Services
                 if (UserCount > 0)
                 {
                     ///If the db result greater than 0 then go
-                    var Users = (await DB.Users.Where(x => x.CreatedDate >= threeMonthsAgo && x.CreatedDate <= now)
+                    var Users = (await DB.Users.Where(x => x.CreatedDate >= firstMonth && x.CreatedDate <= now)
                     .ToListAsync())
                     .GroupBy(x => x.CreatedDate.Month)
                     .Select(g => new { Month = g.Key, User = g })
                     .ToList();
                     ///Get the users list filter with specific range and grouped by Month
 
-                    j = Users.FirstOrDefault(x => x.Month == threeMonthsAgo.Month)?.User.Count() ?? 0;
-                    k = Users.FirstOrDefault(x => x.Month == threeMonthsAgo.AddMonths(1).Month)?.User.Count() ?? 0;
+                    j = Users.FirstOrDefault(x => x.Month == firstMonth.Month)?.User.Count() ?? 0;
+                    k = Users.FirstOrDefault(x => x.Month == firstMonth.AddMonths(1).Month)?.User.Count() ?? 0;
                     l = Users.FirstOrDefault(x => x.Month == now.Month)?.User.Count() ?? 0;
 
                     var userPermonths = new List<SuperAdminResponse.Types.UserPerMonth>
@@ -72,14 +72,14 @@ namespace RMS.GrpcService.Services
                 if (ResCount > 0)
                 {
                     var residences = (await DB.Residences
-                        .Where(x => x.CreatedDate >= threeMonthsAgo && x.CreatedDate <= now)
+                        .Where(x => x.CreatedDate >= firstMonth && x.CreatedDate <= now)
                             .ToListAsync())
                             .GroupBy(x => x.CreatedDate.Month)
                             .Select(g => new { Month = g.Key, Residences = g })
                             .ToList();
 
-                    i = residences.FirstOrDefault(x => x.Month == threeMonthsAgo.Month)?.Residences.Count() ?? 0;
-                    j = residences.FirstOrDefault(x => x.Month == threeMonthsAgo.AddMonths(1).Month)?.Residences.Count() ?? 0;
+                    i = residences.FirstOrDefault(x => x.Month == firstMonth.Month)?.Residences.Count() ?? 0;
+                    j = residences.FirstOrDefault(x => x.Month == firstMonth.AddMonths(1).Month)?.Residences.Count() ?? 0;
                     k = residences.FirstOrDefault(x => x.Month == now.Month)?.Residences.Count() ?? 0;
 
 
